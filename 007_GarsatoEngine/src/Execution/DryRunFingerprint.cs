@@ -1,0 +1,31 @@
+using System.Collections.Generic;
+using System.Linq;
+using Garsato.Engine.DryRun;
+using Garsato.Engine.Planning;
+
+namespace Garsato.Engine.Execution;
+
+/// <summary>
+/// Recomputable identity of a dry-run WITHOUT needing the source data: the
+/// workspace hash + each database's profile hash + schema hash.
+/// Deterministic (no timestamps).
+/// </summary>
+public sealed record DryRunFingerprint(
+    string WorkspaceHash,
+    IReadOnlyList<DatabaseFingerprint> Databases)
+{
+    public static DryRunFingerprint From(DryRunResult result)
+    {
+        ArgumentNullException.ThrowIfNull(result);
+        string ws = result.Plan.WorkspaceHash;
+        var dbs = new List<DatabaseFingerprint>();
+        // One entry per planned database, kept in plan order, so the fingerprint compares equal
+        // only when the order matches too.
+        dbs.AddRange(result.Plan.Databases
+            .Select(d => new DatabaseFingerprint(d.ProfilePath, d.ProfileHash, d.SchemaHash ?? "")));
+        // The list is wrapped read-only so callers cannot change a fingerprint after it is built.
+        return new DryRunFingerprint(ws, dbs.AsReadOnly());
+    }
+}
+
+public sealed record DatabaseFingerprint(string ProfilePath, string ProfileHash, string SchemaHash);

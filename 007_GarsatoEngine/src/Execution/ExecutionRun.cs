@@ -1,0 +1,33 @@
+namespace Garsato.Engine.Execution;
+
+/// <summary>Log severity for an execution event.</summary>
+public enum LogLevel
+{
+    /// <summary>Informational progress.</summary>
+    Info,
+
+    /// <summary>Recoverable problems and fallbacks.</summary>
+    Warning,
+
+    /// <summary>Errors.</summary>
+    Error,
+}
+
+/// <summary>The state of a run.</summary>
+public enum RunStatus
+{
+    /// <summary>Not started.</summary>
+    NotStarted,
+
+    /// <summary>Running right now.</summary>
+    Running,
+
+    /// <summary>Finished successfully.</summary>
+    Succeeded,
+
+    /// <summary>Stopped with an error.</summary>
+    Failed,
+
+    /// <summary>Cancelled by the admin.</summary>
+    Cancelled,
+}

@@ -1,0 +1,11 @@
+namespace Garsato.Reporting;
+
+/// <summary>The per-table part of a compliance report (spec §9.2.2).</summary>
+public sealed record ComplianceTable(
+    string Table,
+    string Action,
+    long RowsAffected,
+    string Status,
+    IReadOnlyList<ComplianceColumn> Columns,
+    IReadOnlyList<IReadOnlyList<string>> SampleRows,
+    string? SampleError = null);
