@@ -47,10 +47,10 @@ public sealed class ColumnMasker
             $"{context.Column}: encryption key '{encryption.Key}' is not set.");
 
         return new AesValueCodec(e, secret,
-          ivSecret: encryption.Mode != AesMode.Ecb && e.Iv == IvPlacement.Fixed
+          fixedIv: encryption.Mode != AesMode.Ecb && e.Iv == IvPlacement.Fixed
             ? context.Settings?.Invoke(e.IvSetting) : null,
           column: context.Column,
-          saltSecret: e.Salted ? context.Settings?.Invoke(e.SaltSetting) : null);
+          salt: e.Salted ? context.Settings?.Invoke(e.SaltSetting) : null);
       });
 
       // MaxLength on the masking context is the wire-text length.

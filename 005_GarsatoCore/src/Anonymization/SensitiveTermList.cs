@@ -20,7 +20,7 @@ public sealed record SensitiveTermList(string Description, IReadOnlyList<string>
 
     /// <summary>Embedded term list names, alphabetically.</summary>
     public static IReadOnlyList<string> Names { get; } =
-        new ReadOnlyListView<string>(typeof(SensitiveTermList).Assembly.GetManifestResourceNames()
+        new System.Collections.ObjectModel.ReadOnlyCollection<string>(typeof(SensitiveTermList).Assembly.GetManifestResourceNames()
             .Where(n => n.StartsWith(ResourcePrefix, StringComparison.Ordinal))
             .Select(n => n[ResourcePrefix.Length..^".json".Length])
             .Order(StringComparer.Ordinal)

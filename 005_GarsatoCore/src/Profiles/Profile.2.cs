@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Linq;
 
 namespace Garsato.Core.Profiles;
@@ -14,11 +15,11 @@ public sealed record ColumnRule(
     /// <summary>Whether the column is a quasi-identifier, when known.</summary>
     public bool? QuasiIdentifier { get; init; }
 
-    /// <summary>True once a semantic rule, or Passthrough, has been chosen.</summary>
+    /// <summary>True once a semantic rule, or Keep, has been chosen.</summary>
     public bool IsReviewed => Rule is not null;
 
-    /// <summary>True when the value changes (anything except Passthrough).</summary>
-    public bool IsChanged => Rule is not null && Rule.Type != RuleType.Passthrough;
+    /// <summary>True when the value changes (anything except Keep).</summary>
+    public bool IsChanged => Rule is not null && Rule.Type != RuleType.Keep;
 }
 
 /// <summary>One column that cannot be matched by its table-qualified path.</summary>
@@ -49,7 +50,7 @@ public static class TableClassificationExtensions
 {
     /// <summary>Whether tables with this classification keep their data unchanged.</summary>
     public static bool IsUnchanged(this TableClassification classification) => classification is
-        TableClassification.Unclassified or TableClassification.Skip;
+        TableClassification.Unclassified or TableClassification.Unchanged;
 }
 
 /// <summary>
@@ -70,15 +71,15 @@ public sealed record ProfileReconciliation(
         NewColumns.Count + MissingColumns.Count + NamedRuleColumns.Count > 0;
 
     /// <summary>Profile tables that are still unclassified.</summary>
-    public IReadOnlyList<Schema.TableName> UnclassifiedTables { get; } = new ReadOnlyListView<Schema.TableName>(
+    public IReadOnlyList<Schema.TableName> UnclassifiedTables { get; } = new ReadOnlyCollection<Schema.TableName>(
         new List<Schema.TableName>(
             Profile.Tables.Where(t => t.Classification == TableClassification.Unclassified)
                 .Select(t => t.Table)));
 
     /// <summary>Columns of anonymized tables that have no rule yet.</summary>
-    public IReadOnlyList<ColumnRef> UnreviewedColumns { get; } = new ReadOnlyListView<ColumnRef>(
+    public IReadOnlyList<ColumnRef> UnreviewedColumns { get; } = new ReadOnlyCollection<ColumnRef>(
         new List<ColumnRef>(
-            Profile.Tables.Where(t => t.Classification == TableClassification.Anonymize)
+            Profile.Tables.Where(t => t.Classification == TableClassification.Anonymized)
                 .SelectMany(t => t.Columns.Where(c => !c.IsReviewed)
                     .Select(c => new ColumnRef(t.Table, c.Column)))));
 
@@ -99,7 +100,7 @@ public sealed record ProfileReconciliation(
                 Profile.FindTable(t) is { } table && !table.Classification.IsUnchanged()));
             // Returning the view rather than the list keeps callers from adding or removing
             // entries.
-            return new ReadOnlyListView<Schema.TableName>(changed);
+            return new ReadOnlyCollection<Schema.TableName>(changed);
         }
     }
 
@@ -115,12 +116,12 @@ public sealed record ProfileReconciliation(
             var changed = new List<ColumnRef>();
             // The null-conditional chain makes a column whose table or column entry is absent from
             // the profile yield null, and the comparison with true drops it, so only a rule other
-            // than Passthrough blocks execution.
+            // than Keep blocks execution.
             changed.AddRange(MissingColumns.Where(c =>
                 Profile.FindTable(c.Table)?.FindColumn(c.Column)?.IsChanged == true));
             // An empty result means no missing column carries a decision, which IsReadyToExecute
             // requires together with an empty MissingChangedTables.
-            return new ReadOnlyListView<ColumnRef>(changed);
+            return new ReadOnlyCollection<ColumnRef>(changed);
         }
     }
 

@@ -78,8 +78,8 @@ public static class ProfileReconciler
     // Applies the profile's column-name rules to one live table; the table only changes when at least one rule matched.
     private static TableProfile ApplyColumnNameRules(IReadOnlyList<ColumnNameRule> rules, TableProfile table, TableInfo info, List<ColumnRef> applied)
     {
-        // A Keep or Clear is a confirmation, never overridden by a name-rule.
-        if (rules.Count == 0 || table.Classification is TableClassification.Keep or TableClassification.Clear)
+        // An Unchanged or Cleared table is a confirmation, never overridden by a name-rule.
+        if (rules.Count == 0 || table.Classification is TableClassification.Unchanged or TableClassification.Cleared)
         {
             return table;
         }
@@ -95,8 +95,8 @@ public static class ProfileReconciler
                 .FirstOrDefault(r => string.Equals(r.Column, column.Name, StringComparison.OrdinalIgnoreCase))?.Rule;
 
             // Key, identity and computed columns are never rewritten by a name-rule, and a
-            // reviewed column keeps its own rule; a matched rule of type None counts as no match.
-            if (!columnRule.IsReviewed && matched is not null && matched.Type != RuleType.None && !column.IsPrimaryKey && !column.IsForeignKey && !column.IsIdentity && !column.IsComputed)
+            // reviewed column keeps its own rule; a matched rule of type Keep counts as no match.
+            if (!columnRule.IsReviewed && matched is not null && matched.Type != RuleType.Keep && !column.IsPrimaryKey && !column.IsForeignKey && !column.IsIdentity && !column.IsComputed)
             {
                 columnRule = columnRule with { Rule = matched };
                 applied.Add(new ColumnRef(table.Table, column.Name));
@@ -116,7 +116,7 @@ public static class ProfileReconciler
         // separately - never silently dropped.
         merged.AddRange(table.Columns.Where(c => info.FindColumn(c.Column) is null));
 
-        return table with { Classification = TableClassification.Anonymize, Columns = merged };
+        return table with { Classification = TableClassification.Anonymized, Columns = merged };
     }
 
     private static TableProfile ReconcileColumns(TableProfile table, TableInfo info, List<ColumnRef> newColumns, List<ColumnRef> missingColumns)
@@ -128,7 +128,7 @@ public static class ProfileReconciler
         }
 
         // Only an anonymized table lists its columns individually; columns new to the live table join it without a rule yet.
-        if (table.Classification != TableClassification.Anonymize)
+        if (table.Classification != TableClassification.Anonymized)
         {
             return table;
         }

@@ -7,6 +7,15 @@ namespace Garsato.Core.Profiles;
 public sealed class StringList : System.Collections.ObjectModel.Collection<string>,
     System.IEquatable<StringList>
 {
+    public StringList()
+    {
+    }
+
+    /// <summary>A list holding a copy of <paramref name="values"/>, in order.</summary>
+    public StringList(IEnumerable<string> values) : base([.. values])
+    {
+    }
+
     public bool Equals(StringList? other) =>
         other is not null && (ReferenceEquals(this, other) || this.SequenceEqual(other, System.StringComparer.Ordinal));
 

@@ -78,7 +78,7 @@ public static partial class QuasiIdentifiers
     /// database.</summary>
     public static bool IsMeasured(RuleDefinition rule)
         => rule is not null && rule.Type
-            is RuleType.JmbgRedact
-            or RuleType.NameRedact or RuleType.TitleRedact
+            is RuleType.JmbgFromPerson
+            or RuleType.PersonFirstName or RuleType.PersonLastName or RuleType.GenericText
             or RuleType.PartialMask;
 }

@@ -2,8 +2,6 @@ using Garsato.Core.Schema;
 
 namespace Garsato.Core.Validation;
 
-public enum IssueSeverity { Error, Warning }
-
 public sealed record ValidationIssue(
 	IssueSeverity Severity,
 	string Code,

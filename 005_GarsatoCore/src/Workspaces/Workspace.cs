@@ -49,7 +49,7 @@ public sealed record Workspace
     /// This is the mode for data that is the output of a study's own scoring — the codebook's
     /// code sequence is applied once, and from then on the key is a name.
     /// </summary>
-    public KeyMode KeyMode { get; init; } = KeyMode.Codebook;
+    public KeyMode KeyMode { get; init; } = KeyMode.PerRun;
 
     /// <summary>
     /// The minimum group size below which results are withheld.

@@ -73,7 +73,7 @@ public static class WorkspaceSerializer
 				var profile = await ProfileSerializer.LoadAsync(profilePath, cancellationToken)
 					.ConfigureAwait(false);
 
-				profiles.Add(new LoadedProfile(reference, profilePath, profile));
+				profiles.Add(new LoadedProfile(reference, profilePath, profile, LoadError: null));
 			}
 			catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
 				or System.Text.Json.JsonException or DocumentVersionException)
