@@ -300,7 +300,7 @@ WHERE Id = @Id
         ArgumentException.ThrowIfNullOrWhiteSpace(definition.Host, nameof(definition));
 
         // Only user/password authentication requires a user name; other types accept it missing.
-        if (definition.AuthType == AuthenticationType.UserPassword && string.IsNullOrWhiteSpace(definition.UserName))
+        if (definition.AuthType == AuthenticationType.SqlLogin && string.IsNullOrWhiteSpace(definition.UserName))
         {
             throw new ArgumentException($"Server '{definition.Name}' uses user/password authentication but has no user name.", nameof(definition));
         }
