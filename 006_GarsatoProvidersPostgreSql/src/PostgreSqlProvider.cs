@@ -66,13 +66,13 @@ public sealed class PostgreSqlProvider : IDatabaseProvider
         await using var pg = PostgreSqlConnectionFactory.Create(connection, "postgres");
         var row = await pg.QuerySingleAsync<ServerInfoRow>(new CommandDefinition(PgResources.ServerInfo, commandTimeout: CommandTimeoutSeconds, cancellationToken: cancellationToken)).ConfigureAwait(false);
 
-        // version() returns a long build string; keep it as the build number and
-        // reduce to its first token for the display version.
+        // server_version is the version number followed by its build; keep it whole as the
+        // version and reduce to its first token for the product name.
         var firstToken = row.Version.Split(' ')[0];
         // Edition is always null for this provider.
         return new ServerInfo(
-            DisplayVersion: $"PostgreSQL {firstToken}",
-            BuildNumber: row.Version,
+            Product: $"PostgreSQL {firstToken}",
+            Version: row.Version,
             Edition: null,
             Collation: row.Collation,
             Login: row.Login,
@@ -130,7 +130,7 @@ public sealed class PostgreSqlProvider : IDatabaseProvider
                 continue;
             }
 
-            builder.AddKeyColumn(table, k.Name, isPrimaryKey: k.IsPrimaryKey, isPrimaryOrUnique: k.IsPrimaryKey || k.IsUniqueConstraint, k.ColumnName, k.KeyOrdinal);
+            builder.AddKeyColumn(table, k.Name, isPrimaryKey: k.IsPrimaryKey, isConstraint: k.IsPrimaryKey || k.IsUniqueConstraint, k.ColumnName, k.KeyOrdinal);
         }
 
         // Foreign keys are not filtered against the table map; both ends are rebuilt from schema
@@ -159,7 +159,7 @@ public sealed class PostgreSqlProvider : IDatabaseProvider
     }
 
     /// <inheritdoc />
-    public async Task<IReadOnlyList<string?>> SampleValuesAsync(ServerConnection connection, string database, TableName table, string column, int maxRows, CancellationToken cancellationToken = default)
+    public async Task<IReadOnlyList<string>> SampleValuesAsync(ServerConnection connection, string database, TableName table, string column, int maxRows, CancellationToken cancellationToken = default)
     {
         // Zero or negative maxRows is rejected before any connection is made.
         ArgumentOutOfRangeException.ThrowIfNegativeOrZero(maxRows);
@@ -173,7 +173,7 @@ public sealed class PostgreSqlProvider : IDatabaseProvider
         await using var pg = PostgreSqlConnectionFactory.Create(connection, database);
         var values = await pg.QueryAsync<string>(new CommandDefinition(sql, new { maxRows }, commandTimeout: CommandTimeoutSeconds, cancellationToken: cancellationToken)).ConfigureAwait(false);
 
-        var result = new List<string?>();
+        var result = new List<string>();
         result.AddRange(values);
         return result;
     }

@@ -1,7 +1,6 @@
 using System.Data;
 using Dapper;
 using Npgsql;
-using Garsato.Core.Runtime;
 using Garsato.Core.Schema;
 using Garsato.Providers.Abstractions;
 
