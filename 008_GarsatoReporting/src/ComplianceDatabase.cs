@@ -112,7 +112,7 @@ public sealed record ComplianceDatabase(
         // With no detectors set, the default detectors are reported, matching what the call will
         // be built with.
         var parts = new List<string> { (rule.Detectors ?? Core.Profiles.TextDetectors.Default).ToString() };
-        parts.Add(rule.Replacement == Core.Profiles.TextReplacement.Tag ? "tags" : "fake values");
+        parts.Add(rule.Replacement == Core.Profiles.TextReplacement.Tags ? "tags" : "fake values");
         // Copied into a new list so appending the own-terms count never changes the rule's list.
         var lists = new List<string>(rule.SensitiveLists ?? new Core.Profiles.StringList());
         // Own terms are reported only by count, not by value, e.g. three terms show as "3 own
@@ -141,7 +141,7 @@ public sealed record ComplianceDatabase(
                         c.Encryption is not null,
                         c.Rule.Type == Core.Profiles.RuleType.RedactText ? RedactTextOptions(c.Rule) : null)));
                     break;
-                case Engine.Planning.TextReferenceStep ftr when table.Action == Engine.DryRun.TableAction.AnonymizeFromReference:
+                case Engine.Planning.TextReferenceStep ftr when table.Action == Engine.DryRun.TableAction.TextReference:
                     columns.AddRange(ftr.Columns.Select(c => new ComplianceColumn(
                         c.Name, c.DataType, $"TextReference ({ftr.SourceColumn})", false)));
                     break;

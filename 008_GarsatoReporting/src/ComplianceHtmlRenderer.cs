@@ -512,7 +512,7 @@ internal static class ComplianceHtmlRenderer
         // "Fake tax id". The spaced text is built first in every case, even when an override wins.
         return type switch
         {
-            RuleType.JmbgLinked => "JMBG from person",
+            RuleType.JmbgFromPerson => "JMBG from person",
             RuleType.FakeIban => "Fake IBAN",
             RuleType.FakeTaxId => "Fake Steuer-ID",
             _ => spaced.ToString()

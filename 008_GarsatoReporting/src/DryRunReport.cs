@@ -64,18 +64,18 @@ public sealed record DryRunReport(
             Name: s.Name,
             IdentitySource: s.IdentitySource,
             Persons: s.Persons,
-            Databases: s.Databases.Select(u => new ReportPersonSetUsage(
+            Databases: s.Databases.Select(u => new PersonSetUsage(
                 Server: u.Server,
                 Database: u.Database,
-                AnchorTable: u.AnchorTable.ToString(),
+                AnchorTable: u.AnchorTable,
                 Keys: u.Keys,
-                MissingFromIdentitySource: u.MissingFromIdentitySource)).ToList<ReportPersonSetUsage>(),
-            Preview: s.Preview.Select(p => new ReportPersonPreview(
+                MissingFromIdentitySource: u.MissingFromIdentitySource)).ToList<PersonSetUsage>(),
+            Preview: s.Preview.Select(p => new PersonPreview(
                 Key: Mask(p.Key),
                 FirstName: p.FirstName,
                 LastName: p.LastName,
                 Username: p.Username,
-                Jmbg: p.Jmbg)).ToList<ReportPersonPreview>()
+                Jmbg: p.Jmbg)).ToList<PersonPreview>()
         )).ToList<ReportPersonSet>();
 
         return new DryRunReport(
@@ -108,7 +108,7 @@ public sealed record DryRunReport(
         return new ReportSample(
             Before: Mask(sample.Before),
             After: masked ? Mask(sample.After) : sample.After,
-            FromAllowlist: sample.Allowlisted,
+            Allowlisted: sample.Allowlisted,
             Unchanged: masked);
     }
 }

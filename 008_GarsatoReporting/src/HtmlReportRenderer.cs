@@ -129,7 +129,7 @@ public static class HtmlReportRenderer
                 // The missing count gets the warning colour only when it is above zero; the class
                 // is appended inside the same attribute as "num".
                 html.Append("<tr><td>").Append(E(usage.Server)).Append("</td><td>").Append(E(usage.Database))
-                    .Append("</td><td>").Append(E(usage.AnchorTable)).Append("</td><td class=\"num\">").Append(Number(usage.Keys))
+                    .Append("</td><td>").Append(E(usage.AnchorTable.ToString())).Append("</td><td class=\"num\">").Append(Number(usage.Keys))
                     .Append("</td><td class=\"num").Append(usage.MissingFromIdentitySource > 0 ? " warn" : "").Append("\">")
                     .Append(Number(usage.MissingFromIdentitySource)).Append("</td></tr>\n");
             }
@@ -140,7 +140,7 @@ public static class HtmlReportRenderer
             {
                 // Only the masked key of a person is shown; the generated values are printed as
                 // they are.
-                html.Append("<tr><td>").Append(E(preview.MaskedKey)).Append("</td><td class=\"new\">").Append(E(preview.FirstName))
+                html.Append("<tr><td>").Append(E(preview.Key)).Append("</td><td class=\"new\">").Append(E(preview.FirstName))
                     .Append("</td><td class=\"new\">").Append(E(preview.LastName)).Append("</td><td class=\"new\">").Append(E(preview.Username))
                     .Append("</td><td class=\"new\"><code>").Append(E(preview.Jmbg)).Append("</code></td></tr>\n");
             }

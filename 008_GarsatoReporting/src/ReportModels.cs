@@ -39,5 +39,5 @@ public sealed record ReportPersonSet(
     string Name,
     string? IdentitySource,
     int Persons,
-    IReadOnlyList<ReportPersonSetUsage> Databases,
-    IReadOnlyList<ReportPersonPreview> Preview);
+    IReadOnlyList<Garsato.Engine.DryRun.PersonSetUsage> Databases,
+    IReadOnlyList<Garsato.Engine.DryRun.PersonPreview> Preview);

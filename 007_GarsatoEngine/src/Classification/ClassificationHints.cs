@@ -130,24 +130,24 @@ public static partial class ClassificationHints
         // with an email column is still cleared.
         if (KeepTables.Contains(table.Name.Name))
         {
-            return new TableSuggestion(table.Name, TableClassification.Keep,
+            return new TableSuggestion(table.Name, TableClassification.Unchanged,
                 "Schema migration history used by the application; keep it unchanged.");
         }
         if (JobSchemas.Contains(table.Name.Schema) || table.Name.Name.StartsWith("QRTZ_", StringComparison.OrdinalIgnoreCase))
         {
-            return new TableSuggestion(table.Name, TableClassification.Clear,
+            return new TableSuggestion(table.Name, TableClassification.Cleared,
                 "Background-job infrastructure (job queue, state, logs); no business data. Clear it, or keep it if the test environment needs the job history.");
         }
         // A word matches a transient word or its plural. LockTable splits into Lock and Table and
         // matches; Clocks does not match, because the words are compared whole.
         if (NameWords(table.Name.Name).Any(w => TransientWords.Any(t => w.Equals(t, StringComparison.OrdinalIgnoreCase) || w.Equals(t + "s", StringComparison.OrdinalIgnoreCase))))
         {
-            return new TableSuggestion(table.Name, TableClassification.Clear,
+            return new TableSuggestion(table.Name, TableClassification.Cleared,
                 "Name looks like transient data (cache, session, message queue, lock); clear it.");
         }
         if (NameWords(table.Name.Name).Any(LogWords.Contains))
         {
-            return new TableSuggestion(table.Name, TableClassification.Clear,
+            return new TableSuggestion(table.Name, TableClassification.Cleared,
                 "Name looks like a log/audit/history table; clear it, or anonymize it if the data is needed.");
         }
 
@@ -157,7 +157,7 @@ public static partial class ClassificationHints
             // Only the first four column names are listed; more are shown as an ellipsis.
             var names = string.Join(", ", sensitive.Take(4).Select(c => c.Column.Column))
                 + (sensitive.Count > 4 ? ", …" : string.Empty);
-            return new TableSuggestion(table.Name, TableClassification.Anonymize,
+            return new TableSuggestion(table.Name, TableClassification.Anonymized,
                 $"Contains personal data: {names}.");
         }
 
@@ -167,7 +167,7 @@ public static partial class ClassificationHints
         // Row count is an estimate; a table at exactly 1000 rows still counts as small.
         if (table.RowCountEstimate <= SmallTableRows && referenceCount > 0)
         {
-            return new TableSuggestion(table.Name, TableClassification.Keep,
+            return new TableSuggestion(table.Name, TableClassification.Unchanged,
                 $"Small table ({table.RowCountEstimate} rows) referenced by {referenceCount} table(s), no personal data found: looks like master data.");
         }
 
@@ -191,13 +191,13 @@ public static partial class ClassificationHints
         {
             if (normalized.Contains("steuerid", StringComparison.Ordinal))
             {
-                return Make(new RuleDefinition(RuleType.GermanTaxId), "Column name suggests a German Steuer-ID.");
+                return Make(new RuleDefinition(RuleType.FakeTaxId), "Column name suggests a German Steuer-ID.");
             }
             // These names match only exactly, since "tin" or "taxid" may mean a tax ID from
             // another country; so the hint is weak.
             if (normalized is "taxid" or "tin" or "idnr")
             {
-                return new ColumnSuggestion(reference, new RuleDefinition(RuleType.GermanTaxId), HintStrength.Weak,
+                return new ColumnSuggestion(reference, new RuleDefinition(RuleType.FakeTaxId), HintStrength.Weak,
                     "Column name may mean a German Steuer-ID; check that it is not another kind of ID.");
             }
         }
@@ -206,55 +206,55 @@ public static partial class ClassificationHints
         {
             if (normalized is "firstname" or "first" or "givenname" or "ime")
             {
-                return Make(new RuleDefinition(RuleType.FirstName), "Column name suggests a first name.");
+                return Make(new RuleDefinition(RuleType.PersonFirstName), "Column name suggests a first name.");
             }
             if (normalized is "lastname" or "last" or "surname" or "familyname" or "prezime")
             {
-                return Make(new RuleDefinition(RuleType.LastName), "Column name suggests a last name.");
+                return Make(new RuleDefinition(RuleType.PersonLastName), "Column name suggests a last name.");
             }
             // The order of the checks matters: the first match wins. A column called EmailAddress
             // is taken as an email before the address check runs.
             if (normalized.Contains("jmbg", StringComparison.Ordinal))
             {
-                return Make(new RuleDefinition(RuleType.Jmbg), "Column name suggests a JMBG.");
+                return Make(new RuleDefinition(RuleType.JmbgFromPerson), "Column name suggests a JMBG.");
             }
             if (normalized.Contains("email", StringComparison.Ordinal) || normalized is "mail")
             {
-                return Make(new RuleDefinition(RuleType.EmailLike), "Column name suggests an email address.");
+                return Make(new RuleDefinition(RuleType.FakeEmail), "Column name suggests an email address.");
             }
             if (normalized.Contains("phone", StringComparison.Ordinal) || normalized.Contains("mobile", StringComparison.Ordinal)
                 || normalized.Contains("telefon", StringComparison.Ordinal) || normalized is "tel" or "mob")
             {
-                return Make(new RuleDefinition(RuleType.PhoneLike), "Column name suggests a phone number.");
+                return Make(new RuleDefinition(RuleType.FakePhone), "Column name suggests a phone number.");
             }
             if (normalized.Contains("address", StringComparison.Ordinal) || normalized.Contains("adresa", StringComparison.Ordinal)
                 || normalized.Contains("street", StringComparison.Ordinal) || normalized.Contains("ulica", StringComparison.Ordinal))
             {
-                return Make(new RuleDefinition(RuleType.Address), "Column name suggests an address.");
+                return Make(new RuleDefinition(RuleType.FakeAddress), "Column name suggests an address.");
             }
             if (normalized.Contains("iban", StringComparison.Ordinal))
             {
-                return Make(new RuleDefinition(RuleType.Iban), "Column name suggests an IBAN.");
+                return Make(new RuleDefinition(RuleType.FakeIban), "Column name suggests an IBAN.");
             }
             if (normalized.Contains("username", StringComparison.Ordinal) || normalized is "login" or "loginname" or "korisnickoime")
             {
                 // Unique is set only for unique columns; otherwise it is left null rather than
                 // false.
-                return Make(new RuleDefinition(RuleType.Template) { Template = "{first}.{last}", Lowercase = true, StripDiacritics = true, Unique = column.IsUnique ? true : null },
+                return Make(new RuleDefinition(RuleType.Derived) { Template = "{first}.{last}", Lowercase = true, StripDiacritics = true, Unique = column.IsUnique ? true : null },
                     "Column name suggests a username derived from the person's name.");
             }
             if (normalized.Contains("password", StringComparison.Ordinal) || normalized.Contains("pwd", StringComparison.Ordinal))
             {
-                return Make(new RuleDefinition(RuleType.ValueFromSetting) { ValueFromSetting = "testPasswordHash" },
+                return Make(new RuleDefinition(RuleType.FixedValue) { ValueFromSetting = "testPasswordHash" },
                     "Column name suggests a password (hash); set a known test password.");
             }
             if (normalized.Contains("oib", StringComparison.Ordinal))
             {
-                return Make(new RuleDefinition(RuleType.RandomDigits), "Column name suggests an OIB (no dedicated generator in v1).");
+                return Make(new RuleDefinition(RuleType.Pattern) { Pattern = "###########" }, "Column name suggests an OIB (no dedicated generator in v1).");
             }
             if (normalized.Contains("fullname", StringComparison.Ordinal) || normalized is "displayname" or "imeprezime")
             {
-                return Make(new RuleDefinition(RuleType.Template) { Template = "{first} {last}" }, "Column name suggests a full name.");
+                return Make(new RuleDefinition(RuleType.Derived) { Template = "{first} {last}" }, "Column name suggests a full name.");
             }
             if (FreeTextName().IsMatch(normalized))
             {
@@ -265,7 +265,7 @@ public static partial class ClassificationHints
             {
                 // The rule is only a placeholder for a weak hint; the reason asks the user to
                 // check the column.
-                return new ColumnSuggestion(reference, new RuleDefinition(RuleType.RandomDigits), HintStrength.Weak,
+                return new ColumnSuggestion(reference, new RuleDefinition(RuleType.PersonLastName), HintStrength.Weak,
                     "Column is called 'name'; check whether it holds a person's name.");
             }
         }
@@ -306,25 +306,25 @@ public static partial class ClassificationHints
 
         if (Mostly(v => EmailValue().IsMatch(v)))
         {
-            return new ColumnSuggestion(reference, new RuleDefinition(RuleType.EmailLike), HintStrength.Strong, "Sampled values look like email addresses.");
+            return new ColumnSuggestion(reference, new RuleDefinition(RuleType.FakeEmail), HintStrength.Strong, "Sampled values look like email addresses.");
         }
         if (Mostly(v => Jmbg.IsValid(v.AsSpan())))
         {
-            return new ColumnSuggestion(reference, new RuleDefinition(RuleType.Jmbg), HintStrength.Strong, "Sampled values are valid JMBGs.");
+            return new ColumnSuggestion(reference, new RuleDefinition(RuleType.JmbgFromPerson), HintStrength.Strong, "Sampled values are valid JMBGs.");
         }
         if (Mostly(Iban.IsValid))
         {
-            return new ColumnSuggestion(reference, new RuleDefinition(RuleType.Iban), HintStrength.Strong, "Sampled values are valid IBANs.");
+            return new ColumnSuggestion(reference, new RuleDefinition(RuleType.FakeIban), HintStrength.Strong, "Sampled values are valid IBANs.");
         }
         if (Mostly(v => GermanTaxId.IsValid(v.AsSpan())))
         {
-            return new ColumnSuggestion(reference, new RuleDefinition(RuleType.GermanTaxId), HintStrength.Strong, "Sampled values are valid German Steuer-IDs.");
+            return new ColumnSuggestion(reference, new RuleDefinition(RuleType.FakeTaxId), HintStrength.Strong, "Sampled values are valid German Steuer-IDs.");
         }
         // Phone-shaped values qualify only with 8-15 digits.
         if (Mostly(v => PhoneValue().IsMatch(v)
             && v.Count(char.IsAsciiDigit) is >= 8 and <= 15))
         {
-            return new ColumnSuggestion(reference, new RuleDefinition(RuleType.PhoneLike), HintStrength.Strong, "Sampled values look like phone numbers.");
+            return new ColumnSuggestion(reference, new RuleDefinition(RuleType.FakePhone), HintStrength.Strong, "Sampled values look like phone numbers.");
         }
 
         return null;

@@ -5,13 +5,6 @@ using Garsato.Core.Schema;
 namespace Garsato.Engine.Classification;
 
 /// <summary>
-/// The profiler's starting suggestion for one column: a rule and the plain-English reason ("could hold personal data").
-/// </summary>
-/// <param name="Rule">The suggested rule, or <see langword="null"/> when the column should simply be left unchecked.</param>
-/// <param name="Reason">Why — shown directly to the admin.</param>
-public sealed record ColumnDecision(RuleDefinition? Rule, string Reason);
-
-/// <summary>
 /// The profiler's best guesses, column by column: keys and technical columns are kept, <c>email</c>-looking
 /// columns become an Email rule, and text is flagged as "could hold personal data" — all editable afterwards.
 /// </summary>

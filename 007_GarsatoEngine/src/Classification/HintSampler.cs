@@ -52,22 +52,22 @@ public static class HintSampler
 
         var result = profile;
         // The loop reads the original profile while the result is rebuilt, so replacing tables
-        // does not disturb the enumeration. Only Unknown tables are touched, so the admin's
+        // does not disturb the enumeration. Only Unclassified tables are touched, so the admin's
         // choices stay.
-        foreach (var tableProfile in profile.Tables.Where(t => t.Classification == TableClassification.Unknown))
+        foreach (var tableProfile in profile.Tables.Where(t => t.Classification == TableClassification.Unclassified))
         {
             var suggestion = suggestions.ForTable(tableProfile.Table);
             var table = schema.FindTable(tableProfile.Table);
-            // A table with no suggested class, or one missing from the schema, is left Unknown.
+            // A table with no suggested class, or one missing from the schema, is left Unclassified.
             if (suggestion?.Classification is not { } dataClass || table is null)
             {
                 continue;
             }
 
             var updated = tableProfile with { Classification = dataClass };
-            // Only Anonymize tables get a column list; other classes keep whatever columns they
+            // Only Anonymized tables get a column list; other classes keep whatever columns they
             // already had.
-            if (dataClass == TableClassification.Anonymize)
+            if (dataClass == TableClassification.Anonymized)
             {
                 // Column-by-column starting point: definite rules, maybe hints, computed/identity kept.
                 updated = updated with { Columns = ColumnDefaults.ColumnsFor(table, tableProfile, suggestions) };

@@ -194,7 +194,7 @@ public static class DryRunner
 
                     // A text column without a person link cannot find anyone's name.
                     if (step.Person is null
-                        && plan.Rule.Detectors.GetValueOrDefault(TextDetectors.Default).HasFlag(TextDetectors.PersonNames))
+                        && plan.Rule.Detectors.GetValueOrDefault(TextDetectors.Default).HasFlag(TextDetectors.KnownPerson))
                         _issues.Add(new ValidationIssue(IssueSeverity.Warning, "RedactTextWithoutPerson",
                             $"{Prefix}: {step.Table.Name}.{plan.Column.Name}: the table is not linked to a " +
                             "person set, so names are not found in this text.")

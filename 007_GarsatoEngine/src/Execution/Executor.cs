@@ -252,7 +252,7 @@ public static class Executor
                     Report(database, step.Table.Name, "Masking", 0, 0);
                     // Mask errors are checked per column here so that the run throws before the
                     // session is opened and before any write.
-                    MaskedTable masked = await masking.MaskAsync(step, cancellationToken: cancellationToken)
+                    MaskedTable masked = await masking.MaskAsync(step, maxRows: null, cancellationToken: cancellationToken)
                         .ConfigureAwait(false);
                     for (int s = 0; s < step.Columns.Count; s++)
                     {
@@ -415,7 +415,7 @@ public static class Executor
             DatabaseMasking masking, AnonymizeStep step, int index, CancellationToken cancellationToken)
         {
             (StepMasker masker, IReadOnlyList<object[]> rows, MaskedRows masked) =
-                await masking.MaskAsync(step, cancellationToken: cancellationToken).ConfigureAwait(false);
+                await masking.MaskAsync(step, maxRows: null, cancellationToken: cancellationToken).ConfigureAwait(false);
 
             // Rows are matched by their original primary key values.
             IReadOnlyList<string> keyColumns = step.Table.PrimaryKey.Columns;
@@ -477,7 +477,7 @@ public static class Executor
             // This is ceiling division done in long arithmetic so that adding int.MaxValue cannot
             // overflow. For example, 12001 rows in batches of 5000 gives 3 batches, and any count
             // with int.MaxValue gives 1.
-            int batches = (int)((mapRows.Count + batchSize - 1L) / batchSize);
+            int batches = (int)((mapRows.Count - 1L + batchSize) / batchSize);
             long updated = 0;
             for (int batch = 0; batch < batches; batch++)
             {

@@ -23,4 +23,10 @@ public sealed class ExecutionRefusedException : Exception
     /// Holds every reason the run was refused, not just the first.
     /// </summary>
     public IReadOnlyList<string> Reasons { get; }
+
+    public ExecutionRefusedException(IReadOnlyList<string> reasons)
+        : base("The run was refused: " + string.Join(" ", reasons))
+    {
+        Reasons = reasons;
+    }
 }

@@ -90,8 +90,8 @@ public static class PersonMapLoader
         // Detectors default to Redact when the rule leaves them unset, so a plain free-text rule
         // still counts if Redact includes Person.
         foreach (var step in plan.Databases.SelectMany(d => d.Steps.OfType<AnonymizeStep>()))
-            if (step.Person != null && step.Columns.Any(c => c.Rule.Type == RuleType.FreeText
-                && (c.Rule.Detectors ?? TextDetectors.Redact).HasFlag(TextDetectors.Person)))
+            if (step.Person != null && step.Columns.Any(c => c.Rule.Type == RuleType.RedactText
+                && (c.Rule.Detectors ?? TextDetectors.Default).HasFlag(TextDetectors.KnownPerson)))
                 needed.Add(step.Person.PersonSet);
         return needed;
     }

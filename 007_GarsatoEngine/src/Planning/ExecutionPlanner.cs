@@ -20,14 +20,13 @@ public static class ExecutionPlanner
 {
     private static readonly HashSet<RuleType> PersonRules =
     [
-        RuleType.FirstName, RuleType.LastName, RuleType.FullName, RuleType.Derived,
+        RuleType.PersonFirstName, RuleType.PersonLastName, RuleType.Derived,
     ];
 
     private static readonly HashSet<RuleType> NonUniqueRules =
     [
-        RuleType.FirstName, RuleType.LastName, RuleType.Company, RuleType.City, RuleType.DateShift,
-        RuleType.Text, RuleType.TextReplace, RuleType.FixedValue, RuleType.Empty, RuleType.Null,
-        RuleType.NullIfMinor,
+        RuleType.PersonFirstName, RuleType.PersonLastName, RuleType.FakeAddress, RuleType.DateShift,
+        RuleType.GenericText, RuleType.RedactText, RuleType.FixedValue, RuleType.Null,
     ];
 
     private static readonly HashSet<string> CipherTypes = new(StringComparer.OrdinalIgnoreCase)
@@ -337,10 +336,10 @@ public static class ExecutionPlanner
                 with { Table = table.Name, Column = column.Name });
         }
 
-        // Derived, RandomNumber and NameDatePart repeat values unless the rule sets Unique to
+        // Derived, Pattern and Hash repeat values unless the rule sets Unique to
         // true; a null Unique counts as "can repeat".
         var ruleCanRepeat = NonUniqueRules.Contains(rule.Type) ||
-            ((rule.Type is RuleType.Derived or RuleType.RandomNumber or RuleType.NameDatePart) && rule.Unique != true);
+            ((rule.Type is RuleType.Derived or RuleType.Pattern or RuleType.Hash) && rule.Unique != true);
         // A single primary key column has to be unique by itself. In a composite key, for example
         // two columns, a repeated value in one column can still give a unique key, so no conflict
         // is assumed.
