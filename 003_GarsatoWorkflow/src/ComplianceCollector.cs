@@ -136,7 +136,7 @@ public static class ComplianceCollector
         {
             var rows = new List<IReadOnlyList<string>>(SampleRowCount);
             await foreach (var row in provider.ReadRowsAsync(
-                connection, plan.DatabaseName, info.Name, names, key, limit: SampleRowCount, cancellationToken))
+                connection, plan.DatabaseName, info.Name, names, key, maxRows: SampleRowCount, cancellationToken))
             {
                 // Values pair with table.Columns by position. A partial column's non-null value
                 // becomes the marker, while a null stays null, so an empty free-text cell still

@@ -32,7 +32,7 @@ public static class ResidualRiskAnalyzer {
 
             columns.Add(new QuasiIdentifierColumn(
                 Name: column.Name,
-                Hint: QuasiIdentifiers.Hint(column.Name) ?? "marked in profile",
+                Kind: QuasiIdentifiers.Hint(column.Name) ?? "marked in profile",
                 Rule: (columnRule?.Rule?.Type).GetValueOrDefault().ToString(),
                 Measured: column.AlwaysEncrypted is null
                           && QuasiIdentifiers.IsMeasured(columnRule?.Rule)));
@@ -77,17 +77,17 @@ public static class ResidualRiskAnalyzer {
         if (schema is not null)
             foreach (var table in schema.Tables) {
                 var profile = plan.Profile.FindTable(table.Name);
-                // A table without a profile counts as Auto, and it is named here only if that
+                // A table without a profile counts as Unclassified, and it is named here only if that
                 // classification means kept unchanged.
-                if (!(profile?.Classification ?? TableClassification.Auto).IsUnchanged()) continue;
+                if (!(profile?.Classification ?? TableClassification.Unclassified).IsUnchanged()) continue;
 
                 var columns = QuasiIdentifierColumns(table, profile);
                 if (columns is { Count: > 0 })
                     risks.Add(new TableRisk(
                         Table: table.Name.ToString(),
                         Columns: columns,
-                        Groups: null,
-                        Skipped: "table kept unchanged"));
+                        Sizes: null,
+                        NotMeasured: "table kept unchanged"));
             }
 
         return risks;
@@ -108,8 +108,8 @@ public static class ResidualRiskAnalyzer {
             return new TableRisk(
                 Table: table.ToString(),
                 Columns: columns,
-                Groups: null,
-                Skipped: "every quasi-identifier was replaced");
+                Sizes: null,
+                NotMeasured: "every quasi-identifier was replaced");
 
         var counter = new GroupCounter(minGroupSize);
         try {
@@ -121,14 +121,14 @@ public static class ResidualRiskAnalyzer {
             return new TableRisk(
                 Table: table.ToString(),
                 Columns: columns,
-                Groups: null,
-                Skipped: $"could not be read: {ex.Message}");
+                Sizes: null,
+                NotMeasured: $"could not be read: {ex.Message}");
         }
 
         return new TableRisk(
             Table: table.ToString(),
             Columns: columns,
-            Groups: counter.Result(),
-            Skipped: null);
+            Sizes: counter.Result(),
+            NotMeasured: null);
     }
 }

@@ -76,7 +76,7 @@ public sealed class RunCoordinator
 
         // The key is stored only after the report was written; if the dry run or report throws, an
         // earlier key for this workspace stays and the next execution reuses that one.
-        if (workspace.Workspace.KeyMode == KeyMode.Temporary)
+        if (workspace.Workspace.KeyMode == KeyMode.PerRun)
         {
             _dryRunKeys[workspace.FilePath] = maskingKey;
         }
@@ -196,7 +196,7 @@ public sealed class RunCoordinator
             var report = await ReportWriter.WriteRunAsync(result, await ReportsFolderAsync(), CancellationToken.None);
 
             // Compliance Report: only for a run that completed, whether or not it writes history.
-            var (compliance, complianceError, risk) = result.Status == RunStatus.Completed
+            var (compliance, complianceError, risk) = result.Status == RunStatus.Succeeded
                 ? await WriteComplianceAsync(result)
                 : (null, null, null);
 
@@ -314,7 +314,7 @@ public sealed class RunCoordinator
             .Select(c => c.Rule?.ValueFromSetting)
             .Concat(profiles.SelectMany(p => p.Tables).SelectMany(t => t.Columns).Select(c => c.Encryption?.Key))
             .Concat(profiles.SelectMany(p => p.Tables).SelectMany(t => t.Columns)
-                .Select(c => c.Encryption is { Iv: IvPlacement.AppendedNonce } e and not { Mode: AesMode.EcbNoIv } ? e.IvSetting : null))
+                .Select(c => c.Encryption is { Iv: IvPlacement.Fixed } e and not { Mode: AesMode.Ecb } ? e.IvSetting : null))
             .Concat(profiles.SelectMany(p => p.Tables).SelectMany(t => t.Columns)
                 .Select(c => c.Encryption is { Salted: true } e ? e.SaltSetting : null))
             .OfType<string>()
@@ -348,7 +348,7 @@ public sealed class RunCoordinator
     private async Task<MaskingKey> GetMaskingKeyAsync(
         LoadedWorkspace workspace, bool forExecution, RunOptions options)
     {
-        if (workspace.Workspace.KeyMode == KeyMode.Temporary)
+        if (workspace.Workspace.KeyMode == KeyMode.PerRun)
         {
             // A dry run always gets a fresh key, even if one is already held, so each dry run
             // replaces the key an execution will use. An execution with no held key also generates
