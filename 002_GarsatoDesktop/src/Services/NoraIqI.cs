@@ -13,8 +13,6 @@ using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Platform.Storage;
 using Garsato.Core.Anonymization;
-using Garsato.Core.Discovery;
-using Garsato.Core.LocalUsers;
 using Garsato.Core.Profiles;
 using Garsato.Core.Schema;
 using Garsato.Desktop;
@@ -23,16 +21,12 @@ using Garsato.Desktop.ViewModels;
 using Garsato.Desktop.ViewModels.Explorer;
 using Garsato.Desktop.Views;
 using Garsato.Engine;
-using Garsato.Engine.Alias;
 using Garsato.Engine.Masking;
-using Garsato.Engine.Matching;
 using Garsato.Engine.Planning;
 using Garsato.Providers.Abstractions;
 using Garsato.Reporting;
 using Garsato.Storage;
 using Garsato.Storage.Database;
-using Garsato.Storage.Manifest;
-using Garsato.Storage.Profiles;
 using Garsato.Storage.Settings;
 using Garsato.Workflow;
 using Velopack;
@@ -306,7 +300,7 @@ namespace Garsato.Desktop.Services
                     ColumnEncryption? encryption = c.Encryption;
                     // ECB uses no IV, so an IV setting is only read for other modes with the IV
                     // kept in a setting.
-                    if (encryption == null || encryption.Iv != IvPlacement.Setting || encryption.Mode == AesMode.Ecb)
+                    if (encryption == null || encryption.Iv != IvPlacement.Fixed || encryption.Mode == AesMode.Ecb)
                     {
                         return null;
                     }

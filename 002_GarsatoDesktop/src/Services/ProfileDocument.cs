@@ -3,7 +3,6 @@ namespace Garsato.Desktop.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Garsato.Core.Schema;
 using Garsato.Core.Profiles;
-using Garsato.Core.Profiles.Rules;
 using Garsato.Engine.Classification;
 using Garsato.Storage;
 
@@ -70,7 +69,7 @@ public sealed partial class ProfileDocument : ObservableObject
     /// heuristic otherwise. The hint box reads it and so does
     /// <see cref="ApplyColumnDefaults"/>.
     /// </summary>
-    public ClassificationSuggestions Hints => Suggestions ?? _nameHints ??= ClassificationHints.Suggest(Schema);
+    public ClassificationSuggestions Hints => Suggestions ?? (_nameHints ??= ClassificationHints.Suggest(Schema));
 
     ClassificationSuggestions? _nameHints;
 
@@ -84,7 +83,7 @@ public sealed partial class ProfileDocument : ObservableObject
     {
         // One table when the prompt asks about one, every sensitive table
         // otherwise.
-        bool InScope(TableInfo t) => onlyTable is { } only ? t.Name == only : ClassOf(t.Name) == TableClassification.Sensitive;
+        bool InScope(TableInfo t) => onlyTable is { } only ? t.Name == only : ClassOf(t.Name) == TableClassification.Anonymized;
 
         int applied = 0;
         // Changes build up on a local copy and are committed in one Update, so a single pass
@@ -95,7 +94,7 @@ public sealed partial class ProfileDocument : ObservableObject
             // A table with no profile entry yet is treated as a fresh, default profile and is
             // added once the pass finishes.
             var table = Profile.FindTable(info.Name) ?? new TableProfile { Table = info.Name };
-            if (table.Classification == TableClassification.System)
+            if (table.Classification == TableClassification.Cleared)
             {
                 continue;
             }
@@ -116,7 +115,7 @@ public sealed partial class ProfileDocument : ObservableObject
                     var suggested = ColumnDefaults.Decide(info, c, Hints).Rule;
                     // A null rule or Leave counts as nothing to apply. The column keeps its
                     // existing rule and is not counted in the total.
-                    if (suggested is null || suggested.Type == RuleType.Leave)
+                    if (suggested is null || suggested.Type == RuleType.Keep)
                     {
                         return rule;
                     }
@@ -135,7 +134,7 @@ public sealed partial class ProfileDocument : ObservableObject
                 || !columns.Any(c => c.IsChanged);
             updated = updated.WithTable(table with
             {
-                Classification = keepClassification ? table.Classification : TableClassification.Sensitive,
+                Classification = keepClassification ? table.Classification : TableClassification.Anonymized,
                 Columns = columns,
             });
         }
@@ -158,7 +157,7 @@ public sealed partial class ProfileDocument : ObservableObject
     /// </summary>
     public IReadOnlyList<TableInfo> TablesWithColumn(string column, TableName except) => [
         .. Schema.Tables.Where(t => t.Name != except
-            && ClassOf(t.Name) != TableClassification.System
+            && ClassOf(t.Name) != TableClassification.Cleared
             && t.Columns.Any(c => string.Equals(c.Name, column, StringComparison.OrdinalIgnoreCase)
                 && !c.IsPrimaryKey && !c.IsForeignKey && !c.IsIdentity && !c.IsComputed)),
     ];
@@ -174,7 +173,7 @@ public sealed partial class ProfileDocument : ObservableObject
         var tables = TablesWithColumn(column, except);
         // A Leave rule clears the column-name rule rather than recording Leave. The per-table
         // rules below still receive the Leave rule itself.
-        var updated = Profile.WithColumnNameRule(column, rule.Type == RuleType.Leave ? null : rule);
+        var updated = Profile.WithColumnNameRule(column, rule.Type == RuleType.Keep ? null : rule);
         foreach (var info in tables)
         {
             var table = Profile.FindTable(info.Name) ?? new TableProfile { Table = info.Name };
@@ -184,7 +183,7 @@ public sealed partial class ProfileDocument : ObservableObject
                 // A table already classified by hand stays as it is; one still
                 // at its default becomes sensitive once a column changes.
                 Classification = table.Classification.IsUnchanged() && columns.Any(c => c.IsChanged)
-                    ? TableClassification.Sensitive
+                    ? TableClassification.Anonymized
                     : table.Classification,
                 Columns = columns,
             });
@@ -222,7 +221,7 @@ public sealed partial class ProfileDocument : ObservableObject
                 // Only for a table the name rule was the whole story for — one
                 // reclassified as sensitive by a hand-picked column stays that
                 // way, same as everywhere a click's consequences outlive it.
-                Classification = table.Classification == TableClassification.Sensitive && !columns.Any(c => c.IsChanged)
+                Classification = table.Classification == TableClassification.Anonymized && !columns.Any(c => c.IsChanged)
                     ? TableClassification.Unclassified
                     : table.Classification,
                 Columns = columns,
@@ -269,10 +268,10 @@ public sealed partial class ProfileDocument : ObservableObject
     /// <summary>Columns of sensitive tables that nobody has reviewed yet and
     /// that the engine's defaults would act on.</summary>
     public int CountDecidableColumns() => Schema.Tables
-        .Where(t => ClassOf(t.Name) == TableClassification.Sensitive)
+        .Where(t => ClassOf(t.Name) == TableClassification.Anonymized)
         .Sum(t => t.Columns.Count(c => !(Profile.FindTable(t.Name)?.FindColumn(c.Name)?.IsReviewed ?? false)
             && ColumnDefaults.Decide(t, c, Hints).Rule is { } rule
-            && rule.Type != RuleType.Leave));
+            && rule.Type != RuleType.Keep));
 
     /// <summary>
     /// Columns in <paramref name="table"/> that no profile — this one included —
@@ -287,11 +286,11 @@ public sealed partial class ProfileDocument : ObservableObject
     {
         ArgumentNullException.ThrowIfNull(table);
         var tableProfile = Profile.FindTable(table.Name);
-        return tableProfile?.Classification == TableClassification.System
+        return tableProfile?.Classification == TableClassification.Cleared
             ? []
             : [.. table.Columns.Where(c => (tableProfile?.FindColumn(c.Name)?.IsChanged != true)
                 && Garsato.Engine.Classification.ColumnDefaults.Decide(table, c, Hints).Rule is { } rule
-                && rule.Type != RuleType.Leave)];
+                && rule.Type != RuleType.Keep)];
     }
 
     /// <inheritdoc cref="PersonalUnchanged(TableInfo)"/>

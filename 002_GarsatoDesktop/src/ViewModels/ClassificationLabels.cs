@@ -20,8 +20,8 @@ public static class ClassificationLabels
     /// </summary>
     public static string ToLabel(TableClassification classification) => classification switch
     {
-        TableClassification.Anonymize => Anonymize,
-        TableClassification.Clear => Clear,
+        TableClassification.Anonymized => Anonymize,
+        TableClassification.Cleared => Clear,
         _ => Unchanged,
     };
 
@@ -31,8 +31,8 @@ public static class ClassificationLabels
     /// </summary>
     public static TableClassification FromLabel(string label) => label switch
     {
-        Anonymize => TableClassification.Anonymize,
-        Clear => TableClassification.Clear,
+        Anonymize => TableClassification.Anonymized,
+        Clear => TableClassification.Cleared,
         _ => TableClassification.Unchanged,
     };
 

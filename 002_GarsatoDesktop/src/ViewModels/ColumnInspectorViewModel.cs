@@ -208,7 +208,7 @@ public sealed partial class ColumnInspectorViewModel : ObservableObject
     /// <summary>
     /// A fixed IV only matters when the mode uses an IV at all. ECB hides both IV fields.
     /// </summary>
-    public bool UsesFixedIv => UsesIv && Iv == IvPlacement.FixedAppSetting;
+    public bool UsesFixedIv => UsesIv && Iv == IvPlacement.Fixed;
     public string KeyPlaceholder => KeyFormat == KeyFormat.Base64
         ? "AES key (Base64) – stored in OS secure storage"
         : "AES key (text, 16/24/32 characters) – stored in OS secure storage";

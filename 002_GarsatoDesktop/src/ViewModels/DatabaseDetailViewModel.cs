@@ -37,10 +37,10 @@ public sealed partial class DatabaseDetailViewModel : ObservableObject, ICenterV
     /// <summary>Rule types that need a person source.</summary>
     private static readonly HashSet<RuleType> PersonRules =
     [
-        RuleType.FirstName,
-        RuleType.LastName,
-        RuleType.Jmbg,
-        RuleType.DerivedUsername
+        RuleType.PersonFirstName,
+        RuleType.PersonLastName,
+        RuleType.JmbgFromPerson,
+        RuleType.Derived
     ];
 
     public DatabaseDetailViewModel(DatabaseNodeViewModel node, MainWindowViewModel shell)
@@ -763,8 +763,8 @@ public sealed partial class DatabaseDetailViewModel : ObservableObject, ICenterV
 
         // A table set to Anonymize counts only when at least one column is changed; an Anonymize
         // table with no changed column changes nothing. Clear tables always count.
-        var anonymizing = document.Profile.Tables.Count(t => t.Classification == TableClassification.Anonymize && t.Columns.Any(c => c.IsChanged));
-        var clearing = document.Profile.Tables.Count(t => t.Classification == TableClassification.Clear);
+        var anonymizing = document.Profile.Tables.Count(t => t.Classification == TableClassification.Anonymized && t.Columns.Any(c => c.IsChanged));
+        var clearing = document.Profile.Tables.Count(t => t.Classification == TableClassification.Cleared);
         var changed = anonymizing + clearing;
         var personalMissed = _allRows.Sum(r => r.PersonalCount);
         var personalTables = _allRows.Count(r => r.PersonalCount > 0);
@@ -777,10 +777,10 @@ public sealed partial class DatabaseDetailViewModel : ObservableObject, ICenterV
             changed > 0 ? StepState.Done : StepState.Todo));
         Steps.Add(new StepItem(2, "Personal data check",
             personalMissed == 0 ? "No personal-looking column left unchanged" : $"{personalMissed} column(s) look personal but stay unchanged",
-            personalMissed == 0 ? StepState.Done : StepState.Warning));
+            personalMissed == 0 ? StepState.Done : StepState.Todo));
         Steps.Add(new StepItem(3, "Persons",
             document.Profile.PersonSource is { } person ? $"{person.AnchorTable}.{person.KeyColumn}" : needsPersonSource ? "Needed by person rules" : "Optional",
-            document.Profile.PersonSource is not null ? StepState.Done : needsPersonSource ? StepState.Todo : StepState.Warning));
+            document.Profile.PersonSource is not null ? StepState.Done : needsPersonSource ? StepState.Todo : StepState.Optional));
         Steps.Add(new StepItem(4, "Dry run", lastDryRun is null ? "Not run yet" : lastDryRun.Result.CanExecute ? "Succeeded" : "Blocked – see issues",
             lastDryRun?.Result.CanExecute == true ? StepState.Done : StepState.Todo));
         Steps.Add(new StepItem(5, "Anonymize", lastDryRun?.Result.CanExecute == true ? "Ready" : "After a successful dry run", StepState.Todo));
@@ -792,7 +792,7 @@ public sealed partial class DatabaseDetailViewModel : ObservableObject, ICenterV
             ? 0
             : document.Profile.Tables.Count(t => t.Classification == TableClassification.Unchanged
                                                  && document.Suggestions.ForTable(t.Table)?.Classification
-                                                     is TableClassification.Anonymize or TableClassification.Clear);
+                                                     is TableClassification.Anonymized or TableClassification.Cleared);
 
         (NextAction Action, string Text, string? Button) next =
             (anonymizing + clearing) == 0 && document.Suggestions is null
@@ -840,10 +840,10 @@ public sealed partial class DatabaseDetailViewModel : ObservableObject, ICenterV
         {
             var changed = !row.Chosen.IsUnchanged();
             // Done needs both a change chosen and the node reporting the table done; a finished
-            // table whose classification was reset to unchanged falls back to Personal or Other.
+            // table whose classification was reset to unchanged falls back to Personal or Neutral.
             var state = changed && _node.IsTableDone(row.Name) ? TableMapState.Done
                 : changed || row.PersonalCount > 0 || row.SuggestsChange ? TableMapState.Personal
-                : TableMapState.Other;
+                : TableMapState.Neutral;
             TableMap.Add(new TableMapItem(row.Name, state, row.AlwaysEncryptedCount));
         }
 

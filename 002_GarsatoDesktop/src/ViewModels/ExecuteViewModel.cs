@@ -41,7 +41,7 @@ public sealed partial class ExecuteViewModel : ObservableObject
                 // previewed, e.g. 1200 anonymized and 300 cleared rows give "1,200" and "300" in
                 // an en-US culture.
                 long anonymized = db.Tables.Where(t => t.Action == Garsato.Engine.DryRun.TableAction.Anonymize).Sum(t => t.Rows);
-                long cleared = db.Tables.Where(t => t.Action == Garsato.Engine.DryRun.TableAction.Truncate).Sum(t => t.Rows);
+                long cleared = db.Tables.Where(t => t.Action == Garsato.Engine.DryRun.TableAction.Clear).Sum(t => t.Rows);
                 Targets.Add($"{db.Plan.ServerName} / {db.Plan.DatabaseName} – {db.Tables.Count} table step(s), {anonymized.ToString("N0", System.Globalization.CultureInfo.CurrentCulture)} rows anonymized, {cleared.ToString("N0", System.Globalization.CultureInfo.CurrentCulture)} rows cleared");
             }
             // A dry run that exists but reported it cannot execute still leaves the command

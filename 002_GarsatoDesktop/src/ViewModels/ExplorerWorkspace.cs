@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Garsato.Core.Discovery;
 using Garsato.Core.Workspaces;
 using Garsato.Desktop.ViewModels.Explorer;
 using Garsato.Providers.Abstractions;

@@ -37,21 +37,21 @@ public sealed partial class RuleDetailViewModel : ObservableObject
     public bool HasOptions => ShowNoise || ShowDays || ShowGroupBy || ShowTemplate || ShowFixed || ShowHash
         || ShowPartialMask || ShowPattern || ShowRedactText;
 
-    public bool ShowNoise => Type == RuleType.Noise;
+    public bool ShowNoise => Type == RuleType.NumericNoise;
 
-    public bool ShowDays => Type == RuleType.ShiftDate;
+    public bool ShowDays => Type == RuleType.DateShift;
 
-    public bool ShowGroupBy => Type == RuleType.Categorize;
+    public bool ShowGroupBy => Type == RuleType.Shuffle;
 
-    public bool ShowTemplate => Type == RuleType.NameFromFields;
+    public bool ShowTemplate => Type == RuleType.Derived;
 
-    public bool ShowFixed => Type == RuleType.Constant;
+    public bool ShowFixed => Type == RuleType.FixedValue;
 
     public bool ShowHash => Type == RuleType.Hash;
 
     public bool ShowPartialMask => Type == RuleType.PartialMask;
 
-    public bool ShowPattern => Type == RuleType.Format;
+    public bool ShowPattern => Type == RuleType.Pattern;
 
     public bool ShowRedactText => Type == RuleType.RedactText;
 
@@ -225,23 +225,23 @@ public sealed partial class RuleDetailViewModel : ObservableObject
     /// </summary>
     private RuleDefinition Build() => Type switch
     {
-        RuleType.Noise => new RuleDefinition(Type)
+        RuleType.NumericNoise => new RuleDefinition(Type)
         {
             Percent = ParseDecimal(Percent),
             Round = ParseInt(Round),
             Min = ParseDecimal(Min),
             Max = ParseDecimal(Max),
         },
-        RuleType.ShiftDate => new RuleDefinition(Type) { Days = ParseInt(Days) },
-        RuleType.Categorize => new RuleDefinition(Type) { GroupBy = Blank(GroupBy) },
-        RuleType.NameFromFields => new RuleDefinition(Type)
+        RuleType.DateShift => new RuleDefinition(Type) { Days = ParseInt(Days) },
+        RuleType.Shuffle => new RuleDefinition(Type) { GroupBy = Blank(GroupBy) },
+        RuleType.Derived => new RuleDefinition(Type)
         {
             Template = Blank(Template),
             Lowercase = Lowercase ? true : null,
             StripDiacritics = StripDiacritics ? true : null,
             Unique = Unique ? true : null,
         },
-        RuleType.Constant => new RuleDefinition(Type)
+        RuleType.FixedValue => new RuleDefinition(Type)
         {
             Value = Blank(Value),
             ValueFromSetting = Blank(ValueFromSetting),
@@ -259,7 +259,7 @@ public sealed partial class RuleDetailViewModel : ObservableObject
             MaskChar = MaskChar.Length == 0 ? null : MaskChar,
             KeepDomain = KeepDomain ? true : null,
         },
-        RuleType.Format => new RuleDefinition(Type)
+        RuleType.Pattern => new RuleDefinition(Type)
         {
             Pattern = Pattern.Length == 0 ? null : Pattern,
             Unique = Unique ? true : null,
@@ -286,6 +286,22 @@ public sealed partial class RuleDetailViewModel : ObservableObject
         System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out int parsed)
             ? parsed
             : null;
+
+    /// <summary>
+    /// True when the box is blank (the value is then null) or holds a number, parsed as Build will
+    /// parse it; false for anything else.
+    /// </summary>
+    private static bool IsBlankOr(string text, out decimal? value)
+    {
+        value = ParseDecimal(text);
+        return string.IsNullOrWhiteSpace(text) || value is not null;
+    }
+
+    private static bool IsBlankOr(string text, out int? value)
+    {
+        value = ParseInt(text);
+        return string.IsNullOrWhiteSpace(text) || value is not null;
+    }
 
     /// <summary>
     /// The invariant format matches the invariant parse, so a stored 7.5 shows as "7.5" and reads

@@ -66,7 +66,7 @@ public sealed partial class ServerDetailViewModel : ObservableObject
     public IReadOnlyList<EnvironmentLabel> EnvironmentLabels { get; } = System.Enum.GetValues<EnvironmentLabel>();
 
     /// <summary>Whether the authentication type takes a password at all.</summary>
-    public bool UsesPassword => AuthType == AuthenticationType.UserPassword;
+    public bool UsesPassword => AuthType == AuthenticationType.SqlLogin;
 
     /// <summary>The form title, naming the server when editing.</summary>
     public string Title => _existing == null ? "Add server" : "Edit server " + _existing.Name;
@@ -88,7 +88,7 @@ public sealed partial class ServerDetailViewModel : ObservableObject
         Host = def?.Host ?? "localhost";
         Port = def?.Port?.ToString(CultureInfo.InvariantCulture) ?? "";
         DefaultDatabase = def?.DefaultDatabase ?? "";
-        AuthType = def?.AuthType ?? AuthenticationType.UserPassword;
+        AuthType = def?.AuthType ?? AuthenticationType.SqlLogin;
         UserName = def?.UserName ?? "";
         EnvironmentLabel = def?.EnvironmentLabel ?? EnvironmentLabel.Development;
         TrustServerCertificate = def?.TrustServerCertificate ?? false;

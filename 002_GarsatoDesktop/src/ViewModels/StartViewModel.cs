@@ -70,27 +70,24 @@ public sealed partial class StartViewModel : ObservableObject
         [
             new StepItem(1, "Register a database server",
                 hasServer ? "Done. Add more with “Add Database server”." : "Click “Add Database server” in the top bar. Use a copy of production – never production itself.",
-                hasServer ? StepState.Done : StepState.Open),
+                hasServer ? StepState.Done : StepState.Todo),
             new StepItem(2, "Open a database",
                 hasProfile ? "Done. Garsato keeps a profile per database and saves it automatically." : "Expand the server in the explorer and select a database. Garsato creates its profile automatically.",
-                hasProfile ? StepState.Done : StepState.Open),
+                hasProfile ? StepState.Done : StepState.Todo),
             new StepItem(3, "Decide per table and column", "Follow the “Next step” box on the database screen: suggestions, then Keep / Anonymize / Clear, then the columns.",
-                hasDryRun ? StepState.Done : StepState.Open),
+                hasDryRun ? StepState.Done : StepState.Todo),
             new StepItem(4, "Dry run",
                 hasDryRun ? "Done at least once." : "Shows exactly what will change, with before/after samples. Writes nothing.",
-                hasDryRun ? StepState.Done : StepState.Open),
+                hasDryRun ? StepState.Done : StepState.Todo),
             new StepItem(5, "Anonymize",
                 hasRun ? "Done at least once." : "Applies the changes after you confirm the database name.",
-                hasRun ? StepState.Done : StepState.Open),
+                hasRun ? StepState.Done : StepState.Todo),
         ];
         // These are computed properties with no generated notification, so they must be raised by
         // hand after the lists change.
         OnPropertyChanged(nameof(HasNoWorkspaces));
         OnPropertyChanged(nameof(HasNoServers));
     }
-
-    /// <summary>One guided step with its current state.</summary>
-    public sealed record StepItem(int Number, string Title, string Detail, StepState State);
 }
 
 /// <summary>A server row on the start page.</summary>

@@ -261,7 +261,7 @@ public sealed partial class TableColumnsViewModel : ObservableObject, ICenterVie
             var needsEncryption = hints.LooksEncrypted(_node.Table.Name, column.Name);
             // Only a concrete rule that actually alters data counts as a suggested change; an
             // Unchanged suggestion still fills the rule but is not marked.
-            var suggestedChange = decision.Rule is not null && decision.Rule.Type != RuleType.Unchanged;
+            var suggestedChange = decision.Rule is not null && decision.Rule.Type != RuleType.Keep;
             Columns.Add(
                 new ColumnRuleRowViewModel(
                     column,
@@ -339,7 +339,7 @@ public sealed partial class TableColumnsViewModel : ObservableObject, ICenterVie
         _document.UpdateTable(
             _node.Table.Name,
             t =>
-                classification == TableClassification.ColumnDecision
+                classification == TableClassification.Anonymized
                     ? t with
                     {
                         Classification = classification,
@@ -383,7 +383,7 @@ internal static class ColumnEditing
                 // otherwise.
                 var classification =
                     t.Classification.IsUnchanged() && columns.Any(c => c.IsChanged)
-                        ? TableClassification.ColumnDecision
+                        ? TableClassification.Anonymized
                         : t.Classification;
                 return t with { Classification = classification, Columns = columns };
             }

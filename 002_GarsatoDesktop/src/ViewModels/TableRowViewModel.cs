@@ -24,11 +24,11 @@ public sealed partial class TableRowViewModel : ObservableObject
         Table = table;
         _document = document;
         // A row without a document, or a table not yet in it, starts as Unsure.
-        Chosen = document?.ClassOf(table.Name) ?? TableClassification.Unsure;
+        Chosen = document?.ClassOf(table.Name) ?? TableClassification.Unclassified;
         // With a classification the text reads as "label – reason". Without one it is the reason
         // alone, and it is empty when there is no suggestion.
         Suggested = suggestion?.Classification is { } c
-            ? c.ToLabel() + " – " + suggestion.Reason
+            ? ClassificationLabels.ToLabel(c) + " – " + suggestion.Reason
             : suggestion?.Reason ?? "";
         SuggestsChange = suggestion?.Classification is { } s && !s.IsUnchanged();
         Refresh();
@@ -74,13 +74,13 @@ public sealed partial class TableRowViewModel : ObservableObject
 
     public string ChosenLabel
     {
-        get => Chosen.ToLabel();
+        get => ClassificationLabels.ToLabel(Chosen);
         set
         {
             var classification = ClassificationLabels.FromLabel(value);
             // FromLabel can map several strings to one class, so the label comparison keeps a
             // re-bound but equal label from raising a change.
-            if (classification.ToLabel() != ChosenLabel)
+            if (ClassificationLabels.ToLabel(classification) != ChosenLabel)
                 Chosen = classification;
         }
     }
@@ -95,8 +95,8 @@ public sealed partial class TableRowViewModel : ObservableObject
 
     public bool HasPersonal => PersonalCount > 0;
 
-    /// <summary>A Traffic Cop runtime table keeps whole — there are no columns to edit.</summary>
-    public bool CanOpenColumns => Chosen != TableClassification.TrafficCop;
+    /// <summary>A cleared table loses its rows — there are no columns to edit.</summary>
+    public bool CanOpenColumns => Chosen != TableClassification.Cleared;
 
     /// <summary>
     /// Personal columns take precedence over changed ones. With neither, only the button text is
@@ -123,10 +123,10 @@ public sealed partial class TableRowViewModel : ObservableObject
         ChangedCount = entry?.Columns.Count(c => c.IsChanged) ?? 0;
         PersonalCount = _document.PersonalUnchanged(Table).Count;
 
-        var classification = entry?.Classification ?? TableClassification.Unsure;
+        var classification = entry?.Classification ?? TableClassification.Unclassified;
         // Only a class that shows differently moves Chosen. Otherwise Refresh would fire
         // OnChosenChanged and rewrite an entry that already matches.
-        if (classification.ToLabel() != ChosenLabel)
+        if (ClassificationLabels.ToLabel(classification) != ChosenLabel)
         {
             Chosen = classification;
         }
@@ -137,7 +137,7 @@ public sealed partial class TableRowViewModel : ObservableObject
         // The document is compared by label rather than by value, so a change that lands on the
         // same label is never written back. This also keeps Refresh from echoing the document's
         // own class back into it.
-        if (_document is null || _document.ClassOf(Table.Name).ToLabel() == value.ToLabel())
+        if (_document is null || ClassificationLabels.ToLabel(_document.ClassOf(Table.Name)) == ClassificationLabels.ToLabel(value))
         {
             return;
         }
@@ -145,10 +145,10 @@ public sealed partial class TableRowViewModel : ObservableObject
         _document.UpdateTable(Table.Name, t =>
         {
             var updated = t with { Classification = value };
-            // Switching to Temp also resets the column rules to the defaults built from this
+            // Switching to Anonymized also resets the column rules to the defaults built from this
             // table, the existing entry and the document hints. Other classes keep the columns
             // already there.
-            if (value == TableClassification.Temp)
+            if (value == TableClassification.Anonymized)
             {
                 updated = updated with
                 {

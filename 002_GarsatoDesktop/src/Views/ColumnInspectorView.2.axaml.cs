@@ -15,24 +15,24 @@ public sealed partial class ColumnInspectorView : UserControl
         var panel = new StackPanel { Spacing = 2 };
 
         var heading = new TextBlock { FontWeight = FontWeight.SemiBold };
-        heading.Bind(TextBlock.TextProperty, new Binding("PreviewHeader"));
+        heading.Bind(TextBlock.TextProperty, new Binding("Title"));
         panel.Children.Add(heading);
 
         var error = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        error.Bind(TextBlock.TextProperty, new Binding("PreviewError"));
+        error.Bind(TextBlock.TextProperty, new Binding("Error"));
         // Resource observable rather than a fixed brush, so the error colour follows theme changes
         // at runtime.
         error.Bind(TextBlock.ForegroundProperty, error.GetResourceObservable("GarsatoErrorBrush"));
         // Hidden while PreviewError is null; an empty string still counts as not null and keeps
         // the block visible.
-        error.Bind(IsVisibleProperty, new Binding("PreviewError") { Converter = ObjectConverters.IsNotNull });
+        error.Bind(IsVisibleProperty, new Binding("Error") { Converter = ObjectConverters.IsNotNull });
         panel.Children.Add(error);
 
         var values = new ItemsControl
         {
             ItemTemplate = new FuncDataTemplate<PreviewValue>((_, _) => BuildPreviewRow())
         };
-        values.Bind(ItemsControl.ItemsSourceProperty, new Binding("PreviewValues"));
+        values.Bind(ItemsControl.ItemsSourceProperty, new Binding("Values"));
         panel.Children.Add(values);
 
         return panel;
@@ -49,9 +49,9 @@ public sealed partial class ColumnInspectorView : UserControl
             Opacity = 0.7,
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        original.Bind(TextBlock.TextProperty, new Binding("Original"));
+        original.Bind(TextBlock.TextProperty, new Binding("BeforeText"));
         // Tooltip repeats the full text because the ellipsis may cut it off.
-        original.Bind(ToolTip.TipProperty, new Binding("Original"));
+        original.Bind(ToolTip.TipProperty, new Binding("BeforeText"));
         row.Children.Add(original);
 
         var arrow = new TextBlock
@@ -65,8 +65,8 @@ public sealed partial class ColumnInspectorView : UserControl
 
         var transformed = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
         Grid.SetColumn(transformed, 2);
-        transformed.Bind(TextBlock.TextProperty, new Binding("Transformed"));
-        transformed.Bind(ToolTip.TipProperty, new Binding("Transformed"));
+        transformed.Bind(TextBlock.TextProperty, new Binding("AfterText"));
+        transformed.Bind(ToolTip.TipProperty, new Binding("AfterText"));
         row.Children.Add(transformed);
 
         return row;

@@ -11,16 +11,6 @@ namespace Garsato.Desktop.Views;
 
 public sealed partial class DatabaseDetailView : UserControl
 {
-    public DatabaseDetailView()
-    {
-        InitializeComponent();
-    }
-
-    private void InitializeComponent()
-    {
-        global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-    }
-
     /// <summary>
     /// Builds one master key entry in code: title, key path, status line and its column keys. Every
     /// binding is relative to the data context, so each entry shows its own master key.
@@ -37,7 +27,7 @@ public sealed partial class DatabaseDetailView : UserControl
         var label = new Run("Master key ") { FontWeight = FontWeight.Normal };
         // The brush comes from a resource observable rather than a one-off lookup, so the muted
         // colour follows theme changes while the view is shown.
-        label.Bind(TextElement.ForegroundProperty, label.GetResourceObservable("GarsatoTextMutedBrush"));
+        label.Bind(TextElement.ForegroundProperty, label.GetResourceObservable("GarsatoMutedForegroundBrush"));
         title.Inlines!.Add(label);
         title.Inlines.Add(" ");
         var name = new Run();
@@ -51,7 +41,7 @@ public sealed partial class DatabaseDetailView : UserControl
             Opacity = 0.75,
             TextWrapping = TextWrapping.Wrap
         };
-        details.Bind(TextBlock.TextProperty, new Binding("KeyPath"));
+        details.Bind(TextBlock.TextProperty, new Binding("Location"));
         panel.Children.Add(details);
 
         var status = new TextBlock
@@ -59,7 +49,7 @@ public sealed partial class DatabaseDetailView : UserControl
             FontSize = 12,
             TextWrapping = TextWrapping.Wrap
         };
-        status.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+        status.Bind(TextBlock.TextProperty, new Binding("Status"));
         status.Classes.Add("keyStatus");
         // The "reachable" class is toggled by IsReachable on top of the fixed "keyStatus" class,
         // so styles can target "keyStatus.reachable" to mark the status line as reachable or not.
@@ -87,7 +77,7 @@ public sealed partial class DatabaseDetailView : UserControl
 
         var title = new TextBlock();
         var label = new Run("Column key ");
-        label.Bind(TextElement.ForegroundProperty, label.GetResourceObservable("GarsatoTextMutedBrush"));
+        label.Bind(TextElement.ForegroundProperty, label.GetResourceObservable("GarsatoMutedForegroundBrush"));
         title.Inlines!.Add(label);
         title.Inlines.Add(" ");
         var name = new Run();

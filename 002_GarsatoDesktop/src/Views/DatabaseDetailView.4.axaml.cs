@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Documents;
 using Avalonia.Controls.Primitives;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
@@ -43,8 +44,8 @@ public sealed partial class DatabaseDetailView : UserControl {
         // left over, so the name fills what the right-docked badge leaves and is trimmed there.
         var aeBadge = new Border();
         DockPanel.SetDock(aeBadge, Dock.Right);
-        aeBadge.Bind(Visual.IsVisibleProperty, new Binding("HasAE"));
-        aeBadge.Bind(ToolTip.TipProperty, new Binding("AEToolTip"));
+        aeBadge.Bind(Visual.IsVisibleProperty, new Binding("HasAlwaysEncrypted"));
+        aeBadge.Bind(ToolTip.TipProperty, new Binding("AlwaysEncryptedTip"));
         // A dynamic resource lookup lets the badge background follow theme changes at runtime.
         aeBadge.Bind(Border.BackgroundProperty, new DynamicResourceExtension("SystemControlBackgroundBaseLowBrush"));
         aeBadge.CornerRadius = new CornerRadius(3d, 3d, 3d, 3d);
@@ -59,7 +60,7 @@ public sealed partial class DatabaseDetailView : UserControl {
         aeText.Inlines.Add(new Run { Text = "AE " });
         aeText.Inlines.Add(" ");
         var aeTitleRun = new Run();
-        aeTitleRun.Bind(Run.TextProperty, new Binding("AETitle"));
+        aeTitleRun.Bind(Run.TextProperty, new Binding("AlwaysEncryptedCount"));
         aeText.Inlines.Add(aeTitleRun);
 
         var nameText = new TextBlock();
@@ -70,7 +71,7 @@ public sealed partial class DatabaseDetailView : UserControl {
 
         var modalityText = new TextBlock();
         Grid.SetColumn(modalityText, 2);
-        modalityText.Bind(TextBlock.TextProperty, new Binding("Modality"));
+        modalityText.Bind(TextBlock.TextProperty, new Binding("Rows"));
         modalityText.VerticalAlignment = VerticalAlignment.Center;
         modalityText.HorizontalAlignment = HorizontalAlignment.Right;
         modalityText.Margin = new Thickness(0d, 0d, 12d, 0d);
@@ -78,11 +79,11 @@ public sealed partial class DatabaseDetailView : UserControl {
 
         var descriptionText = new TextBlock();
         Grid.SetColumn(descriptionText, 3);
-        descriptionText.Bind(TextBlock.TextProperty, new Binding("Description"));
+        descriptionText.Bind(TextBlock.TextProperty, new Binding("Suggested"));
         descriptionText.VerticalAlignment = VerticalAlignment.Center;
         descriptionText.Opacity = 0.75d;
         descriptionText.TextTrimming = TextTrimming.CharacterEllipsis;
-        descriptionText.Bind(ToolTip.TipProperty, new Binding("Description"));
+        descriptionText.Bind(ToolTip.TipProperty, new Binding("Suggested"));
         row.Children.Add(descriptionText);
 
         var backendBox = new ComboBox();
@@ -90,20 +91,20 @@ public sealed partial class DatabaseDetailView : UserControl {
         backendBox.HorizontalAlignment = HorizontalAlignment.Stretch;
         // The backend can only be picked while IsQIDO is true. The selection is still shown when
         // the picker is disabled.
-        backendBox.Bind(InputElement.IsEnabledProperty, new Binding("IsQIDO"));
-        backendBox.Bind(ItemsControl.ItemsSourceProperty, ListBoxContextBinding("AvailableQuerySlots"));
-        backendBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedQueryBackend"));
+        backendBox.Bind(InputElement.IsEnabledProperty, new Binding("CanEdit"));
+        backendBox.Bind(ItemsControl.ItemsSourceProperty, ListBoxContextBinding("Classifications"));
+        backendBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("ChosenLabel"));
         row.Children.Add(backendBox);
 
         var publishButton = new Button();
         Grid.SetColumn(publishButton, 5);
-        publishButton.Bind(ContentControl.ContentProperty, new Binding("AvailableQueryBackends"));
+        publishButton.Bind(ContentControl.ContentProperty, new Binding("ColumnsText"));
         publishButton.Margin = new Thickness(8d, 0d, 0d, 0d);
         publishButton.HorizontalAlignment = HorizontalAlignment.Stretch;
-        publishButton.Bind(Visual.IsVisibleProperty, new Binding("Columns"));
+        publishButton.Bind(Visual.IsVisibleProperty, new Binding("CanOpenColumns"));
         // The accent class is added or removed as HasUids changes.
-        publishButton.BindClass("accent", new Binding("HasUids"), null);
-        publishButton.Bind(Button.CommandProperty, ListBoxContextBinding("OpenPublishDialogCommand"));
+        publishButton.BindClass("accent", new Binding("HasPersonal"), null);
+        publishButton.Bind(Button.CommandProperty, ListBoxContextBinding("OpenTableCommand"));
         // An empty Binding passes the row's own item as the parameter, which tells the shared
         // list-level command which row was clicked.
         publishButton.Bind(Button.CommandParameterProperty, new Binding());

@@ -17,7 +17,7 @@ namespace Garsato.Desktop.Views {
             // The command lives on the list's view model, not on the step item, so the binding
             // climbs to the nearest ItemsControl and reads its DataContext; without the
             // RelativeSource it would look for the command on the step and find nothing.
-            button.Bind(Button.CommandProperty, new Binding("DataContext.GoToStepCommand") {
+            button.Bind(Button.CommandProperty, new Binding("DataContext.OpenStepCommand") {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) }
             });
             // An empty binding passes the step item itself as the parameter, so the command learns
@@ -55,7 +55,7 @@ namespace Garsato.Desktop.Views {
 
             TextBlock description = new TextBlock();
             texts.Children.Add(description);
-            description.Bind(TextBlock.TextProperty, new Binding("Description"));
+            description.Bind(TextBlock.TextProperty, new Binding("Detail"));
             description.FontSize = 11;
             description.Opacity = 0.7;
 
@@ -74,10 +74,10 @@ namespace Garsato.Desktop.Views {
             button.Classes.Add("mapBar");
             // Bars are not focusable, so tabbing skips them; they can still be clicked.
             button.Focusable = false;
-            button.Bind(ToolTip.TipProperty, new Binding("ToolTipText"));
+            button.Bind(ToolTip.TipProperty, new Binding("Tip"));
             // Same ancestor lookup as the step buttons: SelectTableCommand is read from the
             // ItemsControl's DataContext, and the table item is the parameter.
-            button.Bind(Button.CommandProperty, new Binding("DataContext.SelectTableCommand") {
+            button.Bind(Button.CommandProperty, new Binding("DataContext.SelectMapTableCommand") {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) }
             });
             button.Bind(Button.CommandParameterProperty, new Binding());
@@ -88,7 +88,7 @@ namespace Garsato.Desktop.Views {
             // The three flags are independent classes, so one bar can carry several at once.
             bar.BindClass("personal", new Binding("IsPersonal"), null);
             bar.BindClass("done", new Binding("IsDone"), null);
-            bar.BindClass("encrypted", new Binding("IsEncrypted"), null);
+            bar.BindClass("encrypted", new Binding("HasAlwaysEncrypted"), null);
 
             return button;
         }

@@ -9,21 +9,11 @@ namespace Garsato.Desktop.Views;
 /// Code-behind for the dry-run preview; it only loads its XAML, so all state and commands come from
 /// DryRunViewModel.
 /// </summary>
-public sealed class DryRunView : UserControl
+public sealed partial class DryRunView : UserControl
 {
     public DryRunView()
     {
         InitializeComponent();
     }
 
-    /// <summary>
-    /// Passing false skips loading the XAML.
-    /// </summary>
-    [global::System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.5.0")]
-    [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-            AvaloniaXamlLoader.Load(this);
-    }
 }

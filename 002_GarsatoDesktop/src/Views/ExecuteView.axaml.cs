@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace Garsato.Desktop.Views;
+
+public sealed partial class ExecuteView : UserControl
+{
+    public ExecuteView()
+    {
+        InitializeComponent();
+    }
+}

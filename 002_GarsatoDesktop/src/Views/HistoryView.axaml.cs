@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace Garsato.Desktop.Views;
+
+public sealed partial class HistoryView : UserControl
+{
+    public HistoryView()
+    {
+        InitializeComponent();
+    }
+}
