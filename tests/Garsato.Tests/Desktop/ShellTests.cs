@@ -67,27 +67,34 @@ public class ShellTests
     {
         var services = Services();
         await RegisterAsync(services, "Alpha");
-        var (shell, _) = await OpenAsync(services);
+        var (shell, window) = await OpenAsync(services);
+        // Each page is laid out in the window, so its view is built and bound.
+        T Shown<T>()
+        {
+            Dispatcher.UIThread.RunJobs();
+            window.UpdateLayout();
+            return Assert.IsType<T>(shell.Content);
+        }
 
         shell.ShowWorkspaceCommand.Execute(null);
-        Assert.IsType<WorkspaceViewModel>(shell.Content);
+        Shown<WorkspaceViewModel>();
         shell.ShowRulesCommand.Execute(null);
-        var rules = Assert.IsType<RulesViewModel>(shell.Content);
+        var rules = Shown<RulesViewModel>();
         Assert.False(shell.HasInspector);
         rules.Selected = rules.Rules[0];
         Assert.True(shell.HasInspector);
         Assert.IsType<RuleDetailViewModel>(shell.Inspector);
+        Shown<RulesViewModel>();
         shell.ShowSettingsCommand.Execute(null);
-        Assert.IsType<SettingsViewModel>(shell.Content);
+        Shown<SettingsViewModel>();
         shell.ShowHistoryCommand.Execute(null);
-        Assert.IsType<HistoryViewModel>(shell.Content);
+        Shown<HistoryViewModel>();
         shell.ShowStartCommand.Execute(null);
-        Assert.IsType<StartViewModel>(shell.Content);
+        Shown<StartViewModel>();
 
         shell.SelectedNode = shell.Nodes[0];
-        Assert.IsType<ServerDatabasesViewModel>(shell.Content);
+        Shown<ServerDatabasesViewModel>();
         Assert.IsType<ServerSettingsViewModel>(shell.Inspector);
-        Dispatcher.UIThread.RunJobs();
     }
 
     [AvaloniaFact]
