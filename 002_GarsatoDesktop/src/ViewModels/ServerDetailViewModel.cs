@@ -194,7 +194,8 @@ public sealed partial class ServerDetailViewModel : ObservableObject
             await _shell.ReloadServersAsync(saved.Id);
             CloseRequested?.Invoke(this, System.EventArgs.Empty);
         }
-        catch (System.Exception ex) when (ex is Garsato.Storage.Servers.ServerAlreadyExistsException or System.ArgumentException)
+        catch (System.Exception ex) when (ex is Garsato.Storage.Servers.ServerAlreadyExistsException or System.ArgumentException
+            or Garsato.Storage.Secrets.SecretStoreUnavailableException)
         {
             StatusText = ex.Message;
         }
