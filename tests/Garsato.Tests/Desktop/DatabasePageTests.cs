@@ -1,0 +1,161 @@
+using Avalonia.Headless.XUnit;
+using Garsato.Core.Profiles;
+using Garsato.Desktop.Services;
+using Garsato.Desktop.ViewModels;
+using static Garsato.Tests.Desktop.DesktopFixture;
+
+namespace Garsato.Tests.Desktop;
+
+public class DatabasePageTests
+{
+    [AvaloniaFact]
+    public async Task OpensADatabaseAndOffersTheSettingsOfAnotherServer()
+    {
+        var otherServer = "pg-copy-" + Guid.NewGuid().ToString("N")[..6];
+        var fixture = await CreateAsync(otherServer: otherServer);
+        var page = await fixture.OpenDatabaseAsync();
+        Assert.Equal(["hr.audit_log", "hr.department", "hr.ticket", "hr.worker"], page.Tables.Select(t => t.Name));
+        Assert.Equal("Profile: created on your first change.", page.ProfileText);
+        Assert.Null(page.CopySource);
+        page.Tables.Single(t => t.Name == "hr.worker").ChosenLabel = ClassificationLabels.Anonymize;
+        var document = (await fixture.DatabaseNodeAsync()).Document!;
+        await document.FlushAsync();
+        Assert.True(document.ExistsOnDisk);
+
+        await fixture.Services.Servers.RegisterAsync(fixture.Database.Definition(otherServer));
+        await fixture.Shell.ReloadServersAsync();
+        var other = fixture.Shell.Nodes.Single(n => n.Name == otherServer);
+        var copy = await fixture.OpenDatabaseAsync(fixture.Shell.Nodes.IndexOf(other));
+        Assert.NotNull(copy.CopySource);
+        Assert.Contains("Use them here?", copy.CopySourceText);
+        await copy.UseCopySourceCommand.ExecuteAsync(null);
+        Assert.Null(copy.CopySource);
+        Assert.Equal(ClassificationLabels.Anonymize, copy.Tables.Single(t => t.Name == "hr.worker").ChosenLabel);
+        Assert.StartsWith("Settings copied from", copy.StatusText);
+    }
+
+    [AvaloniaFact]
+    public async Task SuggestsAndAcceptsClassificationsWithTheNextStep()
+    {
+        var fixture = await CreateAsync();
+        var page = await fixture.OpenDatabaseAsync();
+        Assert.Equal(5, page.Steps.Count);
+        Assert.NotEmpty(page.NextStepText);
+
+        page.Tables.Single(t => t.Name == "hr.department").ChosenLabel = ClassificationLabels.Clear;
+        await page.SuggestCommand.ExecuteAsync(null);
+        Assert.StartsWith("Anonymize", page.Tables.Single(t => t.Name == "hr.worker").Suggested);
+        page.AcceptSuggestionsCommand.Execute(null);
+        Assert.Equal(
+            [("hr.audit_log", ClassificationLabels.Clear), ("hr.department", ClassificationLabels.Clear), ("hr.worker", ClassificationLabels.Anonymize)],
+            page.Tables.Where(t => t.Name != "hr.ticket").Select(t => (t.Name, t.ChosenLabel)));
+        Assert.Equal(StepState.Done, page.Steps[0].State);
+    }
+
+    [AvaloniaFact]
+    public async Task FiltersSelectsSetsAndOpensTables()
+    {
+        var fixture = await CreateAsync();
+        var page = await fixture.OpenDatabaseAsync();
+
+        page.TableFilter = "Unchanged";
+        Assert.Equal(4, page.Tables.Count);
+        page.SelectAllCommand.Execute(false);
+        page.Tables.Single(t => t.Name == "hr.audit_log").IsSelected = true;
+        page.BulkClassification = ClassificationLabels.Clear;
+        page.ApplyBulkCommand.Execute(null);
+        Assert.Equal(TableClassification.Cleared, (await fixture.DatabaseNodeAsync()).Document!.ClassOf(new("hr", "audit_log")));
+        page.TableFilter = "Clear";
+        await Until(() => page.Tables.Count == 1);
+        Assert.Equal("1 of 4 tables", page.FilterCountText);
+
+        var worker = page.TableMap.Single(t => t.Name == "hr.worker");
+        Assert.True(worker.IsPersonal);
+        page.SelectMapTableCommand.Execute(worker);
+        Assert.Equal("hr.worker", page.SelectedTable!.Name);
+        Assert.IsType<TableInspectorViewModel>(page.Inspector);
+
+        page.ReviewNextCommand.Execute(null);
+        await Until(() => fixture.Shell.Content is TableColumnsViewModel);
+        Assert.Equal("hr.worker", ((TableColumnsViewModel)fixture.Shell.Content!).Title);
+    }
+
+    [AvaloniaFact]
+    public async Task KeepsPersonsAndReferencesInTheProfile()
+    {
+        var fixture = await CreateAsync();
+        var page = await fixture.OpenDatabaseAsync();
+        page.ShowProfileSettingsCommand.Execute(null);
+        var persons = Assert.IsType<ProfilePersonsViewModel>(page.Inspector);
+
+        persons.HasPersons = true;
+        persons.PersonSetName = "Staff";
+        persons.PersonTable = "hr.worker";
+        Assert.Contains("id", persons.PersonKeyColumns);
+        persons.PersonKeyColumn = "id";
+        persons.AddTextReferenceCommand.Execute(null);
+        persons.TextReferences[0].Table = "hr.ticket";
+        persons.TextReferences[0].Columns = "contact";
+        persons.TextReferences[0].MapsFrom = "hr.worker.email";
+        persons.BatchSize = "250";
+        persons.DisableTriggers = false;
+
+        var document = (await fixture.DatabaseNodeAsync()).Document!;
+        await document.FlushAsync();
+        var saved = await ProfileSerializer.LoadAsync(document.FilePath);
+        Assert.Equal(new PersonSource("Staff", new("hr", "worker"), "id"), saved.PersonSource);
+        Assert.Equal(["contact"], Assert.Single(saved.TextReferences).Columns);
+        Assert.Equal((250, false), (saved.Settings.BatchSize, saved.Settings.DisableTriggers));
+
+        persons.RemoveTextReferenceCommand.Execute(persons.TextReferences[0]);
+        await document.FlushAsync();
+        Assert.Empty((await ProfileSerializer.LoadAsync(document.FilePath)).TextReferences);
+    }
+
+    [AvaloniaFact]
+    public async Task RescansExportsImportsAndAddsToTheWorkspace()
+    {
+        var fixture = await CreateAsync();
+        var page = await fixture.OpenDatabaseAsync();
+
+        await fixture.Database.ExecuteAsync("ALTER TABLE hr.worker ADD COLUMN nickname text");
+        await page.RescanCommand.ExecuteAsync(null);
+        Assert.Contains("ColumnAdded hr.worker.nickname (text null)", page.SchemaChanges);
+
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        fixture.Dialogs.PickedFile = Path.Combine(folder, "export.garsato.json");
+        await page.ExportProfileCommand.ExecuteAsync(null);
+        Assert.True(File.Exists(fixture.Dialogs.PickedFile));
+        await page.ImportProfileCommand.ExecuteAsync(null);
+        Assert.Equal("Profile in use.", page.StatusText);
+
+        await page.AddToWorkspaceCommand.ExecuteAsync(null);
+        Assert.StartsWith("A workspace is only needed", page.StatusText);
+        await fixture.Shell.SetWorkspaceAsync(WorkspaceDocument.Create(Path.Combine(folder, "team.garsato-workspace.json"), "de"));
+        await page.AddToWorkspaceCommand.ExecuteAsync(null);
+        Assert.StartsWith("Added to workspace", page.StatusText);
+        Assert.Single(fixture.Shell.Workspace!.Workspace!.Profiles);
+
+        await page.ShowProfileHelpCommand.ExecuteAsync(null);
+        Assert.Contains("profile help", fixture.Dialogs.Shown);
+    }
+
+    [AvaloniaFact]
+    public async Task LeadsToTheDryRunAndAnonymizePages()
+    {
+        var fixture = await CreateAsync();
+        var page = await fixture.OpenDatabaseAsync();
+        Assert.False(page.CanAnonymize);
+
+        page.DryRunCommand.Execute(null);
+        var dryRun = Assert.IsType<DryRunViewModel>(fixture.Shell.Content);
+        await Until(() => dryRun.HasResult && !dryRun.IsBusy);
+        Assert.True(dryRun.CanExecute, dryRun.StatusText);
+
+        fixture.Shell.Navigate(await fixture.DatabaseNodeAsync());
+        page = Assert.IsType<DatabaseDetailViewModel>(fixture.Shell.Content);
+        await Until(() => page.IsReady && page.CanAnonymize);
+        page.AnonymizeCommand.Execute(null);
+        Assert.IsType<ExecuteViewModel>(fixture.Shell.Content);
+    }
+}
