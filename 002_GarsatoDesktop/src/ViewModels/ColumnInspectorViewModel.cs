@@ -247,8 +247,21 @@ public sealed partial class ColumnInspectorViewModel : ObservableObject
         ColumnEditing.Update(_document, _table.Table, Row.Name, c => c with { Encryption = encryption });
     }
 
+    /// <summary>Without an OS secret store the key cannot be kept; the status line says so.</summary>
     [RelayCommand]
     private async Task SaveKeyAsync()
+    {
+        try
+        {
+            await StoreKeyAsync();
+        }
+        catch (Garsato.Storage.Secrets.SecretStoreUnavailableException ex)
+        {
+            StatusText = ex.Message;
+        }
+    }
+
+    private async Task StoreKeyAsync()
     {
         if (string.IsNullOrWhiteSpace(KeyName))
         {

@@ -80,26 +80,18 @@ public sealed partial class ColumnRuleRowViewModel : ObservableObject
     public bool LooksPersonal => _suggestedChange && !IsChecked;
 
     /// <summary>Whether the column is changed.</summary>
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(LooksPersonal), nameof(CurrentRule))]
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(LooksPersonal), nameof(CurrentRule), nameof(RuleSummary))]
     public partial bool IsChecked { get; set; }
 
     /// <summary>The rule a checked column gets.</summary>
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(CurrentRule))]
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(CurrentRule), nameof(RuleSummary))]
     public partial RuleType RuleType { get; set; }
 
     /// <summary>The column's rule as the profile keeps it: Keep while unchecked.</summary>
     public RuleDefinition CurrentRule => IsChecked ? _rule : RuleDefinition.Keep;
 
-    /// <summary>Replaces the options of the checked rule, as the column inspector edits them.</summary>
-    public void SetRule(RuleDefinition rule)
-    {
-        _rule = rule;
-        OnPropertyChanged(nameof(CurrentRule));
-        if (IsChecked)
-        {
-            _commit(rule);
-        }
-    }
+    /// <summary>The options of the column's rule, in one line.</summary>
+    public string RuleSummary => RuleCatalog.Summarize(CurrentRule);
 
     partial void OnIsCheckedChanged(bool value)
     {
