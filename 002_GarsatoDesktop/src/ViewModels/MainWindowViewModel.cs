@@ -110,6 +110,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         ShowWorkspace();
     }
 
+    [RelayCommand]
     public async Task OpenWorkspaceAsync(string path)
     {
         Workspace = await WorkspaceDocument.OpenAsync(path, Services);

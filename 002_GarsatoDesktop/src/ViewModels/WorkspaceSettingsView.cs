@@ -135,7 +135,17 @@ public sealed partial class WorkspaceSettingsViewModel : ObservableObject
             return;
         }
 
-        await _shell.Services.Secrets.SetAsync(key, MaskingKey.Generate().ToBase64());
+        try
+        {
+            await _shell.Services.Secrets.SetAsync(key, MaskingKey.Generate().ToBase64());
+        }
+        catch (SecretStoreUnavailableException ex)
+        {
+            // Without an OS secret store the key can only come from GARSATO_MASKING_KEY.
+            KeyStatus = ex.Message;
+            return;
+        }
+
         await RefreshKeyStatusAsync();
     }
 
