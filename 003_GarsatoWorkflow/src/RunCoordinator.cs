@@ -44,6 +44,11 @@ public sealed class RunCoordinator
             Name = profile.Name,
             Profiles = new[] { profileRef },
             Locale = locale ?? "bs",
+            // The profile's own person set, anchored where the profile says, so a profile that
+            // links rows to persons validates on its own.
+            PersonSets = profile.PersonSource is { } source
+                ? [new PersonSet(source.PersonSet, new IdentitySource(profileRef.Path, source.AnchorTable, source.KeyColumn))]
+                : [],
         };
 
         return new LoadedWorkspace(workspace, fullPath, new[] { new LoadedProfile(profileRef, fullPath, profile, null) });
