@@ -84,6 +84,9 @@ public class TablePageTests
         var match = Assert.Single(inspector.SameTables, m => m.Database.Name == twin.Name);
         // Tables with the same columns start ticked.
         Assert.True(match is { IsIdentical: true, IsSelected: true });
+        // Other tests' databases on the server hold the same table; only the twin receives it.
+        foreach (var other in inspector.SameTables.Where(m => m != match && m.IsSelected))
+            other.ToggleCommand.Execute(null);
         await inspector.ApplyToSameTablesCommand.ExecuteAsync(null);
         Assert.Equal("Applied to 1 database.", inspector.SameTablesStatus);
         var copied = match.Database.Document!.Profile.FindTable(Worker)!;
