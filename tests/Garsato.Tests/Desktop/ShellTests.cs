@@ -6,17 +6,12 @@ using Garsato.Desktop.ViewModels;
 using Garsato.Desktop.ViewModels.Explorer;
 using Garsato.Desktop.Views;
 using Garsato.Workflow;
+using Steps = Garsato.Tests.Workflow.WorkflowTests.Steps;
 
 namespace Garsato.Tests.Desktop;
 
 public class ShellTests
 {
-    private sealed class Steps : IProgress<string>
-    {
-        public List<string> Reported { get; } = [];
-        public void Report(string value) => Reported.Add(value);
-    }
-
     internal static AppServices Services() =>
         AppServices.Create(new Steps(), Path.Combine(Directory.CreateTempSubdirectory().FullName, "garsato.db"));
 

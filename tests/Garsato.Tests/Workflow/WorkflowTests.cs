@@ -13,7 +13,7 @@ namespace Garsato.Tests.Workflow;
 
 public class WorkflowTests
 {
-    private sealed class Steps : IProgress<string>
+    internal sealed class Steps : IProgress<string>
     {
         public List<string> Reported { get; } = [];
         public void Report(string value) => Reported.Add(value);
