@@ -23,7 +23,7 @@ public sealed partial class ColumnInspectorView : UserControl
         // Resource observable rather than a fixed brush, so the error colour follows theme changes
         // at runtime.
         error.Bind(TextBlock.ForegroundProperty, error.GetResourceObservable("GarsatoErrorBrush"));
-        // Hidden while PreviewError is null; an empty string still counts as not null and keeps
+        // Hidden while Error is null; an empty string still counts as not null and keeps
         // the block visible.
         error.Bind(IsVisibleProperty, new Binding("Error") { Converter = ObjectConverters.IsNotNull });
         panel.Children.Add(error);

@@ -89,7 +89,7 @@ public sealed partial class DatabaseDetailView : UserControl {
         var backendBox = new ComboBox();
         Grid.SetColumn(backendBox, 4);
         backendBox.HorizontalAlignment = HorizontalAlignment.Stretch;
-        // The backend can only be picked while IsQIDO is true. The selection is still shown when
+        // The classification can only be picked while CanEdit is true. The selection is still shown when
         // the picker is disabled.
         backendBox.Bind(InputElement.IsEnabledProperty, new Binding("CanEdit"));
         backendBox.Bind(ItemsControl.ItemsSourceProperty, ListBoxContextBinding("Classifications"));
@@ -102,7 +102,7 @@ public sealed partial class DatabaseDetailView : UserControl {
         publishButton.Margin = new Thickness(8d, 0d, 0d, 0d);
         publishButton.HorizontalAlignment = HorizontalAlignment.Stretch;
         publishButton.Bind(Visual.IsVisibleProperty, new Binding("CanOpenColumns"));
-        // The accent class is added or removed as HasUids changes.
+        // The accent class is added or removed as HasPersonal changes.
         publishButton.BindClass("accent", new Binding("HasPersonal"), null);
         publishButton.Bind(Button.CommandProperty, ListBoxContextBinding("OpenTableCommand"));
         // An empty Binding passes the row's own item as the parameter, which tells the shared

@@ -75,7 +75,7 @@ namespace Garsato.Desktop.Views {
             // Bars are not focusable, so tabbing skips them; they can still be clicked.
             button.Focusable = false;
             button.Bind(ToolTip.TipProperty, new Binding("Tip"));
-            // Same ancestor lookup as the step buttons: SelectTableCommand is read from the
+            // Same ancestor lookup as the step buttons: SelectMapTableCommand is read from the
             // ItemsControl's DataContext, and the table item is the parameter.
             button.Bind(Button.CommandProperty, new Binding("DataContext.SelectMapTableCommand") {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) }

@@ -39,15 +39,9 @@ public sealed record Workspace
     public string Locale { get; init; } = "es-ES";
 
     /// <summary>
-    /// How the <c>Key</c> column of source tables behaves — a declaration, not a preference.
-    ///
-    /// <c>"codebook"</c>: <c>Key</c> holds the clinician's URG code or the medical-record number.
-    /// Keys never enter the data plane; the codebook holds the mapping; a join on a value the
-    /// codebook does not know is fatal. This is the normal mode for source data.
-    ///
-    /// <c>"analysis"</c>: <c>Key</c> is already a participant identifier, carried through unchanged.
-    /// This is the mode for data that is the output of a study's own scoring — the codebook's
-    /// code sequence is applied once, and from then on the key is a name.
+    /// Where the masking key comes from. <see cref="KeyMode.PerRun"/>: a random key per run, never
+    /// stored, so the result cannot be linked back. <see cref="KeyMode.Stored"/>: a key kept in the
+    /// secret store, so the same person gets the same fake identity on every refresh.
     /// </summary>
     public KeyMode KeyMode { get; init; } = KeyMode.PerRun;
 
