@@ -77,6 +77,9 @@ public sealed partial class TableRowViewModel : ObservableObject
         get => ClassificationLabels.ToLabel(Chosen);
         set
         {
+            // A dropdown whose row is recycled loses its items and writes null: that is no choice.
+            if (value is null)
+                return;
             var classification = ClassificationLabels.FromLabel(value);
             // FromLabel can map several strings to one class, so the label comparison keeps a
             // re-bound but equal label from raising a change.

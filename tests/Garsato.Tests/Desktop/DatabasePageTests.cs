@@ -43,7 +43,10 @@ public class DatabasePageTests
         Assert.NotEmpty(page.NextStepText);
 
         page.Tables.Single(t => t.Name == "hr.department").ChosenLabel = ClassificationLabels.Clear;
+        // Laid out, the grid's rows are controls, and the suggestions rebuild them.
+        Render();
         await page.SuggestCommand.ExecuteAsync(null);
+        Render();
         Assert.StartsWith("Anonymize", page.Tables.Single(t => t.Name == "hr.worker").Suggested);
         page.AcceptSuggestionsCommand.Execute(null);
         Assert.Equal(

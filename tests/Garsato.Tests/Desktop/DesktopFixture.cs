@@ -70,6 +70,16 @@ public sealed class DesktopFixture
         return page;
     }
 
+    /// <summary>Lays the windows out as a screen would, so the pages' lists hold their row controls.</summary>
+    public static void Render()
+    {
+        for (var i = 0; i < 5; i++)
+        {
+            Avalonia.Headless.AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+            Dispatcher.UIThread.RunJobs();
+        }
+    }
+
     public static async Task Until(Func<bool> condition)
     {
         for (var i = 0; i < 200 && !condition(); i++)
