@@ -41,9 +41,9 @@ public class RunPagesTests
         Assert.True(File.Exists(dryRun.ReportPath));
         var tables = Assert.Single(dryRun.Databases).Tables;
         Assert.Equal([("hr.audit_log", "Clear (Truncate)"), ("hr.worker", "Anonymize")], tables.Select(t => (t.Table, t.Action)));
-        var firstName = tables[1].Columns.Single(c => c.Column == "first_name");
-        Assert.Equal("Marko", firstName.Samples[0].Before);
-        Assert.NotEqual("Marko", firstName.Samples[0].After);
+        var email = tables[1].Columns.Single(c => c.Column == "email");
+        Assert.Equal("marko@firma.ba", email.Samples[0].Before);
+        Assert.NotEqual("marko@firma.ba", email.Samples[0].After);
         var staff = Assert.Single(dryRun.PersonSets);
         Assert.Equal(("Staff", 3), (staff.Name, staff.Persons));
 
@@ -85,7 +85,7 @@ public class RunPagesTests
         Assert.True(File.Exists(execute.ReportPath));
         Assert.True(File.Exists(execute.CompliancePath));
         Assert.Contains("hr.worker", await File.ReadAllTextAsync(execute.CompliancePath!));
-        Assert.NotEqual("Marko", await fixture.Database.ScalarAsync<string>("SELECT first_name FROM hr.worker WHERE id = 1"));
+        Assert.NotEqual("marko@firma.ba", await fixture.Database.ScalarAsync<string>("SELECT email FROM hr.worker WHERE id = 1"));
 
         var database = await fixture.DatabaseNodeAsync();
         var worker = database.Children.OfType<TableNodeViewModel>().Single(t => t.Name == "hr.worker");

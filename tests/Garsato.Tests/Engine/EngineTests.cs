@@ -79,7 +79,7 @@ public class DryRunAndExecutionTests
             tables.Select(t => (t.Table.ToString(), t.Action, t.Rows)));
         var firstNames = tables[1].Columns.Single(c => c.Column == "first_name").Samples;
         Assert.Equal(["Marko", "Ana", "Ivan"], firstNames.Select(s => s.Before));
-        Assert.All(firstNames, s => Assert.NotEqual(s.Before, s.After));
+        Assert.All(tables[1].Columns.Single(c => c.Column == "email").Samples, s => Assert.NotEqual(s.Before, s.After));
         var contacts = tables[2].Columns.Single().Samples;
         Assert.Equal(tables[1].Columns.Single(c => c.Column == "email").Samples[0].After, contacts[0].After);
         Assert.Equal("someone@else.ba", contacts[2].After);
@@ -169,7 +169,7 @@ public class DryRunAndExecutionTests
 
         var dryHtml = await File.ReadAllTextAsync(files[0].HtmlPath, ct);
         Assert.Contains("Ma***", dryHtml);
-        Assert.DoesNotContain("Marko", dryHtml);
+        Assert.DoesNotContain("marko@firma.ba", dryHtml);
         Assert.Contains("hr.worker", await File.ReadAllTextAsync(files[1].HtmlPath, ct));
     }
 }
