@@ -214,7 +214,20 @@ public sealed partial class PersonSetRow : ObservableObject
     }
 
     [ObservableProperty] private string name = "";
-    [ObservableProperty] private string profile = "";
+    private string profile = "";
+
+    /// <summary>The identity source profile. Its combo box loses its items when the view is taken
+    /// down and writes null: that is no choice.</summary>
+    public string Profile
+    {
+        get => profile;
+        set
+        {
+            if (value is not null)
+                SetProperty(ref profile, value);
+        }
+    }
+
     [ObservableProperty] private string table = "";
     [ObservableProperty] private string keyColumn = "";
     [ObservableProperty] private string genderColumn = "";

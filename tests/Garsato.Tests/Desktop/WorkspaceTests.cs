@@ -79,6 +79,13 @@ public class WorkspaceTests
         settings.KeyMode = KeyMode.Stored;
         await settings.GenerateKeyCommand.ExecuteAsync(null);
         Assert.Contains("environment variables", settings.KeyStatus);
+        // Taken down, the view's profile box loses its items; the person set stays.
+        Render();
+        fixture.Shell.ShowStartCommand.Execute(null);
+        Render();
+        fixture.Shell.ShowWorkspaceCommand.Execute(null);
+        Render();
+        page = (WorkspaceViewModel)fixture.Shell.Content!;
         await page.SaveCommand.ExecuteAsync(null);
 
         var saved = WorkspaceSerializer.Deserialize(await File.ReadAllTextAsync(fixture.Shell.Workspace!.FilePath));
