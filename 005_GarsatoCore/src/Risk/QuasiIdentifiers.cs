@@ -74,11 +74,12 @@ public static partial class QuasiIdentifiers
     public static bool Is(string column, ColumnRule? rule)
         => rule?.QuasiIdentifier ?? Hint(column) is not null;
 
-    /// <summary>Rules that actually replace values ‚ÄĒ the ones whose measurement describes the
-    /// database.</summary>
-    public static bool IsMeasured(RuleDefinition rule)
-        => rule is not null && rule.Type
-            is RuleType.JmbgFromPerson
-            or RuleType.PersonFirstName or RuleType.PersonLastName or RuleType.GenericText
+    /// <summary>Whether a column's values, or a part of them, stay after the run: no rule, Keep,
+    /// or a rule that keeps part of the value. Only those describe the database; a rule that
+    /// replaces the value is not measured.</summary>
+    public static bool IsMeasured(RuleDefinition? rule)
+        => rule is null || rule.Type
+            is RuleType.Keep
+            or RuleType.RedactText
             or RuleType.PartialMask;
 }

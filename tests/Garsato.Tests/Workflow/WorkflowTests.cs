@@ -22,10 +22,10 @@ public class WorkflowTests
     /// <summary>App services on a new app database, the test database's server registered under a
     /// name of its own (its password from the environment, as without an OS secret store), and
     /// reports written to a temporary folder.</summary>
-    private static async Task<(AppServices Services, EngineWorkspace Workspace, string Server)> StartAsync(EnvironmentLabel label = EnvironmentLabel.Development)
+    private static async Task<(AppServices Services, EngineWorkspace Workspace, string Server)> StartAsync(EnvironmentLabel label = EnvironmentLabel.Development, Func<Profile, Profile>? edit = null)
     {
         var server = "pg-" + Guid.NewGuid().ToString("N")[..8];
-        var workspace = await EngineWorkspace.CreateAsync(p => p with { Target = p.Target with { Server = server }, PersonSource = null });
+        var workspace = await EngineWorkspace.CreateAsync(p => (edit ?? (e => e))(p with { Target = p.Target with { Server = server }, PersonSource = null }));
         Environment.SetEnvironmentVariable($"GARSATO_SERVER__{Garsato.Storage.EnvironmentVariables.Normalize(server)}__PASSWORD", workspace.Database.Server.Password);
         var services = AppServices.Create(new Steps(), Path.Combine(workspace.Folder, "app", "garsato.db"));
         await services.Servers.RegisterAsync(workspace.Database.Definition(server) with { EnvironmentLabel = label }, cancellationToken: TestContext.Current.CancellationToken);
@@ -75,7 +75,13 @@ public class WorkflowTests
     public async Task ExecutesAfterTheDryRun()
     {
         var ct = TestContext.Current.CancellationToken;
-        var (services, workspace, _) = await StartAsync();
+        // The workers' birth dates are kept and marked as a quasi-identifier.
+        static Profile MarkBirthDates(Profile profile)
+        {
+            var worker = profile.FindTable(EngineWorkspace.Worker)!;
+            return profile.WithTable(worker with { Columns = [.. worker.Columns.Select(c => c.Column == "born" ? c with { QuasiIdentifier = true } : c)] });
+        }
+        var (services, workspace, _) = await StartAsync(edit: MarkBirthDates);
         var coordinator = new RunCoordinator(services);
         var loaded = await workspace.LoadAsync();
         var consent = new ExecutionConsent("Team", workspace.Database.Name);
@@ -91,7 +97,8 @@ public class WorkflowTests
         Assert.Null(outcome.ComplianceError);
         Assert.True(File.Exists(outcome.Report!.HtmlPath));
         Assert.True(File.Exists(outcome.Compliance!.HtmlPath));
-        Assert.NotNull(outcome.ResidualRisk);
+        // Each kept birth date is a group of one.
+        Assert.Equal(RiskVerdict.High, outcome.ResidualRisk);
         Assert.Equal(0L, await workspace.Database.ScalarAsync<long>("SELECT count(*) FROM hr.worker WHERE email LIKE '%@firma.ba'"));
         Assert.Equal(0L, await workspace.Database.ScalarAsync<long>("SELECT count(*) FROM hr.audit_log"));
 
