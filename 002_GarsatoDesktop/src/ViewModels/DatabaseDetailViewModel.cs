@@ -785,12 +785,12 @@ public sealed partial class DatabaseDetailViewModel : ObservableObject, ICenterV
             lastDryRun?.Result.CanExecute == true ? StepState.Done : StepState.Todo));
         Steps.Add(new StepItem(5, "Anonymize", lastDryRun?.Result.CanExecute == true ? "Ready" : "After a successful dry run", StepState.Todo));
 
-        // Counts unchanged tables whose suggestion is Anonymize or Clear, meaning the ones
+        // Counts unclassified tables whose suggestion is Anonymize or Clear, meaning the ones
         // AcceptSuggestions would still change. For example, 3 suggested tables, 1 already set by
         // hand: 2.
         var suggestCount = document.Suggestions is null
             ? 0
-            : document.Profile.Tables.Count(t => t.Classification == TableClassification.Unchanged
+            : document.Profile.Tables.Count(t => t.Classification == TableClassification.Unclassified
                                                  && document.Suggestions.ForTable(t.Table)?.Classification
                                                      is TableClassification.Anonymized or TableClassification.Cleared);
 

@@ -48,7 +48,12 @@ public class DatabasePageTests
         await page.SuggestCommand.ExecuteAsync(null);
         Render();
         Assert.StartsWith("Anonymize", page.Tables.Single(t => t.Name == "hr.worker").Suggested);
-        page.AcceptSuggestionsCommand.Execute(null);
+        // The next step offers to accept the suggestions, naming how many tables that changes.
+        Assert.Equal("Accept suggestions", page.NextStepActionText);
+        var offered = page.NextStepText;
+        var before = page.Tables.ToDictionary(t => t.Name, t => t.ChosenLabel);
+        await page.NextStepCommand.ExecuteAsync(null);
+        Assert.Contains($" {page.Tables.Count(t => t.ChosenLabel != before[t.Name])} table(s)", offered);
         Assert.Equal(
             [("hr.audit_log", ClassificationLabels.Clear), ("hr.department", ClassificationLabels.Clear), ("hr.worker", ClassificationLabels.Anonymize)],
             page.Tables.Where(t => t.Name != "hr.ticket").Select(t => (t.Name, t.ChosenLabel)));
