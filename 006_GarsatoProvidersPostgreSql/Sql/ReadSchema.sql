@@ -1,9 +1,10 @@
 -- The user tables of the current database, in five result sets read in this order: tables,
 -- columns, unique keys, foreign keys, triggers. System schemas are left out.
 
--- Tables (ordinary and partitioned).
+-- Tables (ordinary and partitioned). A table never vacuumed or analyzed has reltuples -1; its
+-- estimate is then the live rows the statistics collector counted.
 SELECT c.oid::bigint AS "ObjectId", n.nspname::text AS "SchemaName", c.relname::text AS "TableName",
-       GREATEST(c.reltuples, 0)::bigint AS "RowCountEstimate"
+       (CASE WHEN c.reltuples < 0 THEN pg_stat_get_live_tuples(c.oid) ELSE c.reltuples END)::bigint AS "RowCountEstimate"
 FROM pg_class c
 JOIN pg_namespace n ON n.oid = c.relnamespace
 WHERE c.relkind IN ('r', 'p') AND NOT c.relispartition

@@ -42,11 +42,13 @@ public class PostgreSqlProviderTests
     [Fact]
     public async Task ReadsASchema()
     {
-        var database = await TestDatabase.CreateAsync();
+        // Never analyzed; the inserting session hands its statistics on before it answers.
+        var database = await TestDatabase.CreateAsync(TestDatabase.Schema + "SELECT pg_stat_force_next_flush();");
         var schema = await _provider.ReadSchemaAsync(database.Connection(), database.Name, TestContext.Current.CancellationToken);
 
         Assert.Equal(["hr.audit_log", "hr.department", "hr.worker"], schema.Tables.Select(t => t.Name.ToString()));
         var worker = schema.GetTable(Worker);
+        Assert.Equal(3, worker.RowCountEstimate);
         Assert.Equal(["id", "first_name", "last_name", "email", "phone", "salary", "born", "department_id", "note", "full_name"],
             worker.Columns.Select(c => c.Name));
         var id = worker.GetColumn("id");
