@@ -312,9 +312,13 @@ public sealed partial class ProfileDocument : ObservableObject
     /// <summary>True once the profile file exists on disk.</summary>
     public bool ExistsOnDisk => File.Exists(FilePath);
 
-    /// <summary>A new, empty profile for <paramref name="schema"/>, not yet saved.</summary>
-    public static ProfileDocument Create(string filePath, string serverName, DatabaseSchema schema)
-        => new(filePath, ProfileReconciler.CreateFromSchema(NameOf(filePath), serverName, schema), schema, isDirty: true);
+    /// <summary>A new, empty profile for <paramref name="schema"/>, not yet saved, with the
+    /// batch size of the settings' defaults.</summary>
+    public static ProfileDocument Create(string filePath, string serverName, DatabaseSchema schema, int batchSize)
+    {
+        var profile = ProfileReconciler.CreateFromSchema(NameOf(filePath), serverName, schema);
+        return new(filePath, profile with { Settings = profile.Settings with { BatchSize = batchSize } }, schema, isDirty: true);
+    }
 
     /// <summary>
     /// A new profile seeded from an existing one's decisions, re-pointed at

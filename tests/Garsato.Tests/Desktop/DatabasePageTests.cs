@@ -2,6 +2,7 @@ using Avalonia.Headless.XUnit;
 using Garsato.Core.Profiles;
 using Garsato.Desktop.Services;
 using Garsato.Desktop.ViewModels;
+using Garsato.Storage.Settings;
 using static Garsato.Tests.Desktop.DesktopFixture;
 
 namespace Garsato.Tests.Desktop;
@@ -13,6 +14,7 @@ public class DatabasePageTests
     {
         var otherServer = "pg-copy-" + Guid.NewGuid().ToString("N")[..6];
         var fixture = await CreateAsync(otherServer: otherServer);
+        await fixture.Services.Settings.SetAsync(KnownSettings.BatchSize, "2500");
         var page = await fixture.OpenDatabaseAsync();
         Assert.Equal(["hr.audit_log", "hr.department", "hr.ticket", "hr.worker"], page.Tables.Select(t => t.Name));
         Assert.Equal("Profile: created on your first change.", page.ProfileText);
@@ -21,6 +23,8 @@ public class DatabasePageTests
         var document = (await fixture.DatabaseNodeAsync()).Document!;
         await document.FlushAsync();
         Assert.True(document.ExistsOnDisk);
+        // The new profile takes the batch size of the settings.
+        Assert.Equal(2500, document.Profile.Settings.BatchSize);
 
         await fixture.Services.Servers.RegisterAsync(fixture.Database.Definition(otherServer));
         await fixture.Shell.ReloadServersAsync();

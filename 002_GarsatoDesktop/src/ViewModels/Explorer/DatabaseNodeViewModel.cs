@@ -148,10 +148,11 @@ public sealed class DatabaseNodeViewModel : TreeNodeViewModel
             .FirstOrDefault(File.Exists)
             ?? ProfileDocument.DefaultPath(ServerNode.Server.Name, Database.Name);
         // With no indexed file on disk the default path is used, and the document is created
-        // unsaved.
+        // unsaved, with the batch size of the settings; an existing profile keeps its own.
         var document = File.Exists(path)
             ? await ProfileDocument.OpenAsync(path, Schema)
-            : ProfileDocument.Create(path, ServerNode.Server.Name, Schema);
+            : ProfileDocument.Create(path, ServerNode.Server.Name, Schema,
+                await _services.Settings.GetIntAsync(Storage.Settings.KnownSettings.BatchSize));
         await SetDocumentAsync(document);
         return document;
     }
