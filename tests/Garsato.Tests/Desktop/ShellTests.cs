@@ -55,6 +55,7 @@ public class ShellTests
         splashWindow.Show();
         Assert.StartsWith("Garsato could not start:", splash.Status);
         Assert.True(splash.CanClose);
+        Assert.Equal("© Meltaza. Free software, provided as is.", splash.CopyrightText);
     }
 
     [AvaloniaFact]
