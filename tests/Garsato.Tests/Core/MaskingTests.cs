@@ -113,12 +113,15 @@ public class MaskingTests
     [Fact]
     public void ShufflesWithinGroups()
     {
-        int[] values = [1, 2, 3, 4, 5, 6];
-        object?[] groups = ["a", "a", "a", "b", "b", "b"];
+        // Two groups of ten: each keeps its own values, and the shuffle moves them.
+        int[] values = [.. Enumerable.Range(1, 20)];
+        object?[] groups = [.. values.Select(v => v <= 10 ? "a" : "b")];
         var shuffled = Shuffler.Shuffle(Key, "Salary", values, groups);
         Assert.Equal(shuffled, Shuffler.Shuffle(Key, "Salary", values, groups));
-        Assert.Equal([1, 2, 3], shuffled.Take(3).Order());
-        Assert.Equal([4, 5, 6], shuffled.Skip(3).Order());
+        Assert.Equal(values.Take(10), shuffled.Take(10).Order());
+        Assert.Equal(values.Skip(10), shuffled.Skip(10).Order());
+        Assert.NotEqual(values.Take(10), shuffled.Take(10));
+        Assert.NotEqual(values.Skip(10), shuffled.Skip(10));
         Assert.Throws<ArgumentException>(() => Shuffler.Shuffle(Key, "Salary", values, ["a"]));
     }
 

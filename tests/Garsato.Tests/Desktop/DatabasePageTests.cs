@@ -137,9 +137,14 @@ public class DatabasePageTests
         var folder = Directory.CreateTempSubdirectory().FullName;
         fixture.Dialogs.PickedFile = Path.Combine(folder, "export.garsato.json");
         await page.ExportProfileCommand.ExecuteAsync(null);
-        Assert.True(File.Exists(fixture.Dialogs.PickedFile));
+        var node = await fixture.DatabaseNodeAsync();
+        var exported = await ProfileSerializer.LoadAsync(fixture.Dialogs.PickedFile);
+        Assert.Equal(ProfileSerializer.Serialize(node.Document!.Profile), ProfileSerializer.Serialize(exported));
+        // The file, changed outside the program, becomes the profile in use.
+        await ProfileSerializer.SaveAsync(exported with { Settings = exported.Settings with { BatchSize = 123 } }, fixture.Dialogs.PickedFile);
         await page.ImportProfileCommand.ExecuteAsync(null);
         Assert.Equal("Profile in use.", page.StatusText);
+        Assert.Equal((fixture.Dialogs.PickedFile, 123), (node.Document!.FilePath, node.Document.Profile.Settings.BatchSize));
 
         await page.AddToWorkspaceCommand.ExecuteAsync(null);
         Assert.StartsWith("A workspace is only needed", page.StatusText);

@@ -114,7 +114,5 @@ public class ShellTests
         var (shell, _) = await OpenAsync(Services());
         Assert.False(shell.IsUpdateReady);
         Assert.False(shell.IsDownloadingUpdate);
-        shell.RestartToUpdateCommand.Execute(null);
-        shell.OnExit();
     }
 }

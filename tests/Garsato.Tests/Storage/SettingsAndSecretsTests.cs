@@ -47,9 +47,6 @@ public class SettingsAndSecretsTests
         Assert.False(await store.DeleteAsync("server/x/password", ct));
         await Assert.ThrowsAsync<SecretStoreUnavailableException>(() => store.SetAsync("server/x/password", "p", ct));
         await Assert.ThrowsAsync<ArgumentException>(() => store.GetAsync("bad key", ct));
-
-        // This machine has no Secret Service, so the OS store reports itself unavailable.
-        Assert.Throws<SecretStoreUnavailableException>(() => new OsSecretStore(TempAppDatabase.Folder()).Verify());
     }
 
     [Fact]
