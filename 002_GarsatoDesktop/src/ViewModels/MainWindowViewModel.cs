@@ -146,12 +146,12 @@ public sealed partial class MainWindowViewModel : ObservableObject
     public void ShowDryRun(RunTarget target, bool runNow = false, bool afterSave = false)
     {
         var dryRun = new DryRunViewModel(this, target);
-        dryRun.ShowLast();
-        Show(dryRun);
         if (runNow || afterSave)
         {
-            dryRun.RunCommand.Execute(null);
+            dryRun.ShowLast();
         }
+        Show(dryRun);
+        dryRun.RunCommand.Execute(null);
     }
 
     public void ShowExecute(RunTarget target) => Show(new ExecuteViewModel(this, target));

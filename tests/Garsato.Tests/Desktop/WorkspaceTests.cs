@@ -109,8 +109,7 @@ public class WorkspaceTests
         // Unsaved changes are not dry run: the files on disk are what a run reads.
         page.DryRunCommand.Execute(null);
         var refused = Assert.IsType<DryRunViewModel>(fixture.Shell.Content);
-        refused.RunCommand.Execute(null);
-        await Until(() => !refused.IsBusy && refused.StatusText.StartsWith("Dry run failed", StringComparison.Ordinal));
+        await Until(() => !refused.IsBusy && refused.StatusText?.Contains("Save it first", StringComparison.Ordinal) == true);
 
         fixture.Shell.ShowWorkspaceCommand.Execute(null);
         page = (WorkspaceViewModel)fixture.Shell.Content!;
