@@ -109,7 +109,7 @@ public class WorkspaceTests
         // Unsaved changes are not dry run: the files on disk are what a run reads.
         page.DryRunCommand.Execute(null);
         var refused = Assert.IsType<DryRunViewModel>(fixture.Shell.Content);
-        await Until(() => !refused.IsBusy && refused.StatusText?.Contains("Save it first", StringComparison.Ordinal) == true);
+        await Until(() => !refused.IsBusy && refused.StatusText.Contains("Save it first", StringComparison.Ordinal));
 
         fixture.Shell.ShowWorkspaceCommand.Execute(null);
         page = (WorkspaceViewModel)fixture.Shell.Content!;
