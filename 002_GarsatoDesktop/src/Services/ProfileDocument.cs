@@ -389,6 +389,9 @@ public sealed partial class ProfileDocument : ObservableObject
             // Cleared before the save starts so a later flush doesn't cancel this token again and
             // start a second, identical save.
             _pendingSave = null;
+            // The save still writing finishes first, so the two never write the file at once and
+            // the newer snapshot is the one left on disk.
+            await _saving.ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing | ConfigureAwaitOptions.ContinueOnCapturedContext);
             _saving = SaveAsync();
         }
 
@@ -423,8 +426,9 @@ public sealed partial class ProfileDocument : ObservableObject
         // cancellable, since it is about to run anyway.
         _pendingSave = null;
         // Saves are chained rather than concurrent, so two quick changes can
-        // never finish out of order and leave an older snapshot on disk.
-        await _saving;
+        // never finish out of order and leave an older snapshot on disk. An earlier save that
+        // failed was already reported to whoever awaited it, and does not stop this one.
+        await _saving.ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing | ConfigureAwaitOptions.ContinueOnCapturedContext);
         // SaveAsync writes Profile as it stands when it runs, not when it was scheduled, so the
         // newest state is what ends up on disk.
         _saving = SaveAsync();

@@ -215,12 +215,12 @@ public sealed partial class ColumnInspectorViewModel : ObservableObject
 
     partial void OnIsEncryptedChanged(bool value) => SaveEncryption();
     /// <summary>
-    /// The key name, mode and salt decide what the status line reports, so these handlers also
-    /// refresh it.
+    /// The key name, mode, IV placement and salt decide what the status line reports, so these
+    /// handlers also refresh it.
     /// </summary>
     partial void OnKeyNameChanged(string value) { SaveEncryption(); _ = RefreshKeyStatusAsync(); }
     partial void OnModeChanged(AesMode value) { SaveEncryption(); _ = RefreshKeyStatusAsync(); }
-    partial void OnIvChanged(IvPlacement value) => SaveEncryption();
+    partial void OnIvChanged(IvPlacement value) { SaveEncryption(); _ = RefreshKeyStatusAsync(); }
     partial void OnCipherEncodingChanged(CipherEncoding value) => SaveEncryption();
     partial void OnPlaintextChanged(PlaintextFormat value) => SaveEncryption();
     partial void OnKeyFormatChanged(KeyFormat value) => SaveEncryption();

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -23,10 +24,12 @@ namespace Garsato.Desktop.ViewModels;
 /// The page of a database selected in the explorer: the checklist, the table grid and
 /// schema checks.
 /// </summary>
-public sealed partial class DatabaseDetailViewModel : ObservableObject, ICenterView
+public sealed partial class DatabaseDetailViewModel : ObservableObject, ICenterView, IDisposable
 {
     private readonly DatabaseNodeViewModel _node;
     private readonly MainWindowViewModel _shell;
+    /// <summary>The document whose events this page handles, until it is replaced or the page is left.</summary>
+    private ProfileDocument? _attached;
     private object? _inspector;
     private bool _filterPending;
 
@@ -186,7 +189,7 @@ public sealed partial class DatabaseDetailViewModel : ObservableObject, ICenterV
         {
             case NextAction.Suggest: await SuggestAsync(); break;
             case NextAction.AcceptSuggestions: AcceptSuggestions(); break;
-            case NextAction.ShowToChange: TableFilter = FilterToChange; break;
+            case NextAction.ShowToChange: TableFilter = FilterAll; break;
             case NextAction.ApplyColumnDefaults: ApplyColumnDefaults(); break;
             case NextAction.ReviewPersonal: ReviewNext(); break;
             case NextAction.SetPersons: ShowProfileSettings(); break;
@@ -651,8 +654,8 @@ public sealed partial class DatabaseDetailViewModel : ObservableObject, ICenterV
     }
 
     /// <summary>
-    /// Document events are subscribed on every attach without removing earlier handlers, so
-    /// attaching the same document twice calls OnProfileChanged twice per change.
+    /// Document events are subscribed on every attach after the handlers of the document attached
+    /// before are removed, so each change calls OnProfileChanged once.
     /// </summary>
     private async Task AttachAsync(ProfileDocument document)
     {
@@ -663,11 +666,31 @@ public sealed partial class DatabaseDetailViewModel : ObservableObject, ICenterV
             await _node.SetDocumentAsync(document);
         }
 
-        document.Changed += (_, _) => OnProfileChanged();
-        document.PropertyChanged += (_, _) => OnPropertyChanged(nameof(ProfileText));
+        Dispose();
+        _attached = document;
+        document.Changed += OnDocumentChanged;
+        document.PropertyChanged += OnDocumentPropertyChanged;
         RebuildRows();
         UpdateInspector();
         OnPropertyChanged(nameof(IsReady));
+    }
+
+    private void OnDocumentChanged(object? sender, EventArgs e) => OnProfileChanged();
+
+    private void OnDocumentPropertyChanged(object? sender, PropertyChangedEventArgs e) => OnPropertyChanged(nameof(ProfileText));
+
+    /// <summary>
+    /// Removes this page's handlers from its document. The shell calls it when the page is left,
+    /// so the node's document no longer keeps the page alive.
+    /// </summary>
+    public void Dispose()
+    {
+        if (_attached is { } document)
+        {
+            document.Changed -= OnDocumentChanged;
+            document.PropertyChanged -= OnDocumentPropertyChanged;
+            _attached = null;
+        }
     }
 
     /// <summary>A classification edit happened somewhere (grid or table screen).</summary>

@@ -253,6 +253,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
             old.PropertyChanged -= OnContentPropertyChanged;
         }
 
+        // Every page is created anew when shown, so a page that is left lets go of what it
+        // listens to.
+        (oldValue as IDisposable)?.Dispose();
+
         if (newValue is INotifyPropertyChanged page)
         {
             page.PropertyChanged += OnContentPropertyChanged;

@@ -166,9 +166,8 @@ public sealed partial class RedactTextOptionsViewModel : ObservableObject
     /// </summary>
     public string? Validate()
     {
-        // A term of stars and spaces only, such as "* *", has no text once the stars and spaces
-        // are taken off either end and is refused.
-        string? blank = Terms().FirstOrDefault(t => t.Trim('*').Trim().Length == 0);
+        // A term of stars and spaces only, such as "* * *", has no text and is refused.
+        string? blank = Terms().FirstOrDefault(t => t.All(c => c == '*' || char.IsWhiteSpace(c)));
 
         if (blank is not null)
             return $"The term '{blank}' has no text.";

@@ -23,7 +23,7 @@ namespace Garsato.Desktop.ViewModels;
     "CA1506",
     Justification = "View model: events, classification, the default rules and the navigation commands"
 )]
-public sealed partial class TableColumnsViewModel : ObservableObject, ICenterView
+public sealed partial class TableColumnsViewModel : ObservableObject, ICenterView, IDisposable
 {
     private readonly TableNodeViewModel _node;
     private readonly MainWindowViewModel _shell;
@@ -39,6 +39,8 @@ public sealed partial class TableColumnsViewModel : ObservableObject, ICenterVie
     /// compared against the profile to detect edits made elsewhere.
     /// </summary>
     private List<RuleDefinition?> _shownRules = [];
+    /// <summary>The handler of the document's Changed event, kept so that leaving the page removes it.</summary>
+    private readonly EventHandler? _onProfileChanged;
 
     public TableColumnsViewModel(
         TableNodeViewModel node,
@@ -59,7 +61,7 @@ public sealed partial class TableColumnsViewModel : ObservableObject, ICenterVie
         {
             // Any profile change, including other tables' edits, re-syncs the label and progress,
             // but the columns are rebuilt only when this table's rules differ from the ones shown.
-            _document.Changed += (_, _) =>
+            _document.Changed += _onProfileChanged = (_, _) =>
             {
                 SyncClassification();
                 _tableRow?.Refresh();
@@ -77,6 +79,16 @@ public sealed partial class TableColumnsViewModel : ObservableObject, ICenterVie
             };
         }
         RefreshProgress();
+    }
+
+    /// <summary>
+    /// Removes this page's handler from the profile document. The shell calls it when the page is
+    /// left, so a closed table page no longer rebuilds on every profile change.
+    /// </summary>
+    public void Dispose()
+    {
+        if (_document is not null)
+            _document.Changed -= _onProfileChanged;
     }
 
     public string Title => _node.Name;

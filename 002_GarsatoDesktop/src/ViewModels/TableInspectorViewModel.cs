@@ -148,7 +148,7 @@ public sealed partial class TableInspectorViewModel : ObservableObject
 
         var identical = found.Count(m => m.IsIdentical);
         var different = found.Count - identical;
-        SameTablesStatus = (found.Count == 0 ? "No other database has a table named '" + _table.Name.Name + "'." : $"Found in {Count(found.Count, "other database")}, {identical} with the same columns.")
+        SameTablesStatus = (found.Count == 0 ? "No other database has a table named '" + _table.Name.Name + "'." : $"Found in {Count(found.Select(m => m.Database).Distinct().Count(), "other database")}, {identical} with the same columns.")
             + (different > 0 ? $" {different} with different columns are not ticked – check the differences before ticking them." : "")
             + (failed.Count > 0 ? " Could not read: " + string.Join(", ", failed) + "." : "");
     }

@@ -19,6 +19,8 @@ public sealed partial class WorkspaceViewModel : ObservableObject, ICenterView
     private const string Pattern = "*.garsato-workspace.json";
     private readonly MainWindowViewModel _shell;
     private WorkspaceSettingsViewModel? _settings;
+    /// <summary>Counts the rebuilds started, so one that a newer rebuild overtook adds no rows.</summary>
+    private int _rebuilds;
 
     public WorkspaceViewModel(MainWindowViewModel shell)
     {
@@ -215,12 +217,19 @@ public sealed partial class WorkspaceViewModel : ObservableObject, ICenterView
     internal async Task RebuildAsync()
     {
         // Clearing first means a rebuild never leaves rows from a previous workspace, and with no
-        // workspace the list stays empty.
+        // workspace the list stays empty. A newer rebuild clears the list again and fills it
+        // itself, so this one stops adding rows.
+        var rebuild = ++_rebuilds;
         Profiles.Clear();
         if (Document is { } document)
         {
             foreach (var reference in document.Workspace.Profiles.OrderBy(p => p.Order))
-                Profiles.Add(await WorkspaceProfileRow.LoadAsync(reference, document.FullPath(reference.Path)));
+            {
+                var row = await WorkspaceProfileRow.LoadAsync(reference, document.FullPath(reference.Path));
+                if (rebuild != _rebuilds)
+                    return;
+                Profiles.Add(row);
+            }
         }
 
         OnPropertyChanged(nameof(HasWorkspace));

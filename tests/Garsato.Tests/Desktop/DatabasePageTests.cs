@@ -62,6 +62,13 @@ public class DatabasePageTests
             [("hr.audit_log", ClassificationLabels.Clear), ("hr.department", ClassificationLabels.Clear), ("hr.worker", ClassificationLabels.Anonymize)],
             page.Tables.Where(t => t.Name != "hr.ticket").Select(t => (t.Name, t.ChosenLabel)));
         Assert.Equal(StepState.Done, page.Steps[0].State);
+
+        // With every table kept, the next step lists all tables.
+        foreach (var table in page.Tables)
+            table.ChosenLabel = ClassificationLabels.Unchanged;
+        Assert.Equal("Show all tables", page.NextStepActionText);
+        await page.NextStepCommand.ExecuteAsync(null);
+        Assert.Equal(4, page.Tables.Count);
     }
 
     [AvaloniaFact]
@@ -90,6 +97,10 @@ public class DatabasePageTests
         page.ReviewNextCommand.Execute(null);
         await Until(() => fixture.Shell.Content is TableColumnsViewModel);
         Assert.Equal("hr.worker", ((TableColumnsViewModel)fixture.Shell.Content!).Title);
+        // The page that was left no longer follows the profile.
+        var step = page.Steps[0];
+        (await fixture.DatabaseNodeAsync()).Document!.UpdateTable(new("hr", "department"), t => t with { Classification = TableClassification.Cleared });
+        Assert.Same(step, page.Steps[0]);
     }
 
     [AvaloniaFact]
@@ -122,6 +133,25 @@ public class DatabasePageTests
         persons.RemoveTextReferenceCommand.Execute(persons.TextReferences[0]);
         await document.FlushAsync();
         Assert.Empty((await ProfileSerializer.LoadAsync(document.FilePath)).TextReferences);
+
+        // A flush waits for the save that is still writing.
+        int writing = 0, most = 0;
+        var recorded = document.AfterSave!;
+        document.AfterSave = async d => { most = Math.Max(most, ++writing); await Task.Delay(300); await recorded(d); writing--; };
+        persons.BatchSize = "300";
+        await Until(() => writing == 1);
+        persons.BatchSize = "400";
+        await document.FlushAsync();
+        Assert.Equal(1, most);
+
+        // A save that failed does not stop the later ones.
+        File.Delete(document.FilePath);
+        Directory.CreateDirectory(document.FilePath);
+        persons.BatchSize = "500";
+        await Assert.ThrowsAnyAsync<IOException>(document.FlushAsync);
+        Directory.Delete(document.FilePath);
+        persons.BatchSize = "600";
+        await Until(() => File.Exists(document.FilePath));
     }
 
     [AvaloniaFact]

@@ -52,6 +52,10 @@ public class TablePageTests
         await Until(() => fixture.Shell.Content is TableColumnsViewModel { Title: "hr.audit_log" });
         ((TableColumnsViewModel)fixture.Shell.Content!).BackCommand.Execute(null);
         Assert.IsType<DatabaseDetailViewModel>(fixture.Shell.Content);
+        // The page that was left no longer follows the profile.
+        var label = page.ClassificationLabel;
+        (await fixture.DatabaseNodeAsync()).Document!.UpdateTable(Worker, t => t with { Classification = TableClassification.Cleared });
+        Assert.Equal(label, page.ClassificationLabel);
     }
 
     [AvaloniaFact]

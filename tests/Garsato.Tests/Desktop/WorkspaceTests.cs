@@ -79,6 +79,10 @@ public class WorkspaceTests
         settings.KeyMode = KeyMode.Stored;
         await settings.GenerateKeyCommand.ExecuteAsync(null);
         Assert.Contains("environment variables", settings.KeyStatus);
+        // Each of those quick changes rebuilt the list; the profile is listed once.
+        await Task.Delay(250);
+        Render();
+        Assert.Single(page.Profiles);
         // Taken down, the view's profile box loses its items; the person set stays.
         Render();
         fixture.Shell.ShowStartCommand.Execute(null);

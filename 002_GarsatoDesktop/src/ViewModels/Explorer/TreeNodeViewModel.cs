@@ -18,6 +18,10 @@ public abstract partial class TreeNodeViewModel : ObservableObject
     /// Starts completed, so awaiting before any load returns at once.
     /// </summary>
     private Task _loading = Task.CompletedTask;
+    /// <summary>
+    /// Counts the loads started, so a load that a refresh overtook leaves the children alone.
+    /// </summary>
+    private int _loads;
 
     protected TreeNodeViewModel(string name, bool canExpand)
     {
@@ -128,6 +132,7 @@ public abstract partial class TreeNodeViewModel : ObservableObject
         // Set before the first await, so a second expansion during the load does not start another
         // one.
         _loaded = true;
+        var load = ++_loads;
         IReadOnlyList<TreeNodeViewModel> loaded;
         try
         {
@@ -142,6 +147,8 @@ public abstract partial class TreeNodeViewModel : ObservableObject
             _loaded = false;
             loaded = [new PlaceholderNodeViewModel("Could not load: " + e.Message)];
         }
+        if (load != _loads)
+            return;
         Children.Clear();
         foreach (var child in loaded)
         {
