@@ -81,9 +81,9 @@ internal static class ComplianceHtmlRenderer
         // anonymized and cleared counts always add up to the total number of tables.
         int anonymized = tables.Count(t => t.Action != "Clear");
         int cleared = tables.Count(t => t.Action == "Clear");
-        // This counts the columns of cleared tables as well. The "replaced" total in the banner
-        // and stats therefore includes columns whose table was deleted rather than rewritten.
-        int columns = tables.Sum(t => t.Columns.Count);
+        // Only the columns of tables that were rewritten count; a cleared table's columns were
+        // deleted with its rows, not replaced.
+        int columns = tables.Where(t => t.Action != "Clear").Sum(t => t.Columns.Count);
         long rows = report.Databases.Sum(d => d.RowsAffected);
         // Server names are compared without case, so "SQL01" and "sql01" count as one server.
         int servers = report.Databases.Select(d => d.Server).Distinct(StringComparer.OrdinalIgnoreCase).Count();

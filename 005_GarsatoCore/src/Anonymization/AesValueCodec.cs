@@ -90,7 +90,7 @@ public sealed class AesValueCodec {
     string t = value.Shape.DecimalComma ? value.Plaintext.Replace(',', '.') : value.Plaintext;
     t = value.Shape.PercentSuffix ? t.TrimEnd().TrimEnd('%') : t;
     bool ok = decimal.TryParse(t.Trim(), NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite | NumberStyles.AllowLeadingSign | NumberStyles.AllowTrailingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out number);
-    int dot = t.IndexOf('.', StringComparison.Ordinal);
+    int dot = t.Trim().IndexOf('.', StringComparison.Ordinal);
     // Decimals are counted from the text after the comma becomes a dot and the percent sign is
     // removed. Example: "12,50%" gives "12.50", so 2 decimals.
     decimals = dot < 0 ? 0 : t.Trim().Length - dot - 1;
@@ -146,8 +146,10 @@ public sealed class AesValueCodec {
       int n = raw.Length;
       while (n > 0 && raw[n - 1] == 0) n--;
       // An ASCII UTF-16LE char such as 'A' is 41 00, so the strip above also removes the high byte
-      // of the last char and leaves an odd count; one byte is added back.
-      if (_options.Plaintext == PlaintextFormat.InvariantUtf16 && n % 2 == 1) n++; // restore the high 0x00 of the last UTF-16 char
+      // of the last char and leaves an odd count; one byte is added back. Auto does the same when
+      // every second byte up to the restored one is 0x00, as in ASCII UTF-16LE.
+      if (n % 2 == 1 && (_options.Plaintext == PlaintextFormat.InvariantUtf16
+          || _options.Plaintext == PlaintextFormat.Auto && Enumerable.Range(0, (n + 1) / 2).All(i => raw[2 * i + 1] == 0))) n++; // restore the high 0x00 of the last UTF-16 char
       return raw[..n];
     }
     return _fixedIv is not null

@@ -23,13 +23,15 @@ public static class Luhn
 
     public static int ComputeCheckDigit(ReadOnlySpan<char> payload)
     {
-        var sum = 0;
+        int sum = 0, position = 0;
+        // Non-digits such as spaces are skipped, as IsValid skips them.
         for (var i = payload.Length - 1; i >= 0; --i)
         {
+            if (!char.IsAsciiDigit(payload[i])) continue;
             var digit = payload[i] - '0';
             // The payload has no check digit yet, so the rightmost payload digit is the one
             // doubled.
-            if ((payload.Length - 1 - i) % 2 == 0) { digit *= 2; if (digit > 9) digit -= 9; }
+            if (position++ % 2 == 0) { digit *= 2; if (digit > 9) digit -= 9; }
             sum += digit;
         }
 

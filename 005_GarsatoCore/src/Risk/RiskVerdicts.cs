@@ -21,15 +21,16 @@ public static class RiskVerdicts
             // A unique row is High even when a read error is also recorded; High is tested first.
             RiskVerdict verdict = table is { Sizes.HasUniqueRows: true } ? RiskVerdict.High
                 : table is { Sizes.BelowMinimum: true } || table is { IsReadError: true } ? RiskVerdict.Medium
-                  // Nothing small here, or every rule on the table passes through unchanged.
-                  // Low, not NotMeasured, so a table with no quasi-identifiers either stays Low.
+                  // A table whose group sizes were never counted (every quasi-identifier was
+                  // replaced, or it has none) leaves the verdict where it is.
+                  : table.Sizes is null ? RiskVerdict.NotMeasured
+                  // Nothing small here.
                   : RiskVerdict.Low;
             // Relies on the declared order NotMeasured < Low < Medium < High; reordering the enum
             // changes every result.
             if (verdict > worst) worst = verdict;
         }
-        // Any table that is not kept, even one with no quasi-identifiers, lifts the result to at
-        // least Low.
+        // Any measured table lifts the result to at least Low.
         return worst;
     }
 

@@ -67,7 +67,9 @@ public static class WorkspaceValidator
 
 		// Two profiles targeting the same database is always a mistake. It is an error rather than a 
 		// warning because there is no legitimate case for it.
+		// Profiles without a target were reported as MissingTarget above and are left out here.
 		foreach (var duplicate in loadedProfiles
+			.Where(p => !string.IsNullOrWhiteSpace(p.Profile!.Target.Server) && !string.IsNullOrWhiteSpace(p.Profile.Target.Database))
 			.GroupBy(p => (Server: p.Profile!.Target.Server.ToUpperInvariant(), Database: p.Profile!.Target.Database.ToUpperInvariant()))
 			.Where(g => g.Count() > 1))
 		{
@@ -120,9 +122,9 @@ public static class WorkspaceValidator
 			// Only compared when the identity profile allocates for this same set. The table uses
 			// the type's own equality while the key column ignores case.
 			if (personSource is not null
-				&& personSource.PersonSet.Equals(set.Name, StringComparison.OrdinalIgnoreCase)
+				&& string.Equals(personSource.PersonSet, set.Name, StringComparison.OrdinalIgnoreCase)
 				&& (personSource.AnchorTable != source.Table
-					|| !personSource.KeyColumn.Equals(source.KeyColumn, StringComparison.OrdinalIgnoreCase)))
+					|| !string.Equals(personSource.KeyColumn, source.KeyColumn, StringComparison.OrdinalIgnoreCase)))
 			{
 				issues.Add(Warning("IdentityAnchorMismatch",
 					$"Person set '{set.Name}' reads identities from {source.Table}.{source.KeyColumn}, "

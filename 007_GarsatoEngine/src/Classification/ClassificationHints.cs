@@ -138,9 +138,9 @@ public static partial class ClassificationHints
             return new TableSuggestion(table.Name, TableClassification.Cleared,
                 "Background-job infrastructure (job queue, state, logs); no business data. Clear it, or keep it if the test environment needs the job history.");
         }
-        // A word matches a transient word or its plural. LockTable splits into Lock and Table and
-        // matches; Clocks does not match, because the words are compared whole.
-        if (NameWords(table.Name.Name).Any(w => TransientWords.Any(t => w.Equals(t, StringComparison.OrdinalIgnoreCase) || w.Equals(t + "s", StringComparison.OrdinalIgnoreCase))))
+        // A word matches a transient word or its plural (-s, or -es as in Inboxes). LockTable splits
+        // into Lock and Table and matches; Clocks does not match, because the words are compared whole.
+        if (NameWords(table.Name.Name).Any(w => TransientWords.Any(t => w.Equals(t, StringComparison.OrdinalIgnoreCase) || w.Equals(t + "s", StringComparison.OrdinalIgnoreCase) || w.Equals(t + "es", StringComparison.OrdinalIgnoreCase))))
         {
             return new TableSuggestion(table.Name, TableClassification.Cleared,
                 "Name looks like transient data (cache, session, message queue, lock); clear it.");

@@ -26,6 +26,12 @@ public sealed record DryRunFingerprint(
         // The list is wrapped read-only so callers cannot change a fingerprint after it is built.
         return new DryRunFingerprint(ws, dbs.AsReadOnly());
     }
+
+    /// <summary>Two fingerprints are equal when their hashes and their databases, in order, are.</summary>
+    public bool Equals(DryRunFingerprint? other) =>
+        other is not null && WorkspaceHash == other.WorkspaceHash && Databases.SequenceEqual(other.Databases);
+
+    public override int GetHashCode() => HashCode.Combine(WorkspaceHash, Databases.Count);
 }
 
 public sealed record DatabaseFingerprint(string ProfilePath, string ProfileHash, string SchemaHash);

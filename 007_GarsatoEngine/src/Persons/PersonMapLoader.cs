@@ -86,7 +86,8 @@ public static class PersonMapLoader
 
     private static HashSet<string> NeedsOriginalNames(ExecutionPlan plan)
     {
-        var needed = new HashSet<string>();
+        // Person set names are compared without case, as the maps are.
+        var needed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // Detectors default to Redact when the rule leaves them unset, so a plain free-text rule
         // still counts if Redact includes Person.
         foreach (var step in plan.Databases.SelectMany(d => d.Steps.OfType<AnonymizeStep>()))

@@ -108,6 +108,14 @@ public class DocumentTests
         Assert.Empty(result.Warnings);
         Assert.True(WorkspaceValidator.Validate(loaded with { Profiles = [loaded.Profiles[0]], Workspace = workspace with { Profiles = [workspace.Profiles[0]] } }, _ => true).IsValid);
         Assert.True(WorkspaceValidator.Validate(loaded, _ => false).Has("UnknownServer"));
+        // A profile with no target, and a person source with no set name, are reported, not thrown on.
+        var odd = loaded with
+        {
+            Workspace = workspace with { Profiles = [workspace.Profiles[0], workspace.Profiles[1]] },
+            Profiles = [loaded.Profiles[0] with { Profile = profile with { PersonSource = new PersonSource(null!, Worker, "Id") } },
+                loaded.Profiles[1] with { Profile = profile with { Target = new ProfileTarget(null!, null!) } }],
+        };
+        Assert.Equal(["MissingTarget"], WorkspaceValidator.Validate(odd, _ => true).Errors.Select(i => i.Code));
 
         var v1 = WorkspaceSerializer.Deserialize("""{ "workspaceVersion": 1, "name": "Old" }""");
         Assert.Equal(Workspace.DefaultMinGroupSize, v1.MinGroupSize);

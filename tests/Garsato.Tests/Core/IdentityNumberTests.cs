@@ -27,5 +27,6 @@ public class IdentityNumberTests
         Assert.True(Luhn.IsValid("4111 1111 1111 1111"));
         Assert.False(Luhn.IsValid("4111 1111 1111 1112"));
         Assert.Equal(1, Luhn.ComputeCheckDigit("411111111111111"));
+        Assert.Equal(1, Luhn.ComputeCheckDigit("4111 1111 1111 111"));
     }
 }

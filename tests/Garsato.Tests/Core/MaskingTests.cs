@@ -187,6 +187,13 @@ public class MaskingTests
             Assert.Equal("Ivan", masker.Describe(masked));
         }
 
+        // An ECB value written as UTF-16 is read back as UTF-16 when the format is detected.
+        var ecb = new ColumnEncryption("k") { Mode = AesMode.Ecb };
+        var utf16 = new AesValueCodec(ecb with { Plaintext = PlaintextFormat.InvariantUtf16 }, aesKey, null, "Col")
+            .Encrypt("Ana", new CipherShape(CipherEncoding.Base64, false, false, Encoding.Unicode, false));
+        var detected = new AesValueCodec(ecb, aesKey, null, "Col").Decrypt(utf16);
+        Assert.Equal(("Ana", Encoding.Unicode), (detected.Plaintext, detected.Shape.TextEncoding));
+
         var noise = ColumnMasker.Create(new RuleDefinition(RuleType.NumericNoise),
             new MaskingContext(Key, Names, "Col", Settings: _ => aesKey, Encryption: new ColumnEncryption("k")));
         var amount = new AesValueCodec(new ColumnEncryption("k"), aesKey, null, "Col")

@@ -55,6 +55,8 @@ public class SchemaAndRiskTests
         Assert.Equal(RiskVerdict.Medium, RiskVerdicts.Of([fine, unreadable]));
         Assert.Equal(RiskVerdict.Low, RiskVerdicts.Of([fine, kept]));
         Assert.Equal(RiskVerdict.NotMeasured, RiskVerdicts.Of([kept]));
+        // A table whose quasi-identifiers were all replaced had nothing counted.
+        Assert.Equal(RiskVerdict.NotMeasured, RiskVerdicts.Of([new TableRisk("dbo.F", columns, null, TableRisk.AllReplaced)]));
         Assert.StartsWith("Residual risk: HIGH", RiskVerdicts.Summary(RiskVerdict.High));
 
         Assert.Equal("city", QuasiIdentifiers.Hint("Employee_City"));

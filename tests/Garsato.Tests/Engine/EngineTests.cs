@@ -89,6 +89,9 @@ public class DryRunAndExecutionTests
         var staff = Assert.Single(result.PersonSets);
         Assert.Equal(("Staff", 3), (staff.Name, staff.Persons));
         Assert.Equal(firstNames[0].After, staff.Preview.Single(p => p.Key == "1").FirstName);
+        // A profile that names the person set in other letter case still finds its persons' names.
+        var lower = await (await CreateAsync(p => p with { PersonSource = p.PersonSource! with { PersonSet = "staff" } })).DryRunAsync();
+        Assert.Equal(1, lower.Databases[0].Tables[1].Columns.Single(c => c.Column == "note").Redaction!.Findings[TextDetectors.KnownPerson]);
 
         Assert.Equal("Marko", await workspace.Database.ScalarAsync<string>("SELECT first_name FROM hr.worker WHERE id = 1"));
         Assert.Equal(5L, await workspace.Database.ScalarAsync<long>("SELECT count(*) FROM hr.audit_log"));
@@ -110,6 +113,7 @@ public class DryRunAndExecutionTests
         var plan = await workspace.PlanAsync();
         var dryRun = await workspace.DryRunAsync(plan);
         var fingerprint = DryRunFingerprint.From(dryRun);
+        Assert.Equal(fingerprint, DryRunFingerprint.From(dryRun));
         var consent = new ExecutionConsent("Team", workspace.Database.Name);
         Task Execute(DryRunFingerprint print, ExecutionConsent agreed, ProductionGuard guard) =>
             Executor.ExecuteAsync(plan, print, agreed, guard, workspace.Providers, workspace.Key, cancellationToken: ct);
