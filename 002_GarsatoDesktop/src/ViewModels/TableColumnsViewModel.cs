@@ -88,7 +88,9 @@ public sealed partial class TableColumnsViewModel : ObservableObject, ICenterVie
     public void Dispose()
     {
         if (_document is not null)
+        {
             _document.Changed -= _onProfileChanged;
+        }
     }
 
     public string Title => _node.Name;

@@ -148,7 +148,9 @@ public abstract partial class TreeNodeViewModel : ObservableObject
             loaded = [new PlaceholderNodeViewModel("Could not load: " + e.Message)];
         }
         if (load != _loads)
+        {
             return;
+        }
         Children.Clear();
         foreach (var child in loaded)
         {
