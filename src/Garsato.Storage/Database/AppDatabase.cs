@@ -33,9 +33,7 @@ public sealed record Migration(int Version, string Name, string Sql)
       migrations.Add(new Migration(int.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture), match.Groups[2].Value, reader.ReadToEnd()));
     }
     Validate(migrations);
-    var result = new List<Migration>();
-    result.AddRange(migrations.OrderBy(m => m.Version));
-    return result.AsReadOnly();
+    return migrations.OrderBy(m => m.Version).ToList().AsReadOnly();
   }
 
   public static void Validate(IReadOnlyCollection<Migration> migrations)

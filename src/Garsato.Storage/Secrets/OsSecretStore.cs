@@ -62,7 +62,7 @@ public sealed class OsSecretStore : ISecretStore
             .Build();
         // Tracing is switched off so the storage layer writes nothing about the vault to any trace
         // listener.
-        _storage = Microsoft.Identity.Client.Extensions.Msal.Storage.Create(properties, new TraceSource("Garsato.Secrets", System.Diagnostics.SourceLevels.Off));
+        _storage = Microsoft.Identity.Client.Extensions.Msal.Storage.Create(properties, new TraceSource("Garsato.Secrets", SourceLevels.Off));
     }
 
     /// <summary>

@@ -22,7 +22,7 @@ public sealed class EnvironmentVariables
     /// <summary>
     /// Shared instance holding no variables; every lookup on it returns null.
     /// </summary>
-    public static EnvironmentVariables Empty { get; } = new(System.Array.Empty<KeyValuePair<string, string>>());
+    public static EnvironmentVariables Empty { get; } = new(Array.Empty<KeyValuePair<string, string>>());
 
     readonly Dictionary<string, string> _values;
 
