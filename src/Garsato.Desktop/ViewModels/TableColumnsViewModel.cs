@@ -243,17 +243,17 @@ public sealed partial class TableColumnsViewModel : ObservableObject, ICenterVie
             .Profile.FindTable(_node.Table.Name)
             ?.Columns.Count(c => c.IsChanged) ?? 0;
         // Columns that look personal yet have no changing rule; zero means the table is done.
-        var notionable = _document.PersonalUnchanged(_node.Table).Count;
-        IsDone = notionable == 0;
-        ProgressText = (changed, notionable) switch
+        var unchangedPersonal = _document.PersonalUnchanged(_node.Table).Count;
+        IsDone = unchangedPersonal == 0;
+        ProgressText = (changed, unchangedPersonal) switch
         {
             (0, 0) =>
                 "Nothing in this table is changed. Check a column and pick a rule to change it – the rest stays as it is.",
             (0, _) =>
-                $"{notionable} column(s) look like personal data (marked below). Check them and pick a rule, or leave them unchanged.",
+                $"{unchangedPersonal} column(s) look like personal data (marked below). Check them and pick a rule, or leave them unchanged.",
             (_, 0) => $"{changed} column(s) will be changed, every other column stays as it is.",
             _ =>
-                $"{changed} column(s) will be changed. {notionable} more look like personal data but stay unchanged – check them if they are personal.",
+                $"{changed} column(s) will be changed. {unchangedPersonal} more look like personal data but stay unchanged – check them if they are personal.",
         };
     }
 

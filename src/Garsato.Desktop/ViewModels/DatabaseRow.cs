@@ -42,9 +42,9 @@ public sealed record DatabaseRow
 
         // The arrival time is passed on so a run or dry run from before the data arrived is not
         // trusted.
-        var (anonymizationStatus, short_, full) = Describe(activity, arrivedAt);
+        var (anonymizationStatus, shortText, full) = Describe(activity, arrivedAt);
         status = anonymizationStatus;
-        anonymization = short_;
+        anonymization = shortText;
         anonymizationTip = full;
 
         recovery = info.RecoveryModel switch

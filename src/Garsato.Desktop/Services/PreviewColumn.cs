@@ -1,0 +1,3 @@
+namespace Garsato.Desktop.Services;
+
+public sealed record PreviewColumn(string Title, string Error, IReadOnlyList<PreviewValue> Values);

@@ -1,0 +1,3 @@
+namespace Garsato.Desktop.Services;
+
+public sealed record UpdateDownloadProgress(string Version, int Percent);
