@@ -1,8 +1,9 @@
-namespace Garsato.Workflow;
 using Garsato.Core.Risk;
 using Garsato.Engine.DryRun;
 using Garsato.Engine.Execution;
 using Garsato.Reporting;
+
+namespace Garsato.Workflow;
 
 /// <summary>Result of a dry-run: the analysis plus the optional report written for it.</summary>
 public sealed record DryRunOutcome(

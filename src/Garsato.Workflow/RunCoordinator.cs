@@ -366,7 +366,7 @@ public sealed class RunCoordinator
         // The environment variable wins over the stored secret, and the secret is looked up only
         // when history is recorded and the path is a workspace file; a loose profile in Stored
         // mode therefore needs GARSATO_MASKING_KEY or the call throws.
-        var keyText = EnvironmentVariables.FromProcess().Get("GARSATO_MASKING_KEY");
+        var keyText = EnvironmentVariables.FromProcess().Get(EnvironmentVariables.MaskingKey);
         if (keyText is null && options.RecordHistory && IsWorkspaceFile(workspace))
         {
             // Registering the workspace in the index yields the id under which its masking key

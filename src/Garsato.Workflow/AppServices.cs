@@ -86,7 +86,7 @@ public sealed class AppServices
     {
         // The case-insensitive "none" opt-out is checked before any OS store is created, so Verify
         // never runs in that case.
-        if (string.Equals(environment.Get("GARSATO_SECRET_STORE"), "none", StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(environment.Get(EnvironmentVariables.SecretStore), "none", StringComparison.OrdinalIgnoreCase))
         {
             // Deliberately chosen: the user wants environment variables only, so
             // there is nothing to report — this is not a fallback.
