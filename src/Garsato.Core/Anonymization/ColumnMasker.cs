@@ -428,13 +428,13 @@ public sealed class ColumnMasker
   {
     var number = value switch
     {
-      decimal number1 => number1,
-      double double1 => (decimal)double1,
-      float single => (decimal)single,
-      int int1 => int1,
-      long number2 => number2,
-      short int2 => int2,
-      byte byte1 => byte1,
+      decimal m => m,
+      double d => (decimal)d,
+      float f => (decimal)f,
+      int i => i,
+      long l => l,
+      short s => s,
+      byte b => b,
       _ => throw Unsupported(value),
     };
     var percent = _rule.Percent ?? DefaultNoisePercent;

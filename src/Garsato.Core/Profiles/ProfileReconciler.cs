@@ -69,9 +69,9 @@ public static class ProfileReconciler
 
         // Sorting by table name keeps the saved profile stable between runs whatever order the
         // schema lists its tables in.
-        Profile reconciled2 = profile with { Tables = [.. tables.OrderBy(t => t.Table)] };
+        Profile reconciledProfile = profile with { Tables = [.. tables.OrderBy(t => t.Table)] };
 
-        return new ProfileReconciliation(reconciled2, newTables, missingTables, newColumns,
+        return new ProfileReconciliation(reconciledProfile, newTables, missingTables, newColumns,
             [.. missingColumns.Distinct()], columnNameMatches);
     }
 

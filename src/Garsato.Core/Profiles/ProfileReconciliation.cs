@@ -1,57 +1,6 @@
-using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Linq;
 
 namespace Garsato.Core.Profiles;
-
-/// <summary>One anonymization rule for one column.</summary>
-public sealed record ColumnRule(
-    string Column,
-    RuleDefinition? Rule = null)
-{
-    /// <summary>Optional encryption settings for the column.</summary>
-    public ColumnEncryption? Encryption { get; init; }
-
-    /// <summary>Whether the column is a quasi-identifier, when known.</summary>
-    public bool? QuasiIdentifier { get; init; }
-
-    /// <summary>True once a semantic rule, or Keep, has been chosen.</summary>
-    public bool IsReviewed => Rule is not null;
-
-    /// <summary>True when the value changes (anything except Keep).</summary>
-    public bool IsChanged => Rule is not null && Rule.Type != RuleType.Keep;
-}
-
-/// <summary>One column that cannot be matched by its table-qualified path.</summary>
-public sealed record ColumnNameRule(string Column, RuleDefinition Rule);
-
-/// <summary>One frozen allowlist instance, applied by its column path.</summary>
-public sealed record Allowlist(string Column, IReadOnlyList<string> Values);
-
-/// <summary>
-/// One table-qualified column inside cell-level text documents.
-/// <see cref="AllTables"/> scopes the columns to every table.
-/// </summary>
-public sealed record TextReference(
-    string Table,
-    IReadOnlyList<string> Columns,
-    string MapsFrom)
-{
-    /// <summary>A text column that may contain an ID from any reviewed table.</summary>
-    public const string AllTables = "*";
-
-    /// <summary>Whether this reference scopes <paramref name="table"/>.</summary>
-    public bool AppliesTo(Schema.TableName table) =>
-        Table == AllTables || Schema.TableName.Parse(Table) == table;
-}
-
-/// <summary>Helpers for table classifications.</summary>
-public static class TableClassificationExtensions
-{
-    /// <summary>Whether tables with this classification keep their data unchanged.</summary>
-    public static bool IsUnchanged(this TableClassification classification) => classification is
-        TableClassification.Unclassified or TableClassification.Unchanged;
-}
 
 /// <summary>
 /// The difference between a saved profile and the connected database at one
@@ -128,11 +77,4 @@ public sealed record ProfileReconciliation(
     /// <summary>Whether no missing table or column carries a decision that changes data.</summary>
     public bool IsReadyToExecute =>
         MissingChangedTables.Count == 0 && MissingChangedColumns.Count == 0;
-}
-
-/// <summary>One current-schema column addressed by its table-qualified identity.</summary>
-public readonly record struct ColumnRef(Schema.TableName Table, string Column)
-{
-    /// <inheritdoc />
-    public override string ToString() => $"{Table}.{Column}";
 }
