@@ -52,12 +52,9 @@ public sealed class PostgreSqlProvider : IDatabaseProvider
         await using var pg = PostgreSqlConnectionFactory.Create(connection, "postgres");
         var rows = await pg.QueryAsync<DatabaseRow>(new CommandDefinition(PgResources.ListDatabases, commandTimeout: CommandTimeoutSeconds, cancellationToken: cancellationToken)).ConfigureAwait(false);
 
-        var result = new List<DatabaseInfo>();
         // The name comparison is ordinal, so a database whose name differs from a system name only
         // in case is still listed.
-        result.AddRange(rows.Where(r => !SystemDatabases.Contains(r.Name)).Select(r => new DatabaseInfo(r.Name, r.SizeMb, r.State)));
-
-        return result;
+        return [.. rows.Where(r => !SystemDatabases.Contains(r.Name)).Select(r => new DatabaseInfo(r.Name, r.SizeMb, r.State))];
     }
 
     /// <inheritdoc />
@@ -173,9 +170,7 @@ public sealed class PostgreSqlProvider : IDatabaseProvider
         await using var pg = PostgreSqlConnectionFactory.Create(connection, database);
         var values = await pg.QueryAsync<string>(new CommandDefinition(sql, new { maxRows }, commandTimeout: CommandTimeoutSeconds, cancellationToken: cancellationToken)).ConfigureAwait(false);
 
-        var result = new List<string>();
-        result.AddRange(values);
-        return result;
+        return [.. values];
     }
 
     /// <inheritdoc />

@@ -132,7 +132,7 @@ internal sealed class PostgreSqlSession : IDatabaseSession
         var columns = string.Join(", ", keyColumns
             .Select((c, i) => $"{PgIdentifier.Quote(c)} AS {PgIdentifier.Quote(MapTable.KeyColumn(i))}")
             .Concat(valueColumns.Select((c, i) => $"{PgIdentifier.Quote(c)} AS {PgIdentifier.Quote(MapTable.ValueColumn(i))}"))
-            .Append($"0::integer AS {PgIdentifier.Quote("garsato_batch")}"));
+            .Append($"0::integer AS {PgIdentifier.Quote(MapTable.BatchColumn)}"));
 
         // WITH NO DATA copies the schema of SOURCE's key and value columns only - no rows are read.
         var sql = $"CREATE TEMP TABLE {PgIdentifier.QuoteTableReference(mapTable)} AS SELECT {columns} FROM {PgIdentifier.Quote(source)} WITH NO DATA";
@@ -152,7 +152,7 @@ internal sealed class PostgreSqlSession : IDatabaseSession
 
         var sql = $"UPDATE {PgIdentifier.Quote(table)} AS t SET {sets} "
                   + $"FROM {PgIdentifier.QuoteTableReference(mapTable)} AS m "
-                  + $"WHERE {keyMatch} AND m.{PgIdentifier.Quote("garsato_batch")} = @batch";
+                  + $"WHERE {keyMatch} AND m.{PgIdentifier.Quote(MapTable.BatchColumn)} = @batch";
 
         return ExecuteBatchAsync(sql, new Dictionary<string, object?> { ["batch"] = batch }, cancellationToken);
     }
@@ -160,15 +160,15 @@ internal sealed class PostgreSqlSession : IDatabaseSession
     public Task CreateTextMapTableAsync(string mapTable, CancellationToken cancellationToken = default)
         => ExecuteDdlAsync(
             $"CREATE TEMP TABLE {PgIdentifier.QuoteTableReference(mapTable)} " +
-            $"({PgIdentifier.Quote("OldValue")} text NOT NULL, {PgIdentifier.Quote("NewValue")} text NOT NULL)",
+            $"({PgIdentifier.Quote(MapTable.OldValueColumn)} text NOT NULL, {PgIdentifier.Quote(MapTable.NewValueColumn)} text NOT NULL)",
             cancellationToken);
 
     public Task<int> UpdateTextReferencesAsync(TableName table, string column, string mapTable,
         CancellationToken cancellationToken = default)
     {
         var col = PgIdentifier.Quote(column);
-        var sql = $"UPDATE {PgIdentifier.Quote(table)} AS t SET {col} = m.{PgIdentifier.Quote("NewValue")} "
-                  + $"FROM {PgIdentifier.QuoteTableReference(mapTable)} AS m WHERE lower(t.{col}::text) = lower(m.{PgIdentifier.Quote("OldValue")})";
+        var sql = $"UPDATE {PgIdentifier.Quote(table)} AS t SET {col} = m.{PgIdentifier.Quote(MapTable.NewValueColumn)} "
+                  + $"FROM {PgIdentifier.QuoteTableReference(mapTable)} AS m WHERE lower(t.{col}::text) = lower(m.{PgIdentifier.Quote(MapTable.OldValueColumn)})";
         return ExecuteBatchAsync(sql, cancellationToken: cancellationToken);
     }
 
