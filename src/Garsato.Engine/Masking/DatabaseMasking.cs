@@ -103,11 +103,11 @@ public sealed class DatabaseMasking
             MaskedTable masked = await MaskAsync(step, null, cancellationToken).ConfigureAwait(false);
             // Read position of the column, which indexes the original rows rather than the masked
             // values.
-            int source0 = masked.Masker.IndexOf(source.Column);
+            int sourceIndex = masked.Masker.IndexOf(source.Column);
             for (int r = 0; r < masked.Rows.Count; r++)
             {
                 // Rows whose original or masked value is null add no entry.
-                if (masked.Rows[r][source0] is { } original && masked.Masked.NewValues[r][position] is { } value)
+                if (masked.Rows[r][sourceIndex] is { } original && masked.Masked.NewValues[r][position] is { } value)
                 {
                     map.Add(TextNormalizer.Invariant(original), TextNormalizer.Invariant(value));
                 }

@@ -469,7 +469,7 @@ public static class Executor
             [
                 .. keyColumns.Select((_, i) => MapTable.KeyColumn(i)),
                 .. valueColumns.Select((_, i) => MapTable.ValueColumn(i)),
-                "garsato_batch"
+                MapTable.BatchColumn
             ];
             await session.BulkLoadAsync(new BulkLoadRequest(mapTable, mapColumns, mapRows), cancellationToken)
                 .ConfigureAwait(false);
@@ -521,7 +521,7 @@ public static class Executor
             }
             string mapTable = $"#garsato_text_{index}";
             await session.CreateTextMapTableAsync(mapTable, cancellationToken).ConfigureAwait(false);
-            await session.BulkLoadAsync(new BulkLoadRequest(mapTable, ["OldValue", "NewValue"], pairs), cancellationToken)
+            await session.BulkLoadAsync(new BulkLoadRequest(mapTable, [MapTable.OldValueColumn, MapTable.NewValueColumn], pairs), cancellationToken)
                 .ConfigureAwait(false);
 
             // One update statement per column.
