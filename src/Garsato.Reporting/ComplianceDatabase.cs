@@ -141,9 +141,9 @@ public sealed record ComplianceDatabase(
                         c.Encryption is not null,
                         c.Rule.Type == Core.Profiles.RuleType.RedactText ? RedactTextOptions(c.Rule) : null)));
                     break;
-                case Engine.Planning.TextReferenceStep ftr when table.Action == Engine.DryRun.TableAction.TextReference:
-                    columns.AddRange(ftr.Columns.Select(c => new ComplianceColumn(
-                        c.Name, c.DataType, $"TextReference ({ftr.SourceColumn})", false)));
+                case Engine.Planning.TextReferenceStep textStep when table.Action == Engine.DryRun.TableAction.TextReference:
+                    columns.AddRange(textStep.Columns.Select(c => new ComplianceColumn(
+                        c.Name, c.DataType, $"TextReference ({textStep.SourceColumn})", false)));
                     break;
             }
         }
