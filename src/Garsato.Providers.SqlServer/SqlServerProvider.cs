@@ -103,10 +103,9 @@ public sealed class SqlServerProvider : IDatabaseProvider
             // restore history is inaccessible for non-sysadmin logins: leave it null
         }
 
-        var databases = new List<DatabaseInfo>();
         // System databases are removed after the query, so they never appear in the result
         // whatever the query returns.
-        databases.AddRange(rows
+        return [.. rows
             .Where(r => !SystemDatabases.Contains(r.Name))
             .Select(r => new DatabaseInfo(r.Name, r.SizeMb, r.State)
             {
@@ -117,8 +116,7 @@ public sealed class SqlServerProvider : IDatabaseProvider
                 UserAccess = r.UserAccess,
                 IsCdcEnabled = r.IsCdcEnabled,
                 IsReplicated = r.IsReplicated
-            }));
-        return databases;
+            })];
     }
 
     private sealed record RestoreRow(string Name, DateTime? LastRestoreAt);
@@ -380,9 +378,7 @@ public sealed class SqlServerProvider : IDatabaseProvider
             commandTimeout: CommandTimeoutSeconds,
             cancellationToken: cancellationToken)).ConfigureAwait(false);
 
-        var sample = new List<string>();
-        sample.AddRange(values);
-        return sample;
+        return [.. values];
     }
 
     public async Task<long> CountRowsAsync(

@@ -153,14 +153,14 @@ internal sealed class SqlServerSession : IDatabaseSession
             .Select((c, i) => SqlIdentifier.Quote(c) + " AS " + SqlIdentifier.Quote(MapTable.KeyColumn(i)))
             .Concat(valueColumns
                 .Select((c, i) => SqlIdentifier.Quote(c) + " AS " + SqlIdentifier.Quote(MapTable.ValueColumn(i))))
-            .Append("CAST(0 AS int) AS " + SqlIdentifier.Quote("garsato_batch")));
+            .Append("CAST(0 AS int) AS " + SqlIdentifier.Quote(MapTable.BatchColumn)));
 
-        var source2 = SqlIdentifier.Quote(source);
+        var quotedSource = SqlIdentifier.Quote(source);
         // SELECT INTO with a never-true WHERE creates the map table empty, with column types taken
         // from the source columns. The UNION ALL arm keeps SQL Server from copying an IDENTITY
         // property onto the key columns, so mapped values can be inserted freely.
-        var sql = $"SELECT {selects} INTO {SqlIdentifier.QuoteTableReference(mapTable)} FROM {source2} WHERE 1 = 0 " +
-                  $"UNION ALL SELECT {selects} FROM {source2} WHERE 1 = 0";
+        var sql = $"SELECT {selects} INTO {SqlIdentifier.QuoteTableReference(mapTable)} FROM {quotedSource} WHERE 1 = 0 " +
+                  $"UNION ALL SELECT {selects} FROM {quotedSource} WHERE 1 = 0";
         return ExecuteDdlAsync(sql, cancellationToken);
     }
 
@@ -179,7 +179,7 @@ internal sealed class SqlServerSession : IDatabaseSession
         var joins = string.Join(" AND ", keyColumns.Select((c, i) => $"t.{SqlIdentifier.Quote(c)} = m.{SqlIdentifier.Quote(MapTable.KeyColumn(i))}"));
         var sql = $"UPDATE t SET {sets} FROM {SqlIdentifier.Quote(table)} AS t " +
                   $"INNER JOIN {SqlIdentifier.QuoteTableReference(mapTable)} AS m ON {joins} " +
-                  $"WHERE m.{SqlIdentifier.Quote("garsato_batch")} = @batch";
+                  $"WHERE m.{SqlIdentifier.Quote(MapTable.BatchColumn)} = @batch";
         // The filter on the batch column means only map rows for this batch number are applied; it
         // runs in its own transaction.
         return ExecuteBatchAsync(sql, new Dictionary<string, object?> { ["batch"] = batch }, cancellationToken);
@@ -188,8 +188,8 @@ internal sealed class SqlServerSession : IDatabaseSession
     public Task CreateTextMapTableAsync(string mapTable, CancellationToken cancellationToken = default)
     {
         var sql = $"CREATE TABLE {SqlIdentifier.QuoteTableReference(mapTable)} (" +
-                  $"{SqlIdentifier.Quote("OldValue")} nvarchar(4000) COLLATE DATABASE_DEFAULT NOT NULL, " +
-                  $"{SqlIdentifier.Quote("NewValue")} nvarchar(4000) COLLATE DATABASE_DEFAULT NOT NULL)";
+                  $"{SqlIdentifier.Quote(MapTable.OldValueColumn)} nvarchar(4000) COLLATE DATABASE_DEFAULT NOT NULL, " +
+                  $"{SqlIdentifier.Quote(MapTable.NewValueColumn)} nvarchar(4000) COLLATE DATABASE_DEFAULT NOT NULL)";
         return ExecuteDdlAsync(sql, cancellationToken);
     }
 
@@ -200,8 +200,8 @@ internal sealed class SqlServerSession : IDatabaseSession
         CancellationToken cancellationToken = default)
     {
         var col = SqlIdentifier.Quote(column);
-        var sql = $"UPDATE t SET t.{col} = m.{SqlIdentifier.Quote("NewValue")} FROM {SqlIdentifier.Quote(table)} AS t " +
-                  $"INNER JOIN {SqlIdentifier.QuoteTableReference(mapTable)} AS m ON t.{col} COLLATE DATABASE_DEFAULT = m.{SqlIdentifier.Quote("OldValue")}";
+        var sql = $"UPDATE t SET t.{col} = m.{SqlIdentifier.Quote(MapTable.NewValueColumn)} FROM {SqlIdentifier.Quote(table)} AS t " +
+                  $"INNER JOIN {SqlIdentifier.QuoteTableReference(mapTable)} AS m ON t.{col} COLLATE DATABASE_DEFAULT = m.{SqlIdentifier.Quote(MapTable.OldValueColumn)}";
         return ExecuteBatchAsync(sql, null, cancellationToken);
     }
 
