@@ -35,8 +35,7 @@ public sealed partial class HistoryViewModel : ObservableObject, ICenterView
     [RelayCommand]
     private async Task LoadAsync()
     {
-        System.Collections.Generic.IReadOnlyList<Garsato.Storage.History.HistoryEntry> all = await _services.History.ListAsync(200);
-        _all = all;
+        _all = await _services.History.ListAsync(200);
         Apply();
     }
 

@@ -10,6 +10,7 @@ using Garsato.Core.Anonymization;
 using Garsato.Core.Schema;
 using Garsato.Core.Workspaces;
 using Garsato.Desktop.Services;
+using Garsato.Storage;
 using Garsato.Storage.Secrets;
 
 namespace Garsato.Desktop.ViewModels;
@@ -178,7 +179,7 @@ public sealed partial class WorkspaceSettingsViewModel : ObservableObject
             return;
         }
         // The environment variable takes precedence over secure storage, so it is checked first.
-        if (Environment.GetEnvironmentVariable("GARSATO_MASKING_KEY") is { Length: > 0 })
+        if (Environment.GetEnvironmentVariable(EnvironmentVariables.MaskingKey) is { Length: > 0 })
         {
             KeyStatus = "GARSATO_MASKING_KEY is set and is used instead of secure storage.";
             return;
