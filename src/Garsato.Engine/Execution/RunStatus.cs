@@ -1,18 +1,5 @@
 namespace Garsato.Engine.Execution;
 
-/// <summary>Log severity for an execution event.</summary>
-public enum LogLevel
-{
-    /// <summary>Informational progress.</summary>
-    Info,
-
-    /// <summary>Recoverable problems and fallbacks.</summary>
-    Warning,
-
-    /// <summary>Errors.</summary>
-    Error,
-}
-
 /// <summary>The state of a run.</summary>
 public enum RunStatus
 {
