@@ -17,7 +17,7 @@ using Garsato.Workflow;
 namespace Garsato.Desktop.ViewModels;
 
 /// <summary>
-/// The dry-run screen (§4.4): plain-language impact summary, warnings/issues, the Person-sets and the
+/// The dry-run screen: plain-language impact summary, warnings/issues, the Person-sets and the
 /// predicted changes — plus the two actions: open the local HTML review report, and continue to commit.
 /// </summary>
 /// <remarks>
@@ -45,7 +45,7 @@ public sealed partial class DryRunViewModel : ObservableObject
 
     /// <summary>Merged issues across every phase — the plan, the dry run, and every database.</summary>
     public ObservableCollection<IssueRow> Issues { get; }
-    /// <summary>The Person sets (§4.8).</summary>
+    /// <summary>The Person sets.</summary>
     public ObservableCollection<PersonSetSummary> PersonSets { get; }
     /// <summary>Per-database detail for the expanders.</summary>
     public ObservableCollection<DryRunDatabaseSection> Databases { get; }

@@ -5,7 +5,7 @@ using Garsato.Core.Profiles;
 namespace Garsato.Desktop.ViewModels.Explorer;
 
 /// <summary>
-/// A node of the *Explorer* tree: server → database → table → column (§8.3). Children are
+/// A node of the *Explorer* tree: server → database → table → column. Children are
 /// loaded on first expansion.
 /// </summary>
 public abstract partial class TreeNodeViewModel : ObservableObject
@@ -58,10 +58,10 @@ public abstract partial class TreeNodeViewModel : ObservableObject
     [ObservableProperty]
     public partial BadgeStage BadgeStage { get; set; } = BadgeStage.None;
 
-    /// <summary>Drives the distinct *Verified* styling (§6.6) – a dry run, not a result.</summary>
+    /// <summary>Drives the distinct *Verified* styling – a dry run, not a result.</summary>
     public bool IsBadgeVerified => BadgeStage == BadgeStage.Verified;
 
-    /// <summary>Drives the distinct *Done* styling (§6.6) – a run did this, per its log.</summary>
+    /// <summary>Drives the distinct *Done* styling – a run did this, per its log.</summary>
     public bool IsBadgeDone => BadgeStage == BadgeStage.Done;
 
     /// <summary>Why this node cannot be used – shown dimmed, with the reason as a tooltip.</summary>
@@ -182,7 +182,7 @@ public abstract partial class TreeNodeViewModel : ObservableObject
 }
 
 /// <summary>
-/// Which stage a table badge is in, for its distinct visual states (§6.6).
+/// Which stage a table badge is in, for its distinct visual states.
 /// </summary>
 public enum BadgeStage
 {
