@@ -9,7 +9,7 @@ using Garsato.Providers.Abstractions;
 namespace Garsato.Engine.Execution;
 
 /// <summary>
-/// Anonymization execution (§4.6). It does something the tool does nowhere else: it modifies the target database.
+/// Anonymization execution. It does something the tool does nowhere else: it modifies the target database.
 /// Never touches a database without a fresh dry run (<see cref="CheckSafety"/>), the production guard and
 /// explicit consent. Changes are written through mapping tables created in the target database itself
 /// and applied in batches.
@@ -437,7 +437,7 @@ public static class Executor
                 // not written and are not counted in the result.
                 if (masked.Allowlisted[i] || IsUnchanged(rows[i], valueIndexes, masked.NewValues[i]))
                 {
-                    continue; // pass through unchanged / ignored by the allowlist (§4.6)
+                    continue; // pass through unchanged / ignored by the allowlist
                 }
                 // Each map row is laid out as the original key values, then the new values in step
                 // column order, then the batch number. This order must match mapColumns below.

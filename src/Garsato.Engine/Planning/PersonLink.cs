@@ -11,8 +11,8 @@ namespace Garsato.Engine.Planning;
 /// Table whose primary key matches the link's <c>AnchorColumn</c> / <c>ViaColumn</c>.
 /// </param>
 /// <param name="KeyColumn">Per-person key column matched against the erasure registry.</param>
-/// <param name="ViaColumn">FK column on the emitting table — Pattern C only.</param>
-/// <param name="AnchorColumn">PK column on <paramref name="AnchorTable"/> — Pattern B / C.</param>
+/// <param name="ViaColumn">FK column on the emitting table; null on the anchor table itself.</param>
+/// <param name="AnchorColumn">PK column on <paramref name="AnchorTable"/>; null on the anchor table itself.</param>
 public sealed record PersonLink(
     string PersonSet,
     TableName AnchorTable,
