@@ -6,7 +6,7 @@ using Garsato.Providers.Abstractions;
 namespace Garsato.Reporting;
 
 /// <summary>
-/// One database's part of a compliance report (spec §9.2) — its server,
+/// One database's part of a compliance report — its server,
 /// engine, profile, run totals, and the per-table report. Built from an
 /// execution, so a compliance report can only show what actually ran.
 /// </summary>
@@ -25,14 +25,14 @@ public sealed record ComplianceDatabase(
     IReadOnlyList<ComplianceTable> Tables)
 {
     /// <summary>
-    /// The columns kept as Always Encrypted ciphertext (spec §6.8) — never
+    /// The columns kept as Always Encrypted ciphertext — never
     /// anonymized, but present in the database and part of the scan. Their
     /// CEK and CMK names are the key names, never key material.
     /// </summary>
     public IReadOnlyList<ComplianceEncryptedColumn> AlwaysEncrypted { get; init; } = [];
 
     /// <summary>
-    /// The database's residual primary-key risk (spec §10.4) — singleton
+    /// The database's residual primary-key risk — singleton
     /// tables whose unique value survives. Empty unless set by the caller.
     /// </summary>
     public IReadOnlyList<TableRisk> ResidualRisk { get; init; } = [];
@@ -102,8 +102,8 @@ public sealed record ComplianceDatabase(
     }
 
     /// <summary>
-    /// A redacted column shows what its native <c>RedactText</c> call (spec
-    /// §14.5, §17.7) will be built with: the detectors, whether matches become
+    /// A redacted column shows what its native <c>RedactText</c> call will be
+    /// built with: the detectors, whether matches become
     /// tags or fake values, and the sensitive terms on which the whole text
     /// is replaced.
     /// </summary>

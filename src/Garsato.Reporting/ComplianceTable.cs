@@ -1,6 +1,6 @@
 namespace Garsato.Reporting;
 
-/// <summary>The per-table part of a compliance report (spec §9.2.2).</summary>
+/// <summary>The per-table part of a compliance report.</summary>
 public sealed record ComplianceTable(
     string Table,
     string Action,
