@@ -171,10 +171,8 @@ public sealed class DatabaseNodeViewModel : TreeNodeViewModel
         {
             await ScanAsync();
         }
-        var nodes = new List<TreeNodeViewModel>();
         // Schema is set by either branch above, since both end in a scan.
-        nodes.AddRange(Schema!.Tables.Select(t => new TableNodeViewModel(this, t)));
-        return nodes;
+        return [.. Schema!.Tables.Select(t => new TableNodeViewModel(this, t))];
     }
 
     private void OnDocumentChanged(object? sender, EventArgs e)
