@@ -97,18 +97,16 @@ public static partial class ColumnDefaults
     {
         ArgumentNullException.ThrowIfNull(table);
 
-        var result = new List<ColumnRule>();
         // The list follows the table's columns, so profile entries for columns no longer in the
         // schema are not carried over.
-        result.AddRange(table.Columns.Select(c =>
+        return [.. table.Columns.Select(c =>
         {
             var current = existing?.FindColumn(c.Name);
             if (current is { IsReviewed: true }) return current; // the admin decided — do not second-guess it
             // Only Rule is replaced; other settings of an unreviewed existing entry are kept. The
             // decision's reason is not stored.
             return (existing?.FindColumn(c.Name) ?? new ColumnRule(c.Name)) with { Rule = Decide(table, c, hints).Rule };
-        }));
-        return result;
+        })];
     }
 
     /// <summary>

@@ -17,14 +17,12 @@ public sealed record DryRunFingerprint(
     public static DryRunFingerprint From(DryRunResult result)
     {
         ArgumentNullException.ThrowIfNull(result);
-        string ws = result.Plan.WorkspaceHash;
-        var dbs = new List<DatabaseFingerprint>();
         // One entry per planned database, kept in plan order, so the fingerprint compares equal
-        // only when the order matches too.
-        dbs.AddRange(result.Plan.Databases
-            .Select(d => new DatabaseFingerprint(d.ProfilePath, d.ProfileHash, d.SchemaHash ?? "")));
-        // The list is wrapped read-only so callers cannot change a fingerprint after it is built.
-        return new DryRunFingerprint(ws, dbs.AsReadOnly());
+        // only when the order matches too. The list is wrapped read-only so callers cannot change
+        // a fingerprint after it is built.
+        return new DryRunFingerprint(result.Plan.WorkspaceHash, result.Plan.Databases
+            .Select(d => new DatabaseFingerprint(d.ProfilePath, d.ProfileHash, d.SchemaHash ?? ""))
+            .ToList().AsReadOnly());
     }
 
     /// <summary>Two fingerprints are equal when their hashes and their databases, in order, are.</summary>
