@@ -154,10 +154,8 @@ public sealed class RunCoordinator
             }
 
             dryRunId = latest.Id;
-            var databaseFingerprints = new List<DatabaseFingerprint>();
-            databaseFingerprints.AddRange(
-                latest.Databases.Select(d => new DatabaseFingerprint(d.ProfilePath, d.ProfileHash, d.SchemaHash)));
-            fingerprint = new DryRunFingerprint(latest.WorkspaceHash, databaseFingerprints);
+            fingerprint = new DryRunFingerprint(latest.WorkspaceHash,
+                [.. latest.Databases.Select(d => new DatabaseFingerprint(d.ProfilePath, d.ProfileHash, d.SchemaHash))]);
         }
         else
         {
@@ -166,10 +164,8 @@ public sealed class RunCoordinator
                 name => settings.GetValueOrDefault(name), cancellationToken: cancellationToken);
             if (!result.CanExecute)
             {
-                var reasons = new List<string>();
-                reasons.AddRange(
-                    result.AllIssues.Where(i => i.Severity == IssueSeverity.Error).Select(i => i.Message));
-                return new ExecutionOutcome(null, null, reasons, blocked);
+                return new ExecutionOutcome(null, null,
+                    [.. result.AllIssues.Where(i => i.Severity == IssueSeverity.Error).Select(i => i.Message)], blocked);
             }
 
             fingerprint = DryRunFingerprint.From(result);
