@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 namespace Garsato.Core.Anonymization;
 
 /// <summary>
-/// Renders <see cref="RuleType.Derived"/> templates: fixed text around
+/// Renders <see cref="Profiles.RuleType.Derived"/> templates: fixed text around
 /// <c>{first}</c>, <c>{last}</c> and <c>{id}</c>.
 /// </summary>
 public static partial class DerivedTemplate

@@ -6,7 +6,7 @@ namespace Garsato.Core.Anonymization;
 
 /// <summary>
 /// Block-pulled pseudo-random stream keyed by an input value – every number
-/// the <see cref="Replacer"/> picks is drawn from here, which is what makes
+/// the <see cref="ColumnMasker"/> picks is drawn from here, which is what makes
 /// replacement deterministic: the same input always continues the same
 /// sequence.
 /// </summary>

@@ -8,7 +8,7 @@ namespace Garsato.Core.Risk;
 
 /// <summary>
 /// Counts how many rows share each combination of quasi-identifier values (streaming,
-/// constant memory in the number of groups ‚ÄĒ rows are hashed, never stored).
+/// constant memory in the number of groups — rows are hashed, never stored).
 /// </summary>
 public sealed class GroupCounter(int minGroupSize)
 {

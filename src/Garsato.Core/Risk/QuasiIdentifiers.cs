@@ -5,18 +5,18 @@ namespace Garsato.Core.Risk;
 
 /// <summary>
 /// Which columns a person could be traced through when a row leaves without its name:
-/// birth date, city, gender, nationality, title‚Ķ ‚ÄĒ the same names on a Croatian (<c>grad</c>,
+/// birth date, city, gender, nationality, title… — the same names on a Croatian (<c>grad</c>,
 /// <c>spol</c>) or German (<c>geburtsdatum</c>) schema. The rules the anonymizer uses are
 /// included because they are the ones that generalize or suppress.
 /// </summary>
 public static partial class QuasiIdentifiers
 {
-    // One hint per column even when several families match ‚ÄĒ the kind only needs to be
+    // One hint per column even when several families match — the kind only needs to be
     // buyer-readable, and a misread can only over-report.
     [GeneratedRegex("postcode|postalcode|zip|plz|postanskibroj|^ptt$|postleitzahl")]
     private static partial Regex PostcodeName();
 
-    // "mjestorodjenja" ‚ÄĒ Croatian for "place of birth" ‚ÄĒ is a place like any other.
+    // "mjestorodjenja" — Croatian for "place of birth" — is a place like any other.
     [GeneratedRegex("^(city|town|place|mjesto|mesto|grad|ort|wohnort|municipality|opcina|opstina|gemeinde)$|city$|place$|mjesto$|mjestorodjenja|geburtsort")]
     private static partial Regex CityName();
 
@@ -69,7 +69,7 @@ public static partial class QuasiIdentifiers
     }
 
     /// <summary>Whether a column counts as a quasi-identifier: the operator's explicit
-    /// <see cref="ColumnRule.QuasiIdentifier"/> decides, and the name hint is the fallback ‚ÄĒ
+    /// <see cref="ColumnRule.QuasiIdentifier"/> decides, and the name hint is the fallback —
     /// the same explicit-wins-over-detection shape as the export-columns policy.</summary>
     public static bool Is(string column, ColumnRule? rule)
         => rule?.QuasiIdentifier ?? Hint(column) is not null;

@@ -1,14 +1,14 @@
 namespace Garsato.Core.Risk;
 
 /// <summary>
-/// What to say about residual risk ‚ÄĒ buyer wording, with the same neutral voice as
+/// What to say about residual risk — buyer wording, with the same neutral voice as
 /// <c>ErrorCatalog</c> (fix or note, NEVER code/IL/table-schema/connection).
 /// </summary>
 public static class RiskVerdicts
 {
     /// <summary>The worst verdict across the measured tables, a fold of the enum in its
     /// declared order. Kept tables carry nothing to measure and never raise it; NO measured
-    /// table at all is NotMeasured, not Low ‚ÄĒ "no small groups" must not be read as a clean
+    /// table at all is NotMeasured, not Low — "no small groups" must not be read as a clean
     /// bill of health when nothing was checked.</summary>
     public static RiskVerdict Of(IEnumerable<TableRisk> tables)
     {

@@ -1,7 +1,6 @@
 namespace Garsato.Core.Schema;
 
-/// <summary>A table reference ‚ÄĒ always two parts in practice (<c>[Schema].[Name]</c>); a
-/// database-qualified form goes through <see cref="SqlExecutors.ForDatabase"/> instead.</summary>
+/// <summary>A table reference — always two parts in practice (<c>[Schema].[Name]</c>).</summary>
 public readonly record struct TableName(string Schema, string Name) : IComparable<TableName>
 {
   /// <summary>Parse <c>Schema.Name</c> (brackets are quoted by the caller, not part of the
@@ -19,7 +18,7 @@ public readonly record struct TableName(string Schema, string Name) : IComparabl
     return new TableName(qualifiedName[..dot], qualifiedName[(dot + 1)..]);
   }
 
-  /// <summary>Case-insensitive on both parts ‚ÄĒ the engines compare identifiers that way
+  /// <summary>Case-insensitive on both parts — the engines compare identifiers that way
   /// (a collation note, not a guarantee, but matching them keeps lookups consistent).</summary>
   public bool Equals(TableName other)
     => string.Equals(Schema, other.Schema, StringComparison.OrdinalIgnoreCase)
@@ -32,7 +31,7 @@ public readonly record struct TableName(string Schema, string Name) : IComparabl
     => HashCode.Combine(StringComparer.OrdinalIgnoreCase.GetHashCode(Schema ?? string.Empty),
                         StringComparer.OrdinalIgnoreCase.GetHashCode(Name ?? string.Empty));
 
-  /// <summary>Schema first, then name ‚ÄĒ a stable document order for the report.</summary>
+  /// <summary>Schema first, then name — a stable document order for the report.</summary>
   public int CompareTo(TableName other)
   {
     // Ordinal, not culture-aware, so the report order does not shift with the machine's locale.
@@ -40,6 +39,6 @@ public readonly record struct TableName(string Schema, string Name) : IComparabl
     return bySchema != 0 ? bySchema : string.Compare(Name, other.Name, StringComparison.OrdinalIgnoreCase);
   }
 
-  /// <summary>The schema-qualified name (<c>Schema.Name</c>) ‚ÄĒ what the app logs and prints.</summary>
+  /// <summary>The schema-qualified name (<c>Schema.Name</c>) — what the app logs and prints.</summary>
   public override string ToString() => $"{Schema}.{Name}";
 }
