@@ -43,7 +43,7 @@ public static class HintSampler
     /// </summary>
     /// <param name="profile">The profile.</param>
     /// <param name="schema">The schema the profile describes.</param>
-    /// <param name="suggestions">Hints from <see cref="ClassificationHints.SuggestTables"/>.</param>
+    /// <param name="suggestions">Hints from <see cref="ClassificationHints.Suggest"/>.</param>
     public static Profile AcceptSuggestions(Profile profile, DatabaseSchema schema, ClassificationSuggestions suggestions)
     {
         ArgumentNullException.ThrowIfNull(profile);

@@ -4,7 +4,7 @@ using Garsato.Core.Schema;
 namespace Garsato.Engine.Planning;
 
 /// <summary>
-/// One column selected for emission in a <see cref="SelectStep"/>. Pairs a resolved
+/// One column selected for emission in an <see cref="AnonymizeStep"/>. Pairs a resolved
 /// <see cref="ColumnInfo"/> with the rule the profile assigned to it.
 ///
 /// <para><b>Encryption</b> is non-null when the rule is an encryption rule rather than

@@ -6,7 +6,7 @@ namespace Garsato.Engine.Planning;
 /// Plan-time information about the path from this table back to the per-subject
 /// erasure registry.
 /// </summary>
-/// <param name="PersonSet"><see cref="ErasureEventMetadata.PersonSet"/> value to look up.</param>
+/// <param name="PersonSet">Name of the <see cref="Core.Workspaces.PersonSet"/> to look up.</param>
 /// <param name="AnchorTable">
 /// Table whose primary key matches the link's <c>AnchorColumn</c> / <c>ViaColumn</c>.
 /// </param>
