@@ -10,7 +10,7 @@ namespace Garsato.Reporting;
 /// what risk remains". Self-contained artifact: the HTML results fully in
 /// the single document (no external assets), presentable offline in a DPIA,
 /// a client SOW, or a data owner meeting, in addition to the structured
-/// JSON version (<see cref="ComplianceReportWriter"/>).
+/// JSON version (<see cref="ReportWriter.WriteComplianceAsync"/>).
 ///
 /// Why a parallel representation and not Findings directly: a
 /// <c>Finding</c> (Garsato.Core) is an internal engine type — it references
